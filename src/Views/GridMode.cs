@@ -1,0 +1,11 @@
+namespace DiskAnalyzer.Views;
+
+/// <summary>
+/// Status is zero, so it is the mode when none is set.
+/// </summary>
+public enum GridMode
+{
+    Status,
+    WriteSignature,
+    ReadStability
+}
