@@ -5,8 +5,6 @@ using DiskAnalyzer.Views;
 namespace DiskAnalyzer.Dialogs;
 
 /// <summary>Which button the person pressed, where that matters.</summary>
-public enum Answer { Confirm, Alternative, Cancel }
-
 /// <summary>The little yes/no boxes: a heading, a body and a row of buttons. Modal, as such boxes are.</summary>
 public partial class MessageDialog : Window
 {

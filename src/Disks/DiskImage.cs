@@ -210,7 +210,7 @@ public sealed class DiskImage
     /// <summary>The Commodore drive the image is for, if any.</summary>
     public CommodoreDrive Commodore { get; init; }
     /// <summary>True for an image of any Commodore drive.</summary>
-    public bool IsCommodore => Commodore != CommodoreDrive.NotCommodore;
+    public bool IsCommodore => Commodore != CommodoreDrive.None;
     public byte[]? DiskId { get; init; }
     public bool DiskIdInBam { get; init; }
 

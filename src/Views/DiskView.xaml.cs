@@ -592,10 +592,3 @@ public partial class DiskView : UserControl
         Cards.Children.Add(grid);
     }
 }
-
-public enum GridMode
-{
-    Status,
-    WriteSignature,
-    ReadStability
-}

@@ -1,3 +1,5 @@
+using DiskAnalyzer.Volumes;
+
 namespace DiskAnalyzer.Amiga.FileSystem;
 
 public sealed class AmigaEntry
@@ -104,12 +106,4 @@ public sealed class AmigaEntry
 	public List<string> Problems { get; } = [];
 
 	public AmigaEntry? Parent { get; init; }
-}
-public enum EntryType
-{
-	File,
-	Directory,
-	SoftLink,
-	HardLinkFile,
-	HardLinkDirectory
 }

@@ -25,7 +25,7 @@ public sealed class AmigaVolume : DiskVolume
     /// </summary>
     private readonly HashSet<int> visited = [];
 
-    const int BlockSize = 512;
+    public const int BlockSize = 512;
     /// <summary>
     /// Both a directory's hash table and a file header's data block table are 72 longwords, from
     /// offset 24 to 311.

@@ -6,7 +6,7 @@ namespace DiskAnalyzer.Disks.Cbm;
 /// <summary>
 /// A 1581 partition, reached via a CBM entry in the root directory.
 /// </summary>
-public sealed class CbmSubdirectory
+public sealed partial class CbmSubdirectory
 {
 	public required DiskEntry Entry { get; init; }
 
@@ -40,9 +40,6 @@ public sealed class CbmSubdirectory
 	/// Header must hold at least 3 bytes; DirectoryLink reads bytes 0 and 1.
 	/// </summary>
 	public byte DosVersion => Header[2];
-
-	/// <summary>Track/sector link stored at the start of the header.</summary>
-	public (int Track, int Sector) DirectoryLink => (Header[0], Header[1]);
 
 	/// <summary>Blocks free, from the subdirectory bitmap(s).</summary>
 	public int BlocksFree { get; set; }

@@ -1,5 +1,4 @@
 using System.Text;
-using DiskAnalyzer.Encoding;
 using DiskAnalyzer.Volumes;
 
 namespace DiskAnalyzer.Disks.Cbm;

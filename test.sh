@@ -1,0 +1,20 @@
+#!/usr/bin/env bash
+# Builds everything and runs every test, on a clean checkout. Installs the Debian packages
+# the WinForms tests need (Mono, Xvfb, libgdiplus) where they are missing.
+set -euo pipefail
+cd "$(dirname "$0")"
+
+missing=()
+command -v mono >/dev/null 2>&1 || missing+=(mono-complete)
+command -v xvfb-run >/dev/null 2>&1 || missing+=(xvfb xauth)
+ldconfig -p 2>/dev/null | grep -q libgdiplus || missing+=(libgdiplus)
+if [ ${#missing[@]} -gt 0 ]; then
+    apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
+fi
+
+# The engine and its tests (net10.0).
+dotnet build src/Core/DiskAnalyzer.Core.csproj -v q -nologo
+dotnet test tests/DiskAnalyzer.Tests/DiskAnalyzer.Tests.csproj -v q -nologo
+
+# WINFORMS
