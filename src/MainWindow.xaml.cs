@@ -9,7 +9,6 @@ using DiskAnalyzer.Disks;
 using DiskAnalyzer.Disks.Cbm;
 using DiskAnalyzer.KnownDumps;
 using DiskAnalyzer.Disks.Flux;
-using DiskAnalyzer.Disks.Hardfiles;
 using DiskAnalyzer.Infrastructure;
 using DiskAnalyzer.Views;
 
