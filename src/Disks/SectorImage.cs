@@ -24,6 +24,26 @@ public static class SectorImage
         return n is ".img" or ".ima" or ".st";
     }
 
+    /// <summary>True for a .img file that is a floppy: its size fits a floppy's geometry and its
+    /// first sector is a PC boot sector. False, never an exception, for a file that cannot be read.</summary>
+    public static bool IsFloppyImg(string path)
+    {
+        try
+        {
+            var info = new FileInfo(path);
+            if (!info.Exists || info.Length < SectorSize) return false;
+            var sector = new byte[SectorSize];
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
+                       FileShare.Read | FileShare.Write | FileShare.Delete))
+                stream.ReadExactly(sector);
+            return FatBootSector.Read(sector) is { } bpb && Geometry(info.Length, bpb) is not null;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
+        {
+            return false;
+        }
+    }
+
     // The boot sector's own figures give the geometry when they are plausible and describe the
     // whole image; otherwise the image's size has to match one of the standard geometries.
     private static DiskGeometry? Geometry(long length, FatBootSector? bpb)
