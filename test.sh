@@ -17,4 +17,9 @@ fi
 dotnet build src/Core/DiskAnalyzer.Core.csproj -v q -nologo
 dotnet test tests/DiskAnalyzer.Tests/DiskAnalyzer.Tests.csproj -v q -nologo
 
-# WINFORMS
+# The WinForms program and its tests (net48), run under Mono in a virtual X display with the
+# console runner that restore brings (xunit.runner.console).
+dotnet build tests/DiskAnalyzerApp.Tests/DiskAnalyzerApp.Tests.csproj -v q -nologo
+nuget_packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
+xvfb-run -a mono "${nuget_packages%/}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
+    tests/DiskAnalyzerApp.Tests/bin/Debug/net48/DiskAnalyzerApp.Tests.dll

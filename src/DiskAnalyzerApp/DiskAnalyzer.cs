@@ -195,9 +195,8 @@ namespace DiskAnalyzerApp
                         catch (UnauthorizedAccessException) { continue; }
                         catch (Exception) { continue; }
                     }
-                    // Floor of 1000 keeps the divisor nonzero; with 10 real files progress
-                    // therefore reads around 1% at the end.
-                    return Math.Max(1000, count); // Minimo 1000 per evitare divisioni per zero
+                    // Floor of 1 keeps the divisor nonzero.
+                    return Math.Max(1, count); // Minimo 1 per evitare divisioni per zero
                 }
                 catch (Exception)
                 {
@@ -218,13 +217,14 @@ namespace DiskAnalyzerApp
             var result = await AnalyzeFolderRecursiveAsync(folderPath, scanProgress, progress, cancellationToken);
 
             // Report finale
+            var elapsedSeconds = (DateTime.Now - scanProgress.StartTime).TotalSeconds;
             progress?.Report(new ProgressInfo
             {
                 CurrentPercentage = 100,
                 TotalPercentage = 100,
                 Status = "Analisi completata",
                 EstimatedTimeRemaining = TimeSpan.Zero,
-                ScanSpeed = scanProgress.ProcessedItems / (DateTime.Now - scanProgress.StartTime).TotalSeconds,
+                ScanSpeed = elapsedSeconds > 0 ? scanProgress.ProcessedItems / elapsedSeconds : 0,
                 ProcessedSize = scanProgress.ProcessedSize,
                 ProcessedItems = scanProgress.ProcessedItems
             });
@@ -343,10 +343,10 @@ namespace DiskAnalyzerApp
                             fileInfos.AddRange(results.Where(f => f != null));
 
                             // Aggiorna il progresso
-                            scanProgress.ProcessedItems += batchSize;
-                            // Percentage uses the start index of the batch: with 8 files and
-                            // batches of 4 it reports 0 then 50, never 100.
-                            ReportProgress(scanProgress, progress, i * 100 / files.Length, $"Analisi di {Path.GetFileName(currentPath)}");
+                            scanProgress.ProcessedItems += results.Length;
+                            // Percentage counts the files up to the end of this batch: with 8 files
+                            // and batches of 4 it reports 50 then 100.
+                            ReportProgress(scanProgress, progress, (i + results.Length) * 100 / files.Length, $"Analisi di {Path.GetFileName(currentPath)}");
                         }
 
                         currentFolder.Files = fileInfos;
@@ -431,7 +431,7 @@ namespace DiskAnalyzerApp
         /// <summary>
         /// Hours use TotalHours so spans over a day still show, e.g. 26h 5m.
         /// </summary>
-        private string FormatTimeRemaining(TimeSpan time)
+        internal static string FormatTimeRemaining(TimeSpan time)
         {
             if (time.TotalHours >= 1)
             {
@@ -447,7 +447,7 @@ namespace DiskAnalyzerApp
         /// <summary>
         /// Example: 1536 gives "1.50 KB". Stops at TB, so larger values show as many TB.
         /// </summary>
-        private string FormatSize(long bytes)
+        internal static string FormatSize(long bytes)
         {
             string[] sizes = { "B", "KB", "MB", "GB", "TB" };
             int order = 0;
@@ -584,7 +584,8 @@ namespace DiskAnalyzerApp
 
         /// <summary>
         /// Treats any failure to read the folder's access control as no access, including missing
-        /// paths.
+        /// paths. Where the platform has no access control to read (Mono on Linux), an existing
+        /// folder counts as accessible.
         /// </summary>
         private bool HasAccess(string path)
         {
@@ -597,6 +598,10 @@ namespace DiskAnalyzerApp
             catch (UnauthorizedAccessException)
             {
                 return false;
+            }
+            catch (PlatformNotSupportedException)
+            {
+                return Directory.Exists(path);
             }
             catch (Exception)
             {
