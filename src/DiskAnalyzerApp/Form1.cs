@@ -95,6 +95,8 @@ namespace DiskAnalyzerApp
             cancellation = new CancellationTokenSource();
             CancellationToken token = cancellation.Token;
             SetBusy(true, true);
+            progressBar.Value = 0;
+            lblStatus.Text = "Conteggio elementi in " + path + "...";
             // Created on the UI thread, so the reports arrive there.
             var progress = new Progress<DiskAnalyzer.ProgressInfo>(ShowProgress);
             try
