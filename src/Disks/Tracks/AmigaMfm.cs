@@ -1,0 +1,85 @@
+using DiskAnalyzer.Disks.Flux;
+
+namespace DiskAnalyzer.Disks.Tracks;
+
+/// <summary>
+/// AmigaDOS sectors in MFM cells: after the 0x4489 0x4489 sync, the info long (format, track,
+/// sector, sectors to the gap), a 16-byte label, the header and data checksums and 512 data bytes,
+/// each block stored as its odd bits and then its even bits.
+/// </summary>
+public static class AmigaMfm
+{
+    /// <summary>The two sync words, as 32 cells.</summary>
+    public const uint Sync = 0x44894489;
+    /// <summary>The raw longs after the sync: info 2, label 8, checksums 4, data 256.</summary>
+    const int RawLongs = 270;
+    const uint DataBits = 0x55555555;
+
+    /// <summary>
+    /// Every sync in the cells and the sector after it, whether its header checks out or not;
+    /// a sector cut off by the end of the cells is left out.
+    /// </summary>
+    public static List<SectorHit> FindSectors(BitStream bits, IReadOnlyList<long> indexTimes)
+    {
+        var hits = new List<SectorHit>();
+        var b = bits.Bits;
+        int end = bits.Count;
+        uint shift = 0;
+        var raw = new uint[RawLongs];
+        for (int i = 0; i < end; i++)
+        {
+            shift = shift << 1 | b[i];
+            if (i < 31 || shift != Sync) continue;
+            int start = i - 31, at = i + 1;
+            if (at + RawLongs * 32 > end) break;
+            for (int k = 0; k < RawLongs; k++) raw[k] = Long(b, at + k * 32);
+
+            uint info = Join(raw[0], raw[1]);
+            var label = new byte[16];
+            for (int k = 0; k < 4; k++) Put(label, k * 4, Join(raw[2 + k], raw[6 + k]));
+            var data = new byte[512];
+            for (int k = 0; k < 128; k++) Put(data, k * 4, Join(raw[14 + k], raw[142 + k]));
+
+            uint headerComputed = 0, dataComputed = 0;
+            for (int k = 0; k < 10; k++) headerComputed ^= raw[k];
+            for (int k = 14; k < RawLongs; k++) dataComputed ^= raw[k];
+            headerComputed &= DataBits;
+            dataComputed &= DataBits;
+            uint headerStored = Join(raw[10], raw[11]), dataStored = Join(raw[12], raw[13]);
+
+            long time = bits.Times[start];
+            hits.Add(new SectorHit
+            {
+                Bit = start, Time = time, Revolution = Revolution(indexTimes, time),
+                Format = (byte)(info >> 24), Track = (byte)(info >> 16), Sector = (byte)(info >> 8), SectorsToGap = (byte)info,
+                Label = label,
+                HeaderChecksumStored = headerStored, HeaderChecksumComputed = headerComputed, HeaderOk = headerStored == headerComputed,
+                DataChecksumStored = dataStored, DataChecksumComputed = dataComputed, DataOk = dataStored == dataComputed,
+                Data = data,
+            });
+        }
+        return hits;
+    }
+
+    /// <summary>32 cells from the given one, the first the highest bit.</summary>
+    internal static uint Long(byte[] cells, int at)
+    {
+        uint v = 0;
+        for (int k = 0; k < 32; k++) v = v << 1 | cells[at + k];
+        return v;
+    }
+
+    /// <summary>A long from the raw long holding its odd bits and the one holding its even bits.</summary>
+    static uint Join(uint odd, uint even) => (odd & DataBits) << 1 | even & DataBits;
+
+    static void Put(byte[] to, int at, uint v)
+        => System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(to.AsSpan(at), v);
+
+    /// <summary>The revolution a time falls in: the last index at or before it; -1 before the first.</summary>
+    internal static int Revolution(IReadOnlyList<long> indexTimes, long time)
+    {
+        int r = -1;
+        while (r + 1 < indexTimes.Count && indexTimes[r + 1] <= time) r++;
+        return r;
+    }
+}
