@@ -113,7 +113,7 @@ public static class DiskExport
             var sector = source.Sectors[b];
             // Sectors the source could not read are neither compared nor counted in the total the
             // report gives.
-            if (sector.State is not (SectorState.Read or SectorState.ReadWithErrors))
+            if (sector.State is not (SectorState.Good or SectorState.Unchecked or SectorState.Unstable))
             {
                 notRead++;
                 continue;
@@ -122,7 +122,7 @@ public static class DiskExport
             // errors, and holds identical bytes; a shorter written image fails the test for every
             // block past its end.
             bool together = b < written.Sectors.Count &&
-                written.Sectors[b].State is SectorState.Read or SectorState.ReadWithErrors &&
+                written.Sectors[b].State is SectorState.Good or SectorState.Unchecked or SectorState.Unstable &&
                 written.Sectors[b].Data.AsSpan().SequenceEqual(sector.Data);
             if (together) same++;
             else if (blank != null && blank.Contains(b)) { unchecked_++; skipped?.Add(b); }
@@ -186,7 +186,7 @@ public static class DiskExport
             // Absent states are tested first, so a missing sector is listed as zeros and never
             // also as uncertain.
             if (state is SectorState.Missing or SectorState.NotInImage) absent.Add(b.ToString());
-            else if (state is not (SectorState.Read or SectorState.ReadWithErrors)) uncertain.Add(b.ToString());
+            else if (state is not (SectorState.Good or SectorState.Unchecked or SectorState.Unstable)) uncertain.Add(b.ToString());
         }
         if (uncertain.Count > 0)
             lines.Add($"Written as read, though they did not read properly: {uncertain.Count:N0} sectors, blocks {Some(uncertain, 16)}");

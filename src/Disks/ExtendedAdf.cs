@@ -54,11 +54,11 @@ public static class ExtendedAdf
         // default tuple has Length 0.
         var option = information.FirstOrDefault(t => !t.Mfm && t.Length >= 5632);
         int spt;
-        // Sectors per track come from that track when one is found or when no track is raw;
-        // otherwise they come from the raw tracks' cell counts. An old-variant track of 11,264
-        // bytes counts as 90,112 bits, so 11; 22,528 bytes count as 180,224, so 22.
+        // Sectors per track come from that track's length when one is found or when no track is
+        // raw; otherwise they come from the raw tracks' cell counts. An AmigaDOS track of 5,632
+        // bytes holds 11 sectors, one of 11,264 bytes 22.
         if (option.Length != 0 || !information.Any(t => t.Mfm))
-            spt = option.Bits > 0 ? (option.Bits > 150000 ? 22 : 11) : (option.Length < 11264 ? 11 : 22);
+            spt = option.Length < 11264 ? 11 : 22;
         else
             spt = information.Any(t => t.Mfm && t.Bits > 150000) ? 22 : 11;
         int cylinders = Math.Max(80, (trackCount + 1) / 2);

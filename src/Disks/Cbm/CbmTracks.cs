@@ -49,13 +49,13 @@ public static class CbmTracks {
 				fit = true;
 			}
 		}
-		var (found, hits, syncCount, cell, _) = best.Value;
+		var (found, foundHits, syncCount, cell, _) = best.Value;
 		var notes = cell != zone
 			? fit
 				? [$"read at zone {cell}'s rate ({Cbm1541.CellSeconds(cell) * 1e6:F2} µs), the rate its flux fits, no zone's rate finding a sector; track {halfTrack / 2 + 1} is zone {zone}"]
 				: [$"read at zone {cell}'s rate ({Cbm1541.CellSeconds(cell) * 1e6:F2} µs), where track {halfTrack / 2 + 1} is zone {zone}"]
 			: new List<string>();
-		return Track(source, sha256, halfTrack, found, hits, syncCount, c.IndexTimes, c.IndexFlux,
+		return Track(source, sha256, halfTrack, found, foundHits, syncCount, c.IndexTimes, c.IndexFlux,
 			c.SampleClock, c.RevolutionSecondsByOwnClock, c.Problems, c.HardwareStatus, c.PositionErrors, cell, notes);
 	}
 
@@ -237,7 +237,7 @@ public static class CbmTracks {
 				// wins.
 				var groups = idOk.GroupBy(h => Convert.ToHexString(h.Data)).OrderByDescending(g => g.Count()).ToList();
 				// A single differing good read is enough to make the sector a conflict.
-				return new SectorRead(block, groups.Count == 1 ? SectorState.Good : SectorState.Conflict,
+				return new SectorRead(block, groups.Count == 1 ? SectorState.Good : SectorState.Unstable,
 					groups[0].First().Data, data, foundIn) {
 					GoodReads = idOk.Count, HeaderId = groups[0].First().Label,
 				};
