@@ -135,8 +135,8 @@ public static partial class BlockDescriptions
 
 		var sector = a.Disk.Sectors[ block ];
 
-		// Good and Unread sectors add nothing to the line.
-		if( sector.State is not ( SectorState.Good or SectorState.Unread ) )
+		// Good and Unchecked sectors add nothing to the line.
+		if( sector.State is not ( SectorState.Good or SectorState.Unchecked ) )
 		{
 			sb.Append( $" · read: {ReadText( sector )}" );
 		}
@@ -290,7 +290,7 @@ public static partial class BlockDescriptions
 		// How the drive read it, where that matters.
 		var sector = a.Disk.Sectors[ block ];
 
-		if( sector.State is not ( SectorState.Good or SectorState.Unread ) )
+		if( sector.State is not ( SectorState.Good or SectorState.Unchecked ) )
 		{
 			// A sector that read differently on each try is neither right nor wrong, so Ok stays
 			// null. Every other bad state is marked wrong.

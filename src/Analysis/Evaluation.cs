@@ -47,8 +47,8 @@ public sealed class Evaluation
         // has no such track.
         int? blockOf((int c, int h) t) => g.Holds(t.c, t.h) ? g.Block(t.c, t.h, 0) : null;
         var bad = disk.Sectors.Where(onDisk).ToList();
-        var failed = bad.Where(s => s.State is SectorState.ReadError or SectorState.ChecksumError
-            or SectorState.Absent).ToList();
+        var failed = bad.Where(s => s.State is SectorState.HeaderChecksum or SectorState.DataChecksum
+            or SectorState.Missing or SectorState.NoSync or SectorState.DataMissing or SectorState.IdMismatch or SectorState.RecordedError).ToList();
         int badTracks = failed.Select(s => g.TrackOf(s.Block)).Distinct().Count();
 
         // Whether anything was attempted at all is what separates "all readable"
@@ -264,8 +264,8 @@ public sealed class Evaluation
         var g = disk.Geometry;
         var working = new List<Check>();
 
-        // Every sector whose state is none of Unread, NotPresent or Unstable is counted here.
-        var bad = disk.Sectors.Where(s => s.State is not (SectorState.Unread or SectorState.NotPresent or SectorState.Unstable)).ToList();
+        // Every sector whose state is none of Good, Unchecked, Unstable or NotInImage is counted here.
+        var bad = disk.Sectors.Where(s => s.State is not (SectorState.Good or SectorState.Unchecked or SectorState.Unstable or SectorState.NotInImage)).ToList();
         int badTracks = bad.Select(s => g.TrackOf(s.Block)).Distinct().Count();
         // An image that records a DOS error carries them whether or not the
         // sector itself came back bad, so that is what is measured here and

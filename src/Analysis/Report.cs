@@ -168,7 +168,7 @@ public static class Report
             {
                 // Only these four states are listed, so the section lists faults, not the whole
                 // disk. The JSON output has every track.
-                if (a.Marks[c2, h].State is TrackState.Error or TrackState.NotLaundered or TrackState.LongerThanExpected or TrackState.NonStandardWidth)
+                if (a.Marks[c2, h].State is TrackState.Error or TrackState.BlockChecksum or TrackState.Unstable or TrackState.Virus)
                 {
                     t.Add((disk.IsCommodore ? $"Track {c2 + 1}{(h == 1 ? ".5" : "")}" : $"Cylinder {c2}, {(h == 1 ? "upper" : "lower")}", $"{a.Marks[c2, h].Symbol} {a.Marks[c2, h].Meaning}"));
                 }

@@ -67,7 +67,7 @@ public readonly record struct DiskGeometry(int Cylinders, int Heads, int Sectors
         // throwing.
         return new DiskGeometry(cylinders, heads, trackSectors.DefaultIfEmpty(0).Max())
         {
-            SectorSize = sectorSize, TrackSectors = trackSectors, TrackStarts = starts
+            SectorSize = sectorSize, TrackSectors = new ValueList<int>(trackSectors), TrackStarts = new ValueList<int>(starts)
         };
     }
 

@@ -17,9 +17,9 @@ public static class SectorImageWriter
         bool amiga = Disks.Flux.IpfWriter.IsAmiga(open);
         if (format is ExportFormat.Adf or ExportFormat.Adz && !amiga)
             throw new DiskFormatException("an ADF holds Amiga disks; this disk's sectors are PC or Atari ST ones");
-        if (format is ExportFormat.Img or ExportFormat.Ima or ExportFormat.StImage && amiga)
+        if (format is ExportFormat.Img or ExportFormat.Ima or ExportFormat.St && amiga)
             throw new DiskFormatException("this image holds PC and Atari ST disks; this disk's sectors are Amiga ones");
-        if (format is not (ExportFormat.Img or ExportFormat.Ima or ExportFormat.StImage or ExportFormat.Adf or ExportFormat.Adz))
+        if (format is not (ExportFormat.Img or ExportFormat.Ima or ExportFormat.St or ExportFormat.Adf or ExportFormat.Adz))
             throw new ArgumentException($"{format} is not a sector image", nameof(format));
         progress?.Report(("Writing the " + DiskExport.Name(format), 75));
 

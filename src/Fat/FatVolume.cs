@@ -105,8 +105,8 @@ public sealed class FatVolume : DiskVolume
             Blocks[b].Kind = b < boot.FirstFatSector ? BlockKind.Boot
                 : b < boot.FirstRootSector ? BlockKind.Fat
                 : b < boot.FirstDataSector ? BlockKind.Root
-                : b < boot.TotalSectors ? BlockKind.Unused
-                : BlockKind.Slack;
+                : b < boot.TotalSectors ? BlockKind.Free
+                : BlockKind.OutsideFileSystem;
 
         ReadFats();
         var fat = Fats[0];
@@ -445,7 +445,7 @@ public sealed class FatVolume : DiskVolume
                 if (block.Claims.Count == 1)
                 {
                     block.Owner = entry;
-                    block.Kind = entry.IsDirectory ? BlockKind.Directory : BlockKind.File;
+                    block.Kind = entry.IsDirectory ? BlockKind.Directory : BlockKind.Data;
                     block.Sequence = ++seq;
                 }
                 entry.DataBlocks.Add(s);

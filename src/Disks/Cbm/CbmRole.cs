@@ -8,5 +8,6 @@ public enum CbmRole
     None, Bam, Directory, Data, SideSector, GeosInfo, VlirIndex, GeosBorder,
     Header, SuperSideSector, Partition,
 
-    Reserved
+    Reserved,
+    VlirRecord
 }

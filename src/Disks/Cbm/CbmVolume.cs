@@ -147,7 +147,7 @@ public sealed class CbmVolume : DiskVolume
     {
         g = disk.Geometry;
         // An image that names no Commodore drive is read as a 1541.
-        Drive = disk.Commodore == CommodoreDrive.Unknown ? CommodoreDrive.C1541 : disk.Commodore;
+        Drive = disk.Commodore == CommodoreDrive.None ? CommodoreDrive.C1541 : disk.Commodore;
         DirectoryTrack = CbmDrives.DirectoryTrack(Drive);
         Tracks = g.Cylinders;
         Roles = new CbmRole[Blocks.Length];
@@ -180,7 +180,7 @@ public sealed class CbmVolume : DiskVolume
 
     /// <summary>False for sectors the image does not hold, and for those it holds but could not read.</summary>
     public bool Readable(int block) => block < disk.Sectors.Count
-        && disk.Sectors[block].State is SectorState.Ok or SectorState.Stale or SectorState.Unstable;
+        && disk.Sectors[block].State is SectorState.Good or SectorState.Unchecked or SectorState.Unstable;
 
     private string Unreadable(int block)
     {
@@ -252,7 +252,7 @@ public sealed class CbmVolume : DiskVolume
     {
         var is81 = Drive == CommodoreDrive.C1581;
         Roles[HeaderBlock] = is81 ? CbmRole.Header : CbmRole.Bam;
-        Blocks[HeaderBlock].Kind = is81 ? BlockKind.Header : BlockKind.Bitmap;
+        Blocks[HeaderBlock].Kind = is81 ? BlockKind.Root : BlockKind.Bitmap;
         if (!HeaderReadable)
         {
             Problem(HeaderBlock, $"the {HeaderWord}, track {DirectoryTrack} sector 0, does not read: {Unreadable(HeaderBlock)}");
