@@ -1,0 +1,243 @@
+using System.Buffers.Binary;
+using System.Text;
+using DiskAnalyzer.Disks;
+using DiskAnalyzer.Disks.Flux;
+using DiskAnalyzer.Disks.Tracks;
+
+namespace DiskAnalyzer.Tests;
+
+public partial class TracksTests
+{
+    /// <summary>Cells of MFM: each data bit after its clock, the clock set between two zeros.</summary>
+    sealed class Mfm
+    {
+        public readonly List<byte> Cells = [];
+        int prev;
+        public void Data(int bit) { Cells.Add((byte)(prev == 0 && bit == 0 ? 1 : 0)); Cells.Add((byte)bit); prev = bit; }
+        public void Byte(int b) { for (int i = 7; i >= 0; i--) Data(b >> i & 1); }
+        public void Sync(int word = 0x4489) { for (int i = 15; i >= 0; i--) Cells.Add((byte)(word >> i & 1)); prev = word & 1; }
+        public void Odd(uint v) { for (int i = 15; i >= 0; i--) Data((int)(v >> 2 * i + 1 & 1)); }
+        public void Even(uint v) { for (int i = 15; i >= 0; i--) Data((int)(v >> 2 * i & 1)); }
+        public void Long(uint v) { Odd(v); Even(v); }
+    }
+
+    static byte[] SectorData(int track, int sector)
+    {
+        var data = new byte[512];
+        new Random(track * 100 + sector).NextBytes(data);
+        return data;
+    }
+
+    static byte[] AdfBytes(int spt = 11)
+    {
+        var adf = new byte[160 * spt * 512];
+        for (int t = 0; t < 160; t++)
+            for (int s = 0; s < spt; s++)
+                SectorData(t, s).CopyTo(adf, (t * spt + s) * 512);
+        return adf;
+    }
+
+    static uint Sum(uint v) => (v >> 1 ^ v) & 0x55555555;
+
+    /// <summary>An AmigaDOS track of 100,000 cells (11 sectors), as trackdisk writes it.</summary>
+    static byte[] AmigaTrack(int track, int skip = -1, int badHeader = -1)
+    {
+        var m = new Mfm();
+        for (int i = 0; i < 100; i++) m.Byte(0);
+        for (int s = 0; s < 11; s++)
+        {
+            if (s == skip) continue;
+            m.Byte(0); m.Byte(0); m.Sync(); m.Sync();
+            uint info = 0xFF000000u | (uint)track << 16 | (uint)s << 8 | (uint)(11 - s);
+            m.Long(info);
+            for (int k = 0; k < 8; k++) m.Odd(0);
+            m.Long(Sum(info) ^ (s == badHeader ? 1u : 0u));
+            var data = SectorData(track, s);
+            uint dataSum = 0;
+            for (int k = 0; k < 128; k++) dataSum ^= Sum(BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(k * 4)));
+            m.Long(dataSum);
+            for (int k = 0; k < 128; k++) m.Odd(BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(k * 4)));
+            for (int k = 0; k < 128; k++) m.Even(BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(k * 4)));
+        }
+        while (m.Cells.Count < 100_000) m.Byte(0);
+        return [.. m.Cells.Take(100_000)];
+    }
+
+    /// <summary>A UAE-1ADF of 160 tracks: the raw ones given as cells, the rest AmigaDOS tracks of the ADF.</summary>
+    static byte[] ExtendedAdfBytes(byte[] adf, int spt, Dictionary<int, byte[]> raw)
+    {
+        int trackBytes = spt * 512;
+        var file = new List<byte>(Encoding.ASCII.GetBytes("UAE-1ADF")) { 0, 0, 0, 160 };
+        var bodies = new List<byte[]>();
+        for (int t = 0; t < 160; t++)
+        {
+            byte[] body;
+            int bits;
+            if (raw.TryGetValue(t, out var cells))
+            {
+                body = new byte[(cells.Length + 7) / 8];
+                for (int i = 0; i < cells.Length; i++) body[i / 8] |= (byte)(cells[i] << 7 - i % 8);
+                bits = cells.Length;
+            }
+            else { body = adf[(t * trackBytes)..((t + 1) * trackBytes)]; bits = body.Length * 8; }
+            var entry = new byte[12];
+            BinaryPrimitives.WriteUInt16BigEndian(entry.AsSpan(2), (ushort)(raw.ContainsKey(t) ? 1 : 0));
+            BinaryPrimitives.WriteUInt32BigEndian(entry.AsSpan(4), (uint)body.Length);
+            BinaryPrimitives.WriteUInt32BigEndian(entry.AsSpan(8), (uint)bits);
+            file.AddRange(entry);
+            bodies.Add(body);
+        }
+        foreach (var b in bodies) file.AddRange(b);
+        return [.. file];
+    }
+
+
+    const double Sck = 24027428.5714285, Ick = 3003428.5714285625;
+
+    static void Oob(List<byte> to, int type, params uint[] words)
+    {
+        to.AddRange([0x0D, (byte)type, (byte)(words.Length * 4), 0]);
+        foreach (var w in words) { var b = new byte[4]; BinaryPrimitives.WriteUInt32LittleEndian(b, w); to.AddRange(b); }
+    }
+
+    /// <summary>A KryoFlux stream of the cells read round and round at 2 µs a cell, an index at each turn's start.</summary>
+    static byte[] StreamOf(byte[] cells, int turns)
+    {
+        var isb = new List<byte>();
+        var indexes = new List<(uint Position, uint Sample, uint Counter)>();
+        var info = Encoding.ASCII.GetBytes($"name=KryoFlux DiskSystem, version=3.00s, sck={Sck}, ick={Ick}\0");
+        double perCell = 2e-6 * Sck;
+        long last = 0, cell = 0;
+        int flux = 0;
+        for (int t = 0; t < turns; t++)
+            for (int i = 0; i < cells.Length; i++, cell++)
+            {
+                long now = (long)Math.Round(cell * perCell);
+                // The index falls in the flux under way: its position is that flux's, its sample count what it has run.
+                if (i == 0) indexes.Add(((uint)isb.Count, (uint)(now - last), (uint)Math.Round(cell * 2e-6 * Ick)));
+                if (cells[i] == 0) continue;
+                long interval = now - last;
+                last = now;
+                isb.Add((byte)interval);
+                flux++;
+            }
+        var file = new List<byte>();
+        file.AddRange([0x0D, 4, (byte)info.Length, 0]);
+        file.AddRange(info);
+        Oob(file, 1, 0, 0);
+        file.AddRange(isb);
+        foreach (var (position, sample, counter) in indexes) Oob(file, 2, position, sample, counter);
+        Oob(file, 3, (uint)isb.Count, 0);
+        file.AddRange([0x0D, 0x0D, 0x0D, 0x0D]);
+        return [.. file];
+    }
+
+    [Fact]
+    public void KryoFluxStreamParsesEachBlockKindAndPlacesIndexesInTheirFlux()
+    {
+        var file = new List<byte> { 0x20, 0x01, 0x10, 0x0C, 0x12, 0x34, 0x08, 0x09, 0, 0x0A, 0, 0, 0x0B, 0x20 };
+        var info = Encoding.ASCII.GetBytes("name=KryoFlux DiskSystem, sck=24000000, ick=3000000\0");
+        file.AddRange([0x0D, 4, (byte)info.Length, 0]);
+        file.AddRange(info);
+        Oob(file, 2, 12, 100, 1000);
+        Oob(file, 2, 13, 100, 601000);
+        Oob(file, 3, 14, 0);
+        file.AddRange([0x0D, 0x0D, 0x0D, 0x0D]);
+
+        var s = KryoFluxStream.Parse([.. file]);
+
+        Assert.Equal([32, 0x110, 0x1234, 0x10020], s.Flux);
+        Assert.Equal([(3, 5064L), (3, 32 + 0x110 + 0x1234 + 0x10000 + 100L)], s.Indexes.Select(x => (x.FluxIndex, x.Time)));
+        Assert.Equal(24_000_000, s.SampleClock);
+        Assert.True(s.ClocksFromDevice);
+        Assert.Equal("KryoFlux DiskSystem", s.InfoValue("name"));
+        Assert.Equal(1, s.Revolutions);
+        Assert.Equal(0.2, s.RevolutionSecondsByIndexClock(0), 6);
+        Assert.Equal(0u, s.EndStatus);
+        Assert.Empty(s.Problems);
+    }
+
+    [Theory]
+    [InlineData(new byte[] { 0x20, 0x0D, 1, 8, 0, 5, 0, 0, 0, 0, 0, 0, 0, 0x0D, 0x0D, 0x0D, 0x0D }, 1, "stream position 5 given where 1 bytes had come")]
+    [InlineData(new byte[] { 0x20, 0x0C, 0x12 }, 0, "the stream ends inside a flux block")]
+    [InlineData(new byte[] { 0x20, 0x0D, 2, 12, 0, 1 }, 0, "the stream ends inside an out-of-band block of type 2")]
+    [InlineData(new byte[] { 0x20, 0x21 }, 0, "the stream has no end-of-file block")]
+    public void KryoFluxStreamNotesWhatIsWrongWithIt(byte[] file, int positionErrors, string problem)
+    {
+        var s = KryoFluxStream.Parse(file);
+
+        Assert.Contains(problem, s.Problems);
+        Assert.Equal(positionErrors, s.PositionChecksFailed);
+        Assert.Equal(24027428.57, s.SampleClock, 1);
+        Assert.False(s.ClocksFromDevice);
+    }
+
+    [Theory]
+    [InlineData(1.0)]
+    [InlineData(1.03)]
+    [InlineData(0.97)]
+    public void DataSeparatorFollowsAFastOrSlowDriveBackToTheCells(double speed)
+    {
+        var cells = AmigaTrack(7);
+        var rng = new Random(1);
+        var flux = new List<int>();
+        double at = 0, last = 0;
+        for (int i = 0; i < cells.Length; i++)
+        {
+            at += 48 * speed;
+            if (cells[i] == 0) continue;
+            double jittered = at + rng.Next(-4, 5);
+            flux.Add((int)Math.Round(jittered - last));
+            last = Math.Round(jittered);
+        }
+
+        var bits = BitStream.Decode([.. flux], 48);
+        var hits = AmigaMfm.FindSectors(bits, [0]);
+
+        Assert.Equal(11, hits.Count(h => h.HeaderOk && h.DataOk && h.Track == 7));
+        Assert.Equal(48 * speed, bits.AverageCell, 0);
+        Assert.Equal(bits.Count, bits.BitAt(long.MaxValue));
+        Assert.All(hits, h => Assert.Equal(h.Bit, bits.BitAt(h.Time)));
+    }
+
+    /// <summary>An IBM sector: gap, sync, ID field, gap, sync, data field; the data CRC spoilt where asked.</summary>
+    static void IbmSector(Mfm m, int c, int h, int r, byte[] data, bool badData)
+    {
+        static ushort Crc(IEnumerable<byte> bytes)
+        {
+            ushort crc = 0xFFFF;
+            foreach (var x in bytes)
+                for (int k = 7; k >= 0; k--)
+                    crc = (ushort)(((crc >> 15 ^ x >> k) & 1) != 0 ? crc << 1 ^ 0x1021 : crc << 1);
+            return crc;
+        }
+        void Field(byte[] bytes, ushort crc)
+        {
+            for (int i = 0; i < 12; i++) m.Byte(0);
+            m.Sync(); m.Sync(); m.Sync();
+            foreach (var b in bytes) m.Byte(b);
+            m.Byte(crc >> 8); m.Byte(crc & 0xFF);
+            for (int i = 0; i < 22; i++) m.Byte(0x4E);
+        }
+        byte[] id = [0xFE, (byte)c, (byte)h, (byte)r, 2];
+        Field(id, Crc([0xA1, 0xA1, 0xA1, .. id]));
+        byte[] field = [0xFB, .. data];
+        Field(field, (ushort)(Crc([0xA1, 0xA1, 0xA1, .. field]) ^ (badData ? 1 : 0)));
+    }
+
+    [Fact]
+    public void IbmSectorsAreNumberedByTrackAndFromZeroWithTheirCrcsChecked()
+    {
+        var m = new Mfm();
+        IbmSector(m, 5, 1, 1, SectorData(11, 0), false);
+        IbmSector(m, 5, 1, 2, SectorData(11, 1), true);
+
+        var hits = IbmMfm.FindSectors(BitStream.FromCells([.. m.Cells], m.Cells.Count), []);
+
+        Assert.Equal([(11, 0, true, true), (11, 1, true, false)], hits.Select(x => (x.Track, x.Sector, x.HeaderOk, x.DataOk)));
+        Assert.True(hits.All(x => x.Ibm && x.Revolution == -1));
+        Assert.Equal(SectorData(11, 0), hits[0].Data);
+        Assert.Equal(SectorData(11, 1), hits[1].Data);
+        Assert.Equal(hits[1].DataChecksumComputed ^ 1, hits[1].DataChecksumStored);
+    }
+}
