@@ -226,10 +226,10 @@ public static class CbmFlux
                 .Where(TrackRead.IsSector).GroupBy(h => h.Track).OrderByDescending(g => g.Count()).Select(g => g.Key));
             if (h == e.Number + 1) whole++; else if (h == e.Number / 2 + 1) half++;
         }
-        // On a tie, no vote included, the highest number decides: above 43 means half tracks. Max
-        // throws if there are no entries.
+        // On a tie, no vote included, the highest number decides: above 43 means half tracks. No
+        // entries at all count as whole tracks.
         if (whole != half) return half > whole;
-        var deepest = System.Linq.Enumerable.Max(entries, e => e.Number) > 43;
+        var deepest = System.Linq.Enumerable.DefaultIfEmpty(entries.Select(e => e.Number)).Max() > 43;
         notes.Add("the sector headers did not tell whole tracks from half tracks; taken as " + (deepest ? "half" : "whole") + " tracks by their count");
         return deepest;
     }
