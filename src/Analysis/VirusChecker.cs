@@ -164,7 +164,7 @@ public sealed class VirusChecker
 
             return (library, $"{library.IdString} · {selfTest} · {check}", signature);
         }
-        catch (XvsException exception)
+        catch (Exception exception) when (exception is XvsException or IOException or UnauthorizedAccessException)
         {
             // Logged, because it is the one thing an issue report has to go on.
             Log.Warning("xvs.library did not open: {Reason}", exception.Message);
