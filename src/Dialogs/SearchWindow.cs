@@ -53,8 +53,8 @@ public partial class SearchWindow : Window
         // Text the pattern parser rejects shows its message, and no search starts.
         try { needle = text.Length == 0 ? null : IFF.Pattern(text); }
         catch (FormatException ex) { StatusText.Text = ex.Message; return; }
-        if (needle is null && !names.HasWildcard) { StatusText.Text = "Give something to search for."; return; }
-        if (needle is null && names.Pattern.Length == 0) { StatusText.Text = "Give a name to look for."; return; }
+        if (needle is null && names.Pattern.Length == 0) { StatusText.Text = "Give something to search for."; return; }
+        if (needle is null && names.HasWildcard && names.Pattern.Replace("#?", "").Trim('*', '?', '|', ' ').Length == 0) { StatusText.Text = "Give a name to look for."; return; }
         // A needle of two bytes or fewer is refused before any search starts.
         if (needle is { Length: <= 2 })
         {

@@ -323,14 +323,13 @@ public partial class FilePane : UserControl
         if (!string.IsNullOrEmpty (p)) ShowFolder (p);
     }
 
-    public void SelectMatching(NamePattern pattern, bool select)
+    public void SelectMatching(NamePattern pattern, bool includeFolders)
     {
         // Matching uses BareName, so a folder's trailing separator does not count. A row is added
         // only if it is not already selected.
-        foreach (var row in Rows.Where(r => pattern.Matches(r.BareName)).ToList())
+        foreach (var row in Rows.Where(r => pattern.Matches(r.BareName) && (includeFolders || !r.IsFolder)).ToList())
         {
-            if (select && !List.SelectedItems.Contains(row)) List.SelectedItems.Add(row);
-            else if (!select) List.SelectedItems.Remove(row);
+            if (!List.SelectedItems.Contains(row)) List.SelectedItems.Add(row);
         }
     }
 

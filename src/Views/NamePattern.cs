@@ -15,6 +15,7 @@ public sealed class NamePattern
 
     public NamePattern(string pattern)
     {
+        Pattern = pattern.Trim();
         // Alternatives are trimmed and empty ones dropped. " A* | | B*" gives "A*" and "B*". A
         // pattern of only bars and spaces matches everything.
         string[] alternatives = pattern.Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
@@ -39,6 +40,12 @@ public sealed class NamePattern
         // With Singleline, a run also matches across line breaks.
         regex = new Regex(text.ToString(), RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.CultureInvariant);
     }
+
+    /// <summary>The pattern as given, without the spaces around it.</summary>
+    public string Pattern { get; }
+
+    /// <summary>Whether the pattern holds a <c>*</c>, <c>?</c> or <c>#?</c>, so it stands for more than one name.</summary>
+    public bool HasWildcard => Pattern.IndexOfAny(['*', '?']) >= 0;
 
     public bool Matches(string name) => regex.IsMatch(name);
 }

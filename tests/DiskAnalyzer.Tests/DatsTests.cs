@@ -1,0 +1,108 @@
+using DiskAnalyzer.Disks;
+using DiskAnalyzer.KnownDumps;
+
+namespace DiskAnalyzer.Tests;
+
+public sealed class DatsTests : IDisposable
+{
+    readonly string root = Directory.CreateTempSubdirectory("dats").FullName;
+    string Library => Path.Combine(root, "library");
+
+    public void Dispose() => Directory.Delete(root, true);
+
+    string Write(string name, string text)
+    {
+        string path = Path.Combine(root, name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    static string Dat(string name, Checksums s, string status = "") =>
+        $"""
+        <?xml version="1.0"?>
+        <!DOCTYPE datafile PUBLIC "-//Logiqx//DTD ROM Management Datafile//EN" "http://www.logiqx.com/Dats/datafile.dtd">
+        <datafile>
+          <header><name>{name}</name><description>Games</description><version>2024-01-01</version></header>
+          <game name="Game (1990)"><rom name="Game (1990).adf" size="{s.Size}" crc="{s.Crc32:x8}" md5="{Convert.ToHexString(s.Md5)}" sha1="{Convert.ToHexString(s.Sha1)}"{status}/></game>
+          <game name="Other"><rom name="Other.adf" size="{s.Size}" crc="00000000"/></game>
+        </datafile>
+        """;
+
+    [Fact]
+    public void AddedDatNamesTheImageItsSizeAndSumsMatch()
+    {
+        var disk = Checksums.Of(new byte[901120]);
+        var data = Checksums.Of(new byte[1024]);
+        string dats = Path.Combine(root, "dats");
+        Write("dats/amiga.dat", Dat("Amiga - Games", disk, " status=\"verified\""));
+        Write("dats/data.xml", Dat("Amiga - Data", data));
+        Write("dats/readme.txt", "not looked at");
+
+        var added = DatLibrary.Add(Library, dats, null, CancellationToken.None);
+        Assert.Equal((2, 0, 0, 0), (added.Added, added.Replaced, added.NotDats, added.Refused.Count));
+
+        var library = DatLibrary.Load(Library);
+        Assert.Null(library.Problem);
+        Assert.Equal(4, library.Entries);
+        var found = library.Match(disk, data, CancellationToken.None);
+        Assert.Equal(2, found.DatCount);
+        Assert.Equal([("File", "Game (1990)", "Game (1990).adf", "verified", "Amiga - Games", "2024-01-01"),
+                      ("Data", "Game (1990)", "Game (1990).adf", null, "Amiga - Data", "2024-01-01")],
+                     found.Matches.Select(m => (m.Of, m.Game, m.Rom, m.Status, m.Dat.Name, m.Dat.Version)));
+        // An image that is all data matches once, as the file.
+        Assert.Equal(["File"], library.Match(disk, disk, CancellationToken.None).Matches.Select(m => m.Of));
+    }
+
+    [Fact]
+    public void AddCountsWhatIsNoDatAndWhatIsBrokenAndReplacesByName()
+    {
+        var sums = Checksums.Of([1, 2, 3]);
+        Write("a.dat", Dat("Set", sums));
+        var first = DatLibrary.Add(Library, Path.Combine(root, "a.dat"), null, CancellationToken.None);
+        Assert.Equal(1, first.Added);
+
+        Write("zip/b.dat", Dat("Set", sums));                      // the same header name: replaces a.dat
+        Write("zip/notes.dat", "Just some notes, no XML.");
+        Write("zip/other.xml", "<catalog><item/></catalog>");
+        Write("zip/broken.xml", "<datafile><game name=\"x\"><rom name=\"y\" size=\"big\"/></game></datafile>");
+        string zip = Path.Combine(root, "dats.zip");
+        System.IO.Compression.ZipFile.CreateFromDirectory(Path.Combine(root, "zip"), zip);
+
+        var r = DatLibrary.Add(Library, zip, null, CancellationToken.None);
+        Assert.Equal((1, 1, 2), (r.Added, r.Replaced, r.NotDats));
+        Assert.StartsWith("broken.xml: rom \"y\" of \"x\"", Assert.Single(r.Refused));
+        Assert.Equal(["b.dat"], DatLibrary.Load(Library).Dats.Select(d => d.File));
+        Assert.False(File.Exists(Path.Combine(Library, "a.dat")));
+    }
+
+    [Fact]
+    public void RemoveTakesTheDatOutOfTheLibrary()
+    {
+        Write("a.dat", Dat("A", Checksums.Of([1])));
+        Write("b.dat", Dat("B", Checksums.Of([2])));
+        DatLibrary.Add(Library, Path.Combine(root, "a.dat"), null, CancellationToken.None);
+        DatLibrary.Add(Library, Path.Combine(root, "b.dat"), null, CancellationToken.None);
+
+        DatLibrary.Remove(Library, new("a.dat"));
+
+        var library = DatLibrary.Load(Library);
+        Assert.Equal([new DatInfo("b.dat", 2)], library.Dats);
+        Assert.False(File.Exists(Path.Combine(Library, "a.dat")));
+    }
+
+    [Theory]
+    [InlineData("a.dat", "<datafile><game name=\"g\"><rom name=\"r\" size=\"1\" crc=\"zz\"/></game></datafile>", "the DAT file a.dat could not be read: rom \"r\" of \"g\" has a crc that is not hex: zz")]
+    [InlineData("a.dat", "<datafile><game name=\"g\">", "the DAT file a.dat could not be read: ")]
+    [InlineData("index.json", "{ not json", "the list of DAT files could not be read: ")]
+    public void ABrokenDatOrIndexIsTheLibrarysProblem(string file, string text, string problem)
+    {
+        Write("a.dat", Dat("A", Checksums.Of([1])));
+        DatLibrary.Add(Library, Path.Combine(root, "a.dat"), null, CancellationToken.None);
+        File.WriteAllText(Path.Combine(Library, file), text);
+
+        var library = DatLibrary.Load(Library);
+        Assert.StartsWith(problem, library.Problem);
+        Assert.Equal(file == "a.dat" ? 1 : 0, library.Dats.Count);   // a broken DAT stays listed, to be removed
+    }
+}
