@@ -34,12 +34,6 @@ public sealed class DatLibrary
 
     private readonly List<(DatHeader Header, ILookup<long, DatRom> BySize)> loaded = [];
 
-    private DatLibrary(IReadOnlyList<DatInfo> dats, string? problem)
-    {
-        Dats = dats;
-        Problem = problem;
-    }
-
     /// <summary>Why the DATs cannot be used, as a lower-case sentence; null when they can.</summary>
     public string? Problem { get; }
 
@@ -52,7 +46,7 @@ public sealed class DatLibrary
     /// Reads the DATs the folder's index lists. Never throws: an index or a DAT that cannot be
     /// read is the library's <see cref="Problem"/>, and no folder or no index is a library of none.
     /// </summary>
-    public static DatLibrary Load(string datDirectory)
+    public DatLibrary(string datDirectory)
     {
         List<Listed> index;
         try
@@ -61,10 +55,12 @@ public sealed class DatLibrary
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
         {
-            return new DatLibrary([], "the list of DAT files could not be read: " + e.Message);
+            Dats = [];
+            Problem = "the list of DAT files could not be read: " + e.Message;
+            return;
         }
 
-        var library = new DatLibrary([.. index.Select(l => new DatInfo(l.File, l.Entries))], null);
+        Dats = [.. index.Select(l => new DatInfo(l.File, l.Entries))];
         foreach (Listed dat in index)
         {
             try
@@ -72,15 +68,16 @@ public sealed class DatLibrary
                 using FileStream stream = File.OpenRead(Path.Combine(datDirectory, dat.File));
                 DatFile file = DatFile.Read(stream, Path.GetFileNameWithoutExtension(dat.File))
                     ?? throw new DatFormatException("it is no DAT file");
-                library.loaded.Add((file.Header, file.Roms.ToLookup(r => r.Size)));
+                loaded.Add((file.Header, file.Roms.ToLookup(r => r.Size)));
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or DatFormatException)
             {
                 // The list stays, so the broken one can be removed in Settings.
-                return new DatLibrary(library.Dats, $"the DAT file {dat.File} could not be read: {e.Message}");
+                Problem = $"the DAT file {dat.File} could not be read: {e.Message}";
+                loaded.Clear();
+                return;
             }
         }
-        return library;
     }
 
     /// <summary>

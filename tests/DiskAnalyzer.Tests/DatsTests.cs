@@ -42,7 +42,7 @@ public sealed class DatsTests : IDisposable
         var added = DatLibrary.Add(Library, dats, null, CancellationToken.None);
         Assert.Equal((2, 0, 0, 0), (added.Added, added.Replaced, added.NotDats, added.Refused.Count));
 
-        var library = DatLibrary.Load(Library);
+        var library = new DatLibrary(Library);
         Assert.Null(library.Problem);
         Assert.Equal(4, library.Entries);
         var found = library.Match(disk, data, CancellationToken.None);
@@ -72,7 +72,7 @@ public sealed class DatsTests : IDisposable
         var r = DatLibrary.Add(Library, zip, null, CancellationToken.None);
         Assert.Equal((1, 1, 2), (r.Added, r.Replaced, r.NotDats));
         Assert.StartsWith("broken.xml: rom \"y\" of \"x\"", Assert.Single(r.Refused));
-        Assert.Equal(["b.dat"], DatLibrary.Load(Library).Dats.Select(d => d.File));
+        Assert.Equal(["b.dat"], new DatLibrary(Library).Dats.Select(d => d.File));
         Assert.False(File.Exists(Path.Combine(Library, "a.dat")));
     }
 
@@ -86,7 +86,7 @@ public sealed class DatsTests : IDisposable
 
         DatLibrary.Remove(Library, new("a.dat"));
 
-        var library = DatLibrary.Load(Library);
+        var library = new DatLibrary(Library);
         Assert.Equal([new DatInfo("b.dat", 2)], library.Dats);
         Assert.False(File.Exists(Path.Combine(Library, "a.dat")));
     }
@@ -101,7 +101,7 @@ public sealed class DatsTests : IDisposable
         DatLibrary.Add(Library, Path.Combine(root, "a.dat"), null, CancellationToken.None);
         File.WriteAllText(Path.Combine(Library, file), text);
 
-        var library = DatLibrary.Load(Library);
+        var library = new DatLibrary(Library);
         Assert.StartsWith(problem, library.Problem);
         Assert.Equal(file == "a.dat" ? 1 : 0, library.Dats.Count);   // a broken DAT stays listed, to be removed
     }
