@@ -642,7 +642,7 @@ public partial class MainWindow : Window
         // counted, so an 80-cylinder disk gives at most 160 damaged tracks.
         for (var cyl = 0; cyl < Math.Min(a.Disk.Geometry.Cylinders, 83); cyl++)
             for (var head = 0; head < 2; head++)
-                if (a.Marks[cyl, head].State is TrackState.AccountingBad or TrackState.Damaged)
+                if (a.Marks[cyl, head].State is TrackState.BlockChecksum or TrackState.Error)
                     damaged++;
         StatusText.Text = $"Read {a.Disk.Name}: {a.Disk.Sectors.Count:N0} blocks" +
             (a.Volume.HasFileSystem ? $", {a.Volume.FileCount:N0} files"

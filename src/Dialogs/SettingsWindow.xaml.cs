@@ -117,16 +117,16 @@ public partial class SettingsWindow {
             }
 
             foreach (StagedSource source in found) {
-                string which = source.Kind == VirusSourceKind.XvsLibrary ? "xvs.library" : "ADF-Workshop";
+                string which = source.Kind == VirusSourceKind.Xvs ? "xvs.library" : "ADF-Workshop";
                 if (source.Refused is { } why) {
                     MessageDialog.Show(this, "Virus sources", which + " was not added", why + "\n\nAny copy from before stays.");
                     continue;
                 }
                 // A null signature (nothing to check) or a verified one goes in without asking.
                 // Any other status needs the user's consent, and declining skips only this source.
-                if (source.Signature is not (null or SignatureStatus.Verified)
+                if (source.Signature is not (null or SignatureStatus.Valid)
                     && MessageDialog.Ask(this, "Virus sources", "Its signature is not the author's",
-                            source.Status + "\n\nAdd it anyway?", "Add") != MessageChoice.Primary)
+                            source.Status + "\n\nAdd it anyway?", "Add") != Answer.Confirm)
                     continue;
 
                 // Each source is installed and announced on its own, so declining one never undoes

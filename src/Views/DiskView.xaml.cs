@@ -257,7 +257,7 @@ public partial class DiskView : UserControl
     }
 
     private IEnumerable<TreeViewItem> Children(DiskEntry dir)
-        => (analysis!.Volume is Disks.Cbm.CbmVolume ? dir.Children : dir.Children
+        => (analysis!.Volume is Disks.Cbm.CbmVolume ? (IEnumerable<DiskEntry>)dir.Children : dir.Children
             .OrderBy(e => e.IsDirectory ? 0 : 1).ThenBy(e => e.Name, StringComparer.OrdinalIgnoreCase)).Select(e => Item(e));
 
     /// <summary>A tree item for an entry, marked when it is infected or damaged.</summary>
@@ -343,7 +343,7 @@ public partial class DiskView : UserControl
         // Blocks outside the image, including negative ones, are dropped before marking. A file
         // with none of its blocks in the image marks nothing and leaves the chosen track alone.
         var blocks = BlocksOf(entry).Where(b => b >= 0 && b < analysis.Disk.Sectors.Count).ToList();
-        Tracks.Mark(blocks.Select(b => g.Position(b)).Select(p => (p.c, p.h)));
+        Tracks.Mark(blocks.Select(b => g.Position(b)).Select(p => (p.cylinder, p.head)));
         if (blocks.Count > 0)
         {
             // ChooseTrack can change the tree, and linking keeps that from re-entering this

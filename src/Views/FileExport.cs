@@ -1,4 +1,5 @@
 using System.Text;
+using System.Windows;
 using DiskAnalyzer.Dialogs;
 using DiskAnalyzer.Disks.Cbm;
 using DiskAnalyzer.Volumes;

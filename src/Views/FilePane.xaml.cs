@@ -163,7 +163,7 @@ public partial class FilePane : UserControl
 
     /// <summary>Shows an analysis. stayAt is the directory to return to; without it, a
     /// new analysis of the same image stays in the directory shown before.</summary>
-    public void ShowDisk(DiskAnalysis? a, string? stayAt = null)
+    public void ShowDisk(DiskAnalysis? a = null, string? stayAt = null)
     {
         // stayAt wins. Otherwise the old directory is kept only for the same image path; another
         // image, or no previous analysis, starts at the root.
@@ -323,14 +323,13 @@ public partial class FilePane : UserControl
         if (!string.IsNullOrEmpty (p)) ShowFolder (p);
     }
 
-    public void SelectMatching(NamePattern pattern, bool select)
+    public void SelectMatching(NamePattern pattern, bool includeFolders)
     {
         // Matching uses BareName, so a folder's trailing separator does not count. A row is added
-        // only if it is not already selected.
-        foreach (var row in Rows.Where(r => pattern.Matches(r.BareName)).ToList())
+        // only if it is not already selected; a folder only when folders are included.
+        foreach (var row in Rows.Where(r => (includeFolders || !r.IsFolder) && pattern.Matches(r.BareName)).ToList())
         {
-            if (select && !List.SelectedItems.Contains(row)) List.SelectedItems.Add(row);
-            else if (!select) List.SelectedItems.Remove(row);
+            if (!List.SelectedItems.Contains(row)) List.SelectedItems.Add(row);
         }
     }
 

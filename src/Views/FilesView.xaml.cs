@@ -773,7 +773,7 @@ public partial class FilesView : UserControl
         // At most 12 names are listed in the question, and the rest are counted.
         string shown = string.Join("\n", names.Take(12)) + (names.Count > 12 ? $"\n… and {names.Count - 12} more" : "");
         if (MessageDialog.Ask(Owner, "Delete", $"Delete {names.Count:N0} item{(names.Count == 1 ? "" : "s")}?",
-                shown + "\n\nThey go to the Recycle Bin.", "Delete", null, "Cancel", true) != Answer.Primary) return;
+                shown + "\n\nThey go to the Recycle Bin.", "Delete", null, "Cancel", true) != Answer.Confirm) return;
         Status?.Invoke(WindowsFiles.Recycle(chosen.Select(r => r.FullPath).ToList()));
         active.Reload();
     }

@@ -159,8 +159,8 @@ public partial class TrackPanel : UserControl
   /// <summary>A sector's tile state — the worst thing its read has to say.</summary>
   static TrackState StateOf(DiskAnalysis a, int block) => a.Disk.Sectors[block].State switch
   {
-    SectorState.Good or SectorState.Recovered => a.SectorViruses.ContainsKey(block) ? TrackState.Virus
-      : a.Volume.Blocks[block].ChecksumOk == false ? TrackState.Checksum_Error : TrackState.Good,
+    SectorState.Good or SectorState.Unchecked => a.SectorViruses.ContainsKey(block) ? TrackState.Virus
+      : a.Volume.Blocks[block].ChecksumOk == false ? TrackState.BlockChecksum : TrackState.Good,
     SectorState.Unstable => TrackState.Unstable,
     _ => TrackState.Error
   };

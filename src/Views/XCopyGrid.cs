@@ -83,6 +83,9 @@ public sealed class XCopyGrid : DrawnControl {
         _ => head == 0 && cylinder < 80 ? (0, cylinder + 1) : null,
     };
 
+    /// <summary>Whether the grid draws this track for the drive it shows.</summary>
+    public bool Draws(int cylinder, int head) => Place(cylinder, head) is not null;
+
     string GridTitle(int grid) => drive switch {
         CommodoreDrive.None => grid == 0 ? "Upper side" : "Lower side",
         CommodoreDrive.C1541 => grid == 0 ? "Tracks" : "Half tracks",
