@@ -323,13 +323,14 @@ public partial class FilePane : UserControl
         if (!string.IsNullOrEmpty (p)) ShowFolder (p);
     }
 
-    public void SelectMatching(NamePattern pattern, bool includeFolders)
+    public void SelectMatching(NamePattern pattern, bool select)
     {
         // Matching uses BareName, so a folder's trailing separator does not count. A row is added
-        // only if it is not already selected; a folder only when folders are included.
-        foreach (var row in Rows.Where(r => (includeFolders || !r.IsFolder) && pattern.Matches(r.BareName)).ToList())
+        // only if it is not already selected.
+        foreach (var row in Rows.Where(r => pattern.Matches(r.BareName)).ToList())
         {
-            if (!List.SelectedItems.Contains(row)) List.SelectedItems.Add(row);
+            if (select && !List.SelectedItems.Contains(row)) List.SelectedItems.Add(row);
+            else if (!select) List.SelectedItems.Remove(row);
         }
     }
 
