@@ -163,7 +163,7 @@ public partial class FilePane : UserControl
 
     /// <summary>Shows an analysis. stayAt is the directory to return to; without it, a
     /// new analysis of the same image stays in the directory shown before.</summary>
-    public void ShowDisk(DiskAnalysis? a, string? stayAt = null)
+    public void ShowDisk(DiskAnalysis? a = null, string? stayAt = null)
     {
         // stayAt wins. Otherwise the old directory is kept only for the same image path; another
         // image, or no previous analysis, starts at the root.
