@@ -1,0 +1,356 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
+using System.Text;
+using DiskAnalyzer.Disks;
+using DiskAnalyzer.Disks.Cbm;
+
+namespace DiskAnalyzer.Tests;
+
+public class ReadersTests : IDisposable
+{
+    readonly string folder = Directory.CreateTempSubdirectory("readers").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    string File(string name, byte[] bytes)
+    {
+        var path = Path.Combine(folder, name);
+        System.IO.File.WriteAllBytes(path, bytes);
+        return path;
+    }
+
+    static byte[] Filled(int length, int seed)
+    {
+        var bytes = new byte[length];
+        new Random(seed).NextBytes(bytes);
+        return bytes;
+    }
+
+    // ---- DMS ----
+
+    /// <summary>SIMPLE packing: 0x90 escaped as 0x90 0, runs of four or more as 0x90 n b.</summary>
+    static byte[] Rle(byte[] data)
+    {
+        var o = new List<byte>();
+        for (int i = 0; i < data.Length;)
+        {
+            int n = 1;
+            while (i + n < data.Length && data[i + n] == data[i] && n < 254) n++;
+            if (n >= 4) { o.AddRange([0x90, (byte)n, data[i]]); i += n; continue; }
+            if (data[i] == 0x90) o.AddRange([0x90, 0]); else o.Add(data[i]);
+            i++;
+        }
+        return [.. o];
+    }
+
+    static byte[] Dms(params (int Cylinder, byte Mode, byte[] Data)[] cylinders)
+    {
+        var file = new List<byte>();
+        var header = new byte[56];
+        "DMS!"u8.CopyTo(header);
+        BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(18), 79);
+        BinaryPrimitives.WriteUInt16BigEndian(header.AsSpan(54), DmsDisk.Crc16(header.AsSpan(4, 50)));
+        file.AddRange(header);
+        foreach (var (cylinder, mode, data) in cylinders)
+        {
+            var packed = mode == 1 ? Rle(data) : data;
+            var t = new byte[20];
+            "TR"u8.CopyTo(t);
+            BinaryPrimitives.WriteUInt16BigEndian(t.AsSpan(2), (ushort)cylinder);
+            BinaryPrimitives.WriteUInt16BigEndian(t.AsSpan(6), (ushort)packed.Length);
+            BinaryPrimitives.WriteUInt16BigEndian(t.AsSpan(8), (ushort)data.Length);
+            BinaryPrimitives.WriteUInt16BigEndian(t.AsSpan(10), (ushort)data.Length);
+            t[13] = mode;
+            BinaryPrimitives.WriteUInt16BigEndian(t.AsSpan(14), DmsDisk.Sum16(data));
+            BinaryPrimitives.WriteUInt16BigEndian(t.AsSpan(16), DmsDisk.Crc16(packed));
+            BinaryPrimitives.WriteUInt16BigEndian(t.AsSpan(18), DmsDisk.Crc16(t.AsSpan(0, 18)));
+            file.AddRange(t);
+            file.AddRange(packed);
+        }
+        return [.. file];
+    }
+
+    static byte[] Cylinder(int seed)
+    {
+        var data = Filled(11264, seed);
+        data.AsSpan(1000, 3000).Fill(0x90); // a long run of the escape byte for SIMPLE
+        return data;
+    }
+
+    [Fact]
+    public void DmsUnpacksStoredAndSimpleCylindersAndMarksTheRestNotInTheArchive()
+    {
+        var image = DiskReaders.Open(File("a.dms", Dms((0, 0, Cylinder(0)), (1, 1, Cylinder(1)))));
+
+        Assert.Equal("DMS", image.Format);
+        Assert.Equal(new DiskGeometry(80, 2, 11), image.Geometry);
+        Assert.Equal([.. Cylinder(0), .. Cylinder(1)], image.ToAdf()[..(2 * 11264)]);
+        Assert.All(image.Sectors.Take(44), s => Assert.Equal(SectorState.Unchecked, s.State));
+        Assert.All(image.Sectors.Skip(44), s => Assert.Equal(SectorState.NotInImage, s.State));
+        Assert.Contains("the archive holds 2 of the 80 cylinders", image.Notes);
+    }
+
+    [Fact]
+    public void DmsCylinderWithAWrongCrcIsShownBadAndAFileCutShortEndsTheArchive()
+    {
+        var file = Dms((0, 0, Cylinder(0)), (1, 1, Cylinder(1)));
+        file[56 + 20 + 11264 + 20 + 5] ^= 0xFF; // inside cylinder 1's packed data
+        var image = DiskImageOf("bad.dms", file);
+        Assert.All(image.Sectors.Take(22), s => Assert.Equal(SectorState.Unchecked, s.State));
+        Assert.All(image.Sectors.Skip(22).Take(22), s => Assert.Equal(SectorState.DataChecksum, s.State));
+        Assert.Contains(image.Notes, n => n.Contains("cylinder 1's packed data has a wrong CRC"));
+
+        var cut = DiskImageOf("cut.dms", file[..(56 + 20 + 5000)]);
+        Assert.All(cut.Sectors, s => Assert.Equal(SectorState.NotInImage, s.State));
+        Assert.Contains(cut.Notes, n => n.StartsWith("the file ends inside cylinder 0's data"));
+    }
+
+    DiskImage DiskImageOf(string name, byte[] bytes) => DiskReaders.Open(File(name, bytes));
+
+    // ---- Commodore sector images ----
+
+    [Theory]
+    [InlineData("disk.d64", 683, CommodoreDrive.C1541, 357, 0xA2)]
+    [InlineData("disk.d71", 1366, CommodoreDrive.C1571, 357, 0xA2)]
+    [InlineData("disk.d81", 3200, CommodoreDrive.C1581, 1560, 0x16)]
+    public void CommodoreSectorImagesKeepTheirIdAndErrorBytes(string name, int blocks, CommodoreDrive drive, int header, int idAt)
+    {
+        var file = new byte[blocks * 257];
+        file[header * 256 + idAt] = (byte)'A';
+        file[header * 256 + idAt + 1] = (byte)'B';
+        // A directory entry: a PRG "HELLO" on track 17.
+        var entry = (header + 1) * 256 + 2;
+        file[entry] = 0x82;
+        file[entry + 1] = 17;
+        Encoding.ASCII.GetBytes("HELLO").CopyTo(file, entry + 3);
+        file.AsSpan(blocks * 256).Fill(1);
+        file[blocks * 256 + 5] = 5; // sector 5 recorded with error 23
+
+        var image = DiskReaders.Open(File(name, file));
+
+        Assert.Equal(drive, image.Commodore);
+        Assert.Equal(blocks, image.Geometry.Blocks);
+        Assert.Equal("AB"u8.ToArray(), image.DiskId);
+        Assert.Equal(file.AsSpan((header + 1) * 256, 256).ToArray(), image.Sectors[header + 1].Data);
+        Assert.Equal((SectorState.DataChecksum, 23), (image.Sectors[5].State, image.Sectors[5].DosError));
+        Assert.All(image.Sectors.Where(s => s.Block != 5), s => Assert.Equal(SectorState.Unchecked, s.State));
+    }
+
+    /// <summary>Track 1 of a 1541 disk as GCR: 21 sectors, each a header and a data block after its sync.</summary>
+    static byte[] GcrTrack(byte[] id)
+    {
+        var track = new List<byte>();
+        for (int s = 0; s < 21; s++)
+        {
+            track.AddRange(Enumerable.Repeat((byte)0xFF, 5));
+            track.AddRange(Gcr.Encode([0x08, (byte)(s ^ 1 ^ id[0] ^ id[1]), (byte)s, 1, id[1], id[0], 0x0F, 0x0F]));
+            track.AddRange(Enumerable.Repeat((byte)0x55, 9));
+            track.AddRange(Enumerable.Repeat((byte)0xFF, 5));
+            var data = Filled(256, s);
+            byte sum = 0;
+            foreach (var b in data) sum ^= b;
+            track.AddRange(Gcr.Encode([0x07, .. data, sum, 0, 0]));
+            track.AddRange(Enumerable.Repeat((byte)0x55, 8));
+        }
+        while (track.Count < Cbm1541.TrackBytes(3)) track.Add(0x55);
+        return [.. track];
+    }
+
+    [Fact]
+    public void G64OfOneTrackReadsItsSectorsAndTheDiskId()
+    {
+        var track = GcrTrack("XY"u8.ToArray());
+        var file = new byte[0x2AC + 2 + track.Length];
+        "GCR-1541"u8.CopyTo(file);
+        file[9] = 84;
+        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(10), 7928);
+        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(12), 0x2AC);
+        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(12 + 84 * 4), 3);
+        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(0x2AC), (ushort)track.Length);
+        track.CopyTo(file, 0x2AE);
+
+        var image = DiskReaders.Open(File("one.g64", file));
+
+        Assert.Equal(("G64", CommodoreDrive.C1541), (image.Format, image.Commodore));
+        Assert.Equal("XY"u8.ToArray(), image.DiskId);
+        Assert.All(image.Sectors.Take(21), s => Assert.Equal(SectorState.Good, s.State));
+        Assert.Equal(Enumerable.Range(0, 21).SelectMany(s => Filled(256, s)), image.Sectors.Take(21).SelectMany(s => s.Data));
+        Assert.Equal(SectorState.Missing, image.Sectors[21].State);
+    }
+
+    // ---- PC floppies and hard disks ----
+
+    static byte[] Fat720K()
+    {
+        var img = new byte[1440 * 512];
+        byte[] boot = [0xEB, 0x3C, 0x90, .. "MSDOS5.0"u8, 0x00, 0x02, 2, 1, 0, 2, 112, 0, 0xA0, 0x05, 0xF9, 3, 0, 9, 0, 2, 0];
+        boot.CopyTo(img, 0);
+        img[510] = 0x55;
+        img[511] = 0xAA;
+        img[512] = 0xF9;
+        return img;
+    }
+
+    [Fact]
+    public void ImgWithAFatBootSectorIsAFloppyAndWithoutOneAHardDisk()
+    {
+        var floppy = File("floppy.img", Fat720K());
+        var other = File("other.img", new byte[1440 * 512]);
+
+        Assert.True(SectorImage.IsFloppyImg(floppy));
+        Assert.False(DiskReaders.IsHardDiskFile(floppy));
+        var image = DiskReaders.Open(floppy);
+        Assert.Equal(("PC disk image", new DiskGeometry(80, 2, 9)), (image.Format, image.Geometry));
+
+        Assert.False(SectorImage.IsFloppyImg(other));
+        Assert.True(DiskReaders.IsHardDiskFile(other));
+        Assert.False(SectorImage.IsFloppyImg(Path.Combine(folder, "missing.img")));
+    }
+
+    static void Block(byte[] disk, int block, string id, Action<Span<byte>> fill)
+    {
+        var b = disk.AsSpan(block * 512, 512);
+        Encoding.ASCII.GetBytes(id).CopyTo(b);
+        BinaryPrimitives.WriteInt32BigEndian(b[4..], 64);
+        fill(b);
+        int sum = 0;
+        for (int i = 0; i < 64; i++) sum += BinaryPrimitives.ReadInt32BigEndian(b[(4 * i)..]);
+        BinaryPrimitives.WriteInt32BigEndian(b[8..], -sum);
+    }
+
+    [Fact]
+    public void HdfWithAnRdbOpensItsPartitionByName()
+    {
+        var disk = new byte[128 * 512];
+        Block(disk, 0, "RDSK", b =>
+        {
+            BinaryPrimitives.WriteInt32BigEndian(b[16..], 512);
+            BinaryPrimitives.WriteInt32BigEndian(b[24..], -1);
+            BinaryPrimitives.WriteInt32BigEndian(b[28..], 1);
+            BinaryPrimitives.WriteInt32BigEndian(b[32..], -1);
+        });
+        Block(disk, 1, "PART", b =>
+        {
+            BinaryPrimitives.WriteInt32BigEndian(b[16..], -1);
+            b[36] = 3;
+            "DH0"u8.CopyTo(b[37..]);
+            int[] env = [16, 128, 0, 1, 1, 32, 2, 0, 0, 2, 3, 0, 0, 0, 0, 0, 0x444F5301];
+            for (int i = 0; i < env.Length; i++) BinaryPrimitives.WriteInt32BigEndian(b[(128 + 4 * i)..], env[i]);
+        });
+        var start = Filled(512, 7);
+        start.CopyTo(disk, 64 * 512);
+        var path = File("disk.hdf", disk);
+
+        Assert.Equal([path + "::DH0"], DiskReaders.PartitionEntries(path));
+        var image = DiskReaders.Open(path + "::DH0");
+
+        Assert.True(image.IsHardDisk);
+        Assert.Equal(64, image.Sectors.Count);
+        Assert.Equal(start, image.Sectors[0].Data);
+        Assert.Contains(image.Facts, f => f.Value.Contains("DH0 · DOS\\1"));
+    }
+
+    // ---- Flux ----
+
+    /// <summary>Cells of MFM: each data bit after its clock, the clock set between two zeros.</summary>
+    sealed class Mfm
+    {
+        public readonly List<byte> Cells = [];
+        int prev;
+        public void Data(int bit) { Cells.Add((byte)(prev == 0 && bit == 0 ? 1 : 0)); Cells.Add((byte)bit); prev = bit; }
+        public void Sync() { for (int i = 15; i >= 0; i--) Cells.Add((byte)(0x4489 >> i & 1)); prev = 1; }
+        public void Odd(uint v) { for (int i = 15; i >= 0; i--) Data((int)(v >> 2 * i + 1 & 1)); }
+        public void Even(uint v) { for (int i = 15; i >= 0; i--) Data((int)(v >> 2 * i & 1)); }
+    }
+
+    static uint Sum(uint v) => (v >> 1 ^ v) & 0x55555555;
+
+    /// <summary>AmigaDOS track 0: 11 sectors of 512 bytes in MFM, then gap to 100,000 cells.</summary>
+    static byte[] AmigaTrack()
+    {
+        var m = new Mfm();
+        for (int i = 0; i < 800; i++) m.Data(0);
+        for (int s = 0; s < 11; s++)
+        {
+            for (int i = 0; i < 16; i++) m.Data(0);
+            m.Sync(); m.Sync();
+            uint info = 0xFF000000u | (uint)s << 8 | (uint)(11 - s);
+            m.Odd(info); m.Even(info);
+            for (int k = 0; k < 8; k++) m.Odd(0);
+            m.Odd(Sum(info)); m.Even(Sum(info));
+            var words = Enumerable.Range(0, 128).Select(k => BinaryPrimitives.ReadUInt32BigEndian(Filled(512, s).AsSpan(k * 4))).ToArray();
+            uint dataSum = words.Aggregate(0u, (a, w) => a ^ Sum(w));
+            m.Odd(dataSum); m.Even(dataSum);
+            foreach (var w in words) m.Odd(w);
+            foreach (var w in words) m.Even(w);
+        }
+        while (m.Cells.Count < 100_000) m.Data(0);
+        return [.. m.Cells.Take(100_000)];
+    }
+
+    [Fact]
+    public void ScpOfAnAmigaDosTrackDecodesItsSectors()
+    {
+        // One revolution at 2 µs a cell, 80 ticks of the 40 MHz clock.
+        var flux = new List<byte>();
+        int run = 0;
+        foreach (var cell in AmigaTrack())
+        {
+            run++;
+            if (cell == 0) continue;
+            flux.AddRange([(byte)(run * 80 >> 8), (byte)(run * 80)]);
+            run = 0;
+        }
+        var file = new byte[0x2B0 + 16 + flux.Count];
+        "SCP"u8.CopyTo(file);
+        (file[3], file[4], file[5], file[9], file[0x0A]) = (0x19, 0x04, 1, 0, 1);
+        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(0x10), 0x2B0);
+        "TRK"u8.CopyTo(file.AsSpan(0x2B0));
+        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(0x2B4), 100_000 * 80);
+        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(0x2B8), (uint)flux.Count / 2);
+        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(0x2BC), 16);
+        flux.CopyTo(file, 0x2C0);
+
+        var image = DiskReaders.Open(File("amiga.scp", file));
+
+        Assert.Equal("SCP", image.Format);
+        Assert.Equal(1, image.Tracks[0].Revolutions.Count);
+        Assert.All(image.Sectors.Take(11), s => Assert.Equal(SectorState.Good, s.State));
+        Assert.Equal(Enumerable.Range(0, 11).SelectMany(s => Filled(512, s)), image.ToAdf()[..(11 * 512)]);
+        Assert.Equal(SectorState.Missing, image.Sectors[11].State);
+    }
+
+    // ---- Archives and refusals ----
+
+    [Fact]
+    public void ZipOfTwoAdfsListsBothAndOpensTheOneNamed()
+    {
+        var path = Path.Combine(folder, "two.zip");
+        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            foreach (var (name, seed) in new[] { ("one.adf", 1), ("two.adf", 2) })
+                using (var s = zip.CreateEntry(name).Open())
+                    s.Write(Filled(901120, seed));
+
+        var entries = DiskReaders.ArchiveEntries(path);
+        Assert.Equal([path + "::one.adf", path + "::two.adf"], entries);
+        var image = DiskReaders.Open(entries[1]);
+
+        Assert.Equal(("ADF", 1760), (image.Format, image.Sectors.Count));
+        Assert.Equal(Filled(901120, 2), image.ToAdf());
+        Assert.Contains(image.Facts, f => f.Key == "Archive CRC32" && f.Value.StartsWith("right"));
+    }
+
+    [Theory]
+    [InlineData("cut.d64", "", 1000)]
+    [InlineData("cut.dms", "DMS!", 30)]
+    [InlineData("cut.g64", "GCR-1541\0\u0054", 200)]
+    [InlineData("cut.scp", "SCP", 100)]
+    [InlineData("cut.nib", "MNIB-1541-RAW", 100)]
+    [InlineData("cut.adf", "", 5000)]
+    public void ATruncatedFileIsRefused(string name, string start, int length)
+    {
+        var file = new byte[length];
+        Encoding.Latin1.GetBytes(start).CopyTo(file, 0);
+        Assert.Throws<DiskFormatException>(() => DiskReaders.Open(File(name, file)));
+    }
+}
