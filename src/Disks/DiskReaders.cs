@@ -187,6 +187,7 @@ public static class DiskReaders
         using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
                    FileShare.Read | FileShare.Write | FileShare.Delete))
         {
+            TooLarge(path, stream.Length);
             data = new byte[stream.Length];
             stream.ReadExactly(data);
         }
@@ -201,6 +202,7 @@ public static class DiskReaders
         using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
                    FileShare.Read | FileShare.Write | FileShare.Delete))
         {
+            TooLarge(path, stream.Length);
             data = new byte[stream.Length];
             stream.ReadExactly(data);
         }
@@ -310,10 +312,19 @@ public static class DiskReaders
 
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
             FileShare.Read | FileShare.Write | FileShare.Delete);
+        TooLarge(path, stream.Length);
         var bytes = new byte[stream.Length];
         stream.ReadExactly(bytes);
 
         return bytes;
+    }
+
+    // A file is read whole into one array, which cannot pass 2 GiB: a larger one is refused
+    // as a format error rather than left to fail the allocation.
+    private static void TooLarge(string path, long length)
+    {
+        if (length > Array.MaxLength)
+            throw new DiskFormatException($"{Path.GetFileName(path)} is {length:N0} bytes; an image over 2 GiB cannot be read whole");
     }
 
     // A disk given by its own bytes rather than read off a file; its name
