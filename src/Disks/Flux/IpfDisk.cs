@@ -241,7 +241,7 @@ public static class IpfDisk
     /// with its own values there, and the start of the track again after the last so a sector
     /// across the index reads whole.
     /// </summary>
-    internal static TrackRead Revolutions(string source, byte[] sha256, int track, byte[] cells, bool[] weak,
+    private static TrackRead Revolutions(string source, byte[] sha256, int track, byte[] cells, bool[] weak,
         double cellsPerSecond, List<string> problems, int spt, FormatSearch search, bool ibm)
     {
         int n = cells.Length;
