@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Text;
 using DiskAnalyzer.Disks;
 using DiskAnalyzer.Disks.Cbm;
+using DiskAnalyzer.Viruses;
 
 namespace DiskAnalyzer.Tests;
 
@@ -156,22 +157,37 @@ public class ReadersTests : IDisposable
         return [.. track];
     }
 
-    [Fact]
-    public void G64OfOneTrackReadsItsSectorsAndTheDiskId()
+    /// <summary>Track 1 in a G64, or in a NIB read that starts 3,000 bytes in and runs past a revolution.</summary>
+    static byte[] GcrImage(string format, byte[] track)
     {
-        var track = GcrTrack("XY"u8.ToArray());
-        var file = new byte[0x2AC + 2 + track.Length];
-        "GCR-1541"u8.CopyTo(file);
-        file[9] = 84;
-        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(10), 7928);
-        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(12), 0x2AC);
-        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(12 + 84 * 4), 3);
-        BinaryPrimitives.WriteUInt16LittleEndian(file.AsSpan(0x2AC), (ushort)track.Length);
-        track.CopyTo(file, 0x2AE);
+        if (format == "G64")
+        {
+            var g64 = new byte[0x2AC + 2 + track.Length];
+            "GCR-1541"u8.CopyTo(g64);
+            g64[9] = 84;
+            BinaryPrimitives.WriteUInt16LittleEndian(g64.AsSpan(10), 7928);
+            BinaryPrimitives.WriteUInt32LittleEndian(g64.AsSpan(12), 0x2AC);
+            BinaryPrimitives.WriteUInt32LittleEndian(g64.AsSpan(12 + 84 * 4), 3);
+            BinaryPrimitives.WriteUInt16LittleEndian(g64.AsSpan(0x2AC), (ushort)track.Length);
+            track.CopyTo(g64, 0x2AE);
+            return g64;
+        }
+        var nib = new byte[0x100 + 0x2000];
+        "MNIB-1541-RAW"u8.CopyTo(nib);
+        (nib[13], nib[0x10], nib[0x11]) = (3, 2, 3);
+        for (int i = 0; i < 0x2000; i++) nib[0x100 + i] = track[(i + 3000) % track.Length];
+        return format == "NBZ" ? Lz77.Pack(nib) : nib;
+    }
 
-        var image = DiskReaders.Open(File("one.g64", file));
+    [Theory]
+    [InlineData("G64")]
+    [InlineData("NIB")]
+    [InlineData("NBZ")]
+    public void GcrTrackImagesReadTheirSectorsAndTheDiskId(string format)
+    {
+        var image = DiskReaders.Open(File("one." + format, GcrImage(format, GcrTrack("XY"u8.ToArray()))));
 
-        Assert.Equal(("G64", CommodoreDrive.C1541), (image.Format, image.Commodore));
+        Assert.Equal((format, CommodoreDrive.C1541), (image.Format, image.Commodore));
         Assert.Equal("XY"u8.ToArray(), image.DiskId);
         Assert.All(image.Sectors.Take(21), s => Assert.Equal(SectorState.Good, s.State));
         Assert.Equal(Enumerable.Range(0, 21).SelectMany(s => Filled(256, s)), image.Sectors.Take(21).SelectMany(s => s.Data));
@@ -318,6 +334,78 @@ public class ReadersTests : IDisposable
         Assert.All(image.Sectors.Take(11), s => Assert.Equal(SectorState.Good, s.State));
         Assert.Equal(Enumerable.Range(0, 11).SelectMany(s => Filled(512, s)), image.ToAdf()[..(11 * 512)]);
         Assert.Equal(SectorState.Missing, image.Sectors[11].State);
+    }
+
+    /// <summary>A CAPS chunk: its name, length and CRC-32, its fields, then any data after it.</summary>
+    static byte[] Chunk(string id, byte[] after, params uint[] fields)
+    {
+        var c = new byte[12 + 4 * fields.Length];
+        Encoding.ASCII.GetBytes(id).CopyTo(c, 0);
+        BinaryPrimitives.WriteUInt32BigEndian(c.AsSpan(4), (uint)c.Length);
+        for (int i = 0; i < fields.Length; i++) BinaryPrimitives.WriteUInt32BigEndian(c.AsSpan(12 + 4 * i), fields[i]);
+        BinaryPrimitives.WriteUInt32BigEndian(c.AsSpan(8), Crc32.Compute(c));
+        return [.. c, .. after];
+    }
+
+    static byte[] Data(byte[] area, uint key) => Chunk("DATA", area, (uint)area.Length, (uint)area.Length * 8, Crc32.Compute(area), key);
+
+    static byte[] Packed(byte[] cells)
+    {
+        var bytes = new byte[cells.Length / 8];
+        for (int i = 0; i < cells.Length; i++) bytes[i / 8] |= (byte)(cells[i] << 7 - i % 8);
+        return bytes;
+    }
+
+    [Fact]
+    public void IpfTrackOfOneRawBlockDecodesAndADamagedAreaIsNoted()
+    {
+        // One block: a descriptor (100,000 cells, sizes in bits, its stream at 32), then one raw element.
+        uint[] descriptor = [100_000, 0, 0, 1, 1, 4, 0, 32];
+        var area = descriptor.SelectMany(d => new[] { (byte)(d >> 24), (byte)(d >> 16), (byte)(d >> 8), (byte)d })
+            .Concat(new byte[] { 3 << 5 | 4, 0x01, 0x86, 0xA0 }).Concat(Packed(AmigaTrack())).Append((byte)0).ToArray();
+        byte[] ipf = [.. Chunk("CAPS", []), .. Chunk("INFO", [], 1, 2, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 0),
+            .. Chunk("IMGE", [], 0, 0, 2, 1, 12500, 0, 0, 100_000, 0, 100_000, 1, 0, 0, 1, 0, 0, 0), .. Data(area, 1)];
+
+        var image = DiskReaders.Open(File("one.ipf", ipf));
+        Assert.Equal("IPF", image.Format);
+        Assert.All(image.Sectors.Take(11), s => Assert.Equal(SectorState.Good, s.State));
+        Assert.Equal(Enumerable.Range(0, 11).SelectMany(s => Filled(512, s)), image.ToAdf()[..(11 * 512)]);
+
+        ipf[^100] ^= 0xFF;
+        Assert.Contains("the data of DATA record 1 has a wrong CRC", DiskReaders.Open(File("bad.ipf", ipf)).Notes);
+    }
+
+    [Fact]
+    public void CtRawDumpOfTwoReadsDecodesBothAndAnotherRawIsRefused()
+    {
+        // Two reads of the track: the first stored, the second the same cells 3 later, as runs of the first shifted 5 bits.
+        var first = Packed(AmigaTrack());
+        var stream = new List<byte> { 2, 0x30, 0xD4, 0x30, 0xD4 };
+        stream.AddRange(first);
+        for (int from = 0; from < 12499; from += 4000)
+        {
+            int n = Math.Min(4000, 12499 - from);
+            stream.AddRange([(byte)(0xD0 | n >> 8), (byte)n, (byte)(from >> 8), (byte)from]);
+        }
+        stream.AddRange([0, 1, 0xAA]);
+        var second = Enumerable.Range(0, 12499).Select(i => (byte)((first[i] << 8 | first[i + 1]) >> 5)).Append((byte)0xAA);
+        byte[] Pack(byte[] unpacked, byte[] packed)
+        {
+            var h = new byte[24];
+            "PACK"u8.CopyTo(h);
+            uint[] fields = [(uint)unpacked.Length, Crc32.Compute(unpacked), (uint)packed.Length, Crc32.Compute(packed)];
+            for (int i = 0; i < 4; i++) BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(4 + 4 * i), fields[i]);
+            BinaryPrimitives.WriteUInt32BigEndian(h.AsSpan(20), Crc32.Compute(h));
+            return [.. h, .. packed];
+        }
+        byte[] timing = Pack([], []), cells = Pack([.. first, .. second], [.. stream]);
+        byte[] dump = [0, 0, 0, (byte)timing.Length, 0, 0, (byte)(cells.Length >> 8), (byte)cells.Length, .. timing, .. cells];
+
+        var image = DiskReaders.Open(File("dump.raw", [.. Chunk("CAPS", []), .. Chunk("TRCK", [], 1, 0, 0, 7), .. Data(dump, 7)]));
+
+        Assert.Equal(("CT Raw", 2), (image.Format, image.Tracks[0].Revolutions.Count));
+        Assert.All(image.Sectors.Take(11), s => Assert.Equal((SectorState.Good, 2), (s.State, s.GoodReads)));
+        Assert.Throws<DiskFormatException>(() => DiskReaders.Open(File("other.raw", [0x0D, 4, 0, 0, .. new byte[100]])));
     }
 
     // ---- Archives and refusals ----
