@@ -240,4 +240,31 @@ public partial class TracksTests
         Assert.Equal(SectorData(11, 1), hits[1].Data);
         Assert.Equal(hits[1].DataChecksumComputed ^ 1, hits[1].DataChecksumStored);
     }
+
+    [Theory]
+    [InlineData("amiga", "amigados", 11)]
+    [InlineData("ibm", "ibm", 9)]
+    [InlineData("noise", "unformatted", 0)]
+    public void LayoutSearchNamesWhatATrackHolds(string kind, string id, int valid)
+    {
+        byte[] cells;
+        if (kind == "amiga") cells = AmigaTrack(4);
+        else if (kind == "ibm")
+        {
+            var m = new Mfm();
+            for (int r = 1; r <= 9; r++) IbmSector(m, 2, 0, r, SectorData(4, r - 1), false);
+            while (m.Cells.Count < 100_000) m.Byte(0x4E);
+            cells = [.. m.Cells];
+        }
+        else { cells = new byte[100_000]; new Random(3).NextBytes(cells); cells = [.. cells.Select(c => (byte)(c & 1))]; }
+        var search = new FormatSearch();
+
+        var found = TrackFormats.Probe(search, 4, TrackStream.FromCells(cells, [0, cells.Length], 2000), false, false, false);
+
+        Assert.Equal(id, found[0].Id);
+        Assert.True(found[0].Complete);
+        Assert.Equal(valid, found[0].ValidSectors);
+        Assert.Equal(kind == "amiga", found[0].OnAmigaDos);
+        Assert.Empty(search.DecoderErrors);
+    }
 }

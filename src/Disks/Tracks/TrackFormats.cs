@@ -120,14 +120,17 @@ public static class TrackFormats
         };
     }
 
-    /// <summary>A track with no MFM sync word anywhere: nothing was ever formatted on it.</summary>
+    /// <summary>
+    /// A track without two MFM sync words in a row anywhere (AmigaDOS and IBM both write them): nothing
+    /// was ever formatted on it. One sync word alone turns up in noise.
+    /// </summary>
     static TrackFormat? Blank(TrackStream stream)
     {
         uint shift = 0;
         foreach (byte c in stream.Cells)
         {
             shift = shift << 1 | c;
-            if ((shift & 0xFFFF) == 0x4489) return null;
+            if (shift == AmigaMfm.Sync) return null;
         }
         return new TrackFormat { Id = Unformatted, Name = "Unformatted", Complete = true };
     }
