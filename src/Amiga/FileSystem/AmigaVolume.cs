@@ -26,6 +26,10 @@ public sealed class AmigaVolume : DiskVolume
     private readonly HashSet<int> visited = [];
 
     public const int BlockSize = 512;
+    /// <summary>The boot blocks before the file system's own, as ReadBitmap counts from.</summary>
+    public const int BootBlocks = 2;
+    /// <summary>The blocks one bitmap block maps, and where its bits start after its checksum.</summary>
+    public const int BitsPerPage = 4064, BitmapOffset = 4;
     /// <summary>
     /// Both a directory's hash table and a file header's data block table are 72 longwords, from
     /// offset 24 to 311.
