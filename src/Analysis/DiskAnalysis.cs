@@ -338,6 +338,8 @@ public sealed class DiskAnalysis
 		// sector marks its own track; a virus outranks every read error.
 		if (bootVirus && cyl == 0 && head == 0 || blocks.Any(SectorViruses.ContainsKey))
 			return new TrackMark('V', TrackState.Virus, "Virus");
+		// A track the image leaves out, as a DMS archive of some cylinders does, holds nothing to judge.
+		if (blocks.All(b => Disk.Sectors[b].State == SectorState.NotInImage)) return new TrackMark('-', TrackState.NotInImage, "Not in the image");
 
 		if (Disk.HasReadResults)
 		{

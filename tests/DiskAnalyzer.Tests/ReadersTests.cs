@@ -1,8 +1,10 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
+using DiskAnalyzer.Analysis;
 using DiskAnalyzer.Disks;
 using DiskAnalyzer.Disks.Cbm;
+using DiskAnalyzer.KnownDumps;
 using DiskAnalyzer.Viruses;
 
 namespace DiskAnalyzer.Tests;
@@ -108,6 +110,13 @@ public class ReadersTests : IDisposable
 
     DiskImage DiskImageOf(string name, byte[] bytes) => DiskReaders.Open(File(name, bytes));
 
+    /// <summary>The disk opened and analysed as the program does, with no virus sources or DATs set up.</summary>
+    DiskAnalysis Analyse(string path) => DiskAnalysis.Run(DiskReaders.Open(path),
+        new VirusChecker(Path.Combine(folder, "none"), Path.Combine(folder, "none")), new DatLibrary(Path.Combine(folder, "none")), null!, default);
+
+    /// <summary>One side of the grid as its symbols.</summary>
+    static string Grid(DiskAnalysis a, int head = 0) => new([.. Enumerable.Range(0, DiskAnalysis.GridCylinders).Select(c => a.Marks[c, head].Symbol)]);
+
     // ---- Commodore sector images ----
 
     [Theory]
@@ -137,23 +146,79 @@ public class ReadersTests : IDisposable
         Assert.All(image.Sectors.Where(s => s.Block != 5), s => Assert.Equal(SectorState.Unchecked, s.State));
     }
 
-    /// <summary>Track 1 of a 1541 disk as GCR: 21 sectors, each a header and a data block after its sync.</summary>
-    static byte[] GcrTrack(byte[] id)
+    /// <summary>A sector of a 1541 disk holding one PRG, "HELLO" on 17/0: its BAM, directory and data; every other sector zero.</summary>
+    static byte[] CbmSector(int track, int sector, byte[] id)
+    {
+        var b = new byte[256];
+        if ((track, sector) == (18, 0))
+        {
+            (b[0], b[1], b[2]) = (18, 1, 0x41);
+            for (int t = 1; t <= 35; t++)
+            {
+                var free = Enumerable.Range(0, Cbm1541.SectorsOn(t)).Where(s => t != 18 && (t, s) != (17, 0) || t == 18 && s > 1).ToList();
+                b[4 * t] = (byte)free.Count;
+                foreach (var s in free) b[4 * t + 1 + s / 8] |= (byte)(1 << s % 8);
+            }
+            b.AsSpan(0x90, 27).Fill(0xA0);
+            "TEST"u8.CopyTo(b.AsSpan(0x90));
+            (b[0xA2], b[0xA3], b[0xA5], b[0xA6]) = (id[0], id[1], (byte)'2', (byte)'A');
+        }
+        else if ((track, sector) == (18, 1))
+        {
+            (b[1], b[2], b[3], b[30]) = (0xFF, 0x82, 17, 1);
+            b.AsSpan(5, 16).Fill(0xA0);
+            "HELLO"u8.CopyTo(b.AsSpan(5));
+        }
+        else if ((track, sector) == (17, 0))
+        {
+            b[1] = 11;
+            "0123456789"u8.CopyTo(b.AsSpan(2));
+        }
+        return b;
+    }
+
+    [Theory]
+    [InlineData("disk.d64")]
+    [InlineData("disk.zip::in.d64")]
+    public void D64ListsItsFileAndMarksItsRecordedErrorOnTheGrid(string name)
+    {
+        byte[] d64 = [.. Enumerable.Range(1, 35).SelectMany(t => Enumerable.Range(0, Cbm1541.SectorsOn(t)).SelectMany(s => CbmSector(t, s, "AB"u8.ToArray()))), .. new byte[683]];
+        d64.AsSpan(683 * 256).Fill(1);
+        d64[683 * 256 + 22] = 5; // track 2, sector 1: error 23
+        var path = Path.Combine(folder, name.Split("::")[0]);
+        if (name.Contains("::"))
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            using (var s = zip.CreateEntry("in.d64").Open())
+                s.Write(d64);
+        else System.IO.File.WriteAllBytes(path, d64);
+
+        var a = Analyse(Path.Combine(folder, name));
+
+        var cbm = Assert.IsType<CbmVolume>(a.Volume);
+        Assert.Equal(("TEST", "HELLO"), (cbm.Name, Assert.Single(cbm.AllEntries).Name));
+        Assert.Equal("0123456789"u8.ToArray(), cbm.ReadFile(cbm.AllEntries.First()));
+        Assert.Empty(cbm.Problems);
+        Assert.Equal("06" + new string('0', 33) + new string('-', 48), Grid(a));
+        Assert.Equal(new string('-', 83), Grid(a, 1));
+    }
+
+    /// <summary>A track of a 1541 disk as GCR (track 1 unless told): each sector a header and a data block after its sync.</summary>
+    static byte[] GcrTrack(byte[] id, int number = 1, Func<int, byte[]>? sector = null)
     {
         var track = new List<byte>();
-        for (int s = 0; s < 21; s++)
+        for (int s = 0; s < Cbm1541.SectorsOn(number); s++)
         {
             track.AddRange(Enumerable.Repeat((byte)0xFF, 5));
-            track.AddRange(Gcr.Encode([0x08, (byte)(s ^ 1 ^ id[0] ^ id[1]), (byte)s, 1, id[1], id[0], 0x0F, 0x0F]));
+            track.AddRange(Gcr.Encode([0x08, (byte)(s ^ number ^ id[0] ^ id[1]), (byte)s, (byte)number, id[1], id[0], 0x0F, 0x0F]));
             track.AddRange(Enumerable.Repeat((byte)0x55, 9));
             track.AddRange(Enumerable.Repeat((byte)0xFF, 5));
-            var data = Filled(256, s);
+            var data = sector?.Invoke(s) ?? Filled(256, s);
             byte sum = 0;
             foreach (var b in data) sum ^= b;
             track.AddRange(Gcr.Encode([0x07, .. data, sum, 0, 0]));
             track.AddRange(Enumerable.Repeat((byte)0x55, 8));
         }
-        while (track.Count < Cbm1541.TrackBytes(3)) track.Add(0x55);
+        while (track.Count < Cbm1541.TrackBytes(Cbm1541.ZoneOf(number))) track.Add(0x55);
         return [.. track];
     }
 
@@ -192,6 +257,23 @@ public class ReadersTests : IDisposable
         Assert.All(image.Sectors.Take(21), s => Assert.Equal(SectorState.Good, s.State));
         Assert.Equal(Enumerable.Range(0, 21).SelectMany(s => Filled(256, s)), image.Sectors.Take(21).SelectMany(s => s.Data));
         Assert.Equal(SectorState.Missing, image.Sectors[21].State);
+    }
+
+    [Fact]
+    public void FlipDiskSideBIsReadBackwardsFromSide1ToItsListingAndGrid()
+    {
+        // Side 0 holds track 1 of side A; side 1 holds side B's tracks 16 to 18 backwards, as its head meets them.
+        byte[] id = "ZZ"u8.ToArray();
+        int[] Cells(int track) => Flux(Gcr.Cells(GcrTrack(id, track, s => CbmSector(track, s, id))), (int)(Cbm1541.CellSeconds(Cbm1541.ZoneOf(track)) * 40e6));
+        var path = File("flip.scp", Scp(0, (0, Flux(Gcr.Cells(GcrTrack(id)), 130)),
+            (1, [.. Cells(16).Reverse()]), (3, [.. Cells(17).Reverse()]), (5, [.. Cells(18).Reverse()])));
+
+        Assert.Equal(16, DiskReaders.Open(path).FlipSideStart);
+        var a = Analyse(path + DiskReaders.SideB);
+
+        Assert.Equal("HELLO", Assert.Single(a.Volume.AllEntries).Name);
+        Assert.Equal("0123456789"u8.ToArray(), a.Volume.ReadFile(a.Volume.AllEntries.First()));
+        Assert.Equal(new string('-', 15) + "000" + new string('-', 65), Grid(a));
     }
 
     // ---- PC floppies and hard disks ----
@@ -304,29 +386,42 @@ public class ReadersTests : IDisposable
         return [.. m.Cells.Take(100_000)];
     }
 
+    /// <summary>The flux of cells, each interval the ticks from one set cell to the next.</summary>
+    static int[] Flux(byte[] cells, int ticks)
+    {
+        var flux = new List<int>();
+        int run = 0;
+        foreach (var cell in cells)
+        {
+            run++;
+            if (cell == 0) continue;
+            flux.Add(run * ticks);
+            run = 0;
+        }
+        return [.. flux];
+    }
+
+    /// <summary>An SCP of one revolution a track at 40 MHz; heads 0 for both sides, 1 for side 0.</summary>
+    static byte[] Scp(int heads, params (int Track, int[] Flux)[] tracks)
+    {
+        var file = new List<byte>([.. "SCP"u8, .. new byte[0x2B0 - 3]]);
+        (file[3], file[4], file[5], file[0x0A]) = (0x19, 0x04, 1, (byte)heads);
+        foreach (var (track, flux) in tracks)
+        {
+            var at = BitConverter.GetBytes(file.Count);
+            for (int i = 0; i < 4; i++) file[0x10 + 4 * track + i] = at[i];
+            file.AddRange([.. "TRK"u8, (byte)track]);
+            foreach (var v in new[] { flux.Sum(), flux.Length, 16 }) file.AddRange(BitConverter.GetBytes(v));
+            foreach (var f in flux) file.AddRange([(byte)(f >> 8), (byte)f]);
+        }
+        return [.. file];
+    }
+
     [Fact]
     public void ScpOfAnAmigaDosTrackDecodesItsSectors()
     {
         // One revolution at 2 µs a cell, 80 ticks of the 40 MHz clock.
-        var flux = new List<byte>();
-        int run = 0;
-        foreach (var cell in AmigaTrack())
-        {
-            run++;
-            if (cell == 0) continue;
-            flux.AddRange([(byte)(run * 80 >> 8), (byte)(run * 80)]);
-            run = 0;
-        }
-        var file = new byte[0x2B0 + 16 + flux.Count];
-        "SCP"u8.CopyTo(file);
-        (file[3], file[4], file[5], file[9], file[0x0A]) = (0x19, 0x04, 1, 0, 1);
-        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(0x10), 0x2B0);
-        "TRK"u8.CopyTo(file.AsSpan(0x2B0));
-        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(0x2B4), 100_000 * 80);
-        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(0x2B8), (uint)flux.Count / 2);
-        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(0x2BC), 16);
-        flux.CopyTo(file, 0x2C0);
-
+        var file = Scp(1, (0, Flux(AmigaTrack(), 80)));
         var image = DiskReaders.Open(File("amiga.scp", file));
 
         Assert.Equal("SCP", image.Format);
@@ -441,4 +536,5 @@ public class ReadersTests : IDisposable
         Encoding.Latin1.GetBytes(start).CopyTo(file, 0);
         Assert.Throws<DiskFormatException>(() => DiskReaders.Open(File(name, file)));
     }
+
 }
