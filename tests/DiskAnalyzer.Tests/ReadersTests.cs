@@ -108,6 +108,20 @@ public class ReadersTests : IDisposable
         Assert.Contains(cut.Notes, n => n.StartsWith("the file ends inside cylinder 0's data"));
     }
 
+    [Fact]
+    public void DmsFromDmsWriterListsItsFileAndCylindersLeftOutAreNotInTheGrid()
+    {
+        var adf = new byte[901120];
+        AmigaDos(adf, 0, 1760, "hello world"u8.ToArray());
+        var written = Analyse(File("written.dms", DmsWriter.Export(File("source.adf", adf)).File));
+        Assert.Equal("Hello", Assert.Single(written.Volume.AllEntries).Name);
+        Assert.Equal("hello world"u8.ToArray(), written.Volume.ReadFile(written.Volume.AllEntries.First()));
+        Assert.Equal(new string('0', 80) + "---", Grid(written));
+
+        var some = Analyse(File("some.dms", Dms((0, 0, Cylinder(0)), (2, 1, Cylinder(2)))));
+        Assert.Equal("0-0" + new string('-', 80), Grid(some, 1));
+    }
+
     DiskImage DiskImageOf(string name, byte[] bytes) => DiskReaders.Open(File(name, bytes));
 
     /// <summary>The disk opened and analysed as the program does, with no virus sources or DATs set up.</summary>
@@ -305,6 +319,33 @@ public class ReadersTests : IDisposable
         Assert.False(SectorImage.IsFloppyImg(Path.Combine(folder, "missing.img")));
     }
 
+    [Theory]
+    [InlineData("disk.img")]
+    [InlineData("disk.st")]
+    public void FatFloppyListsItsFileAndRecoversADeletedOneFromFreeClusters(string name)
+    {
+        var img = Fat720K();
+        foreach (var copy in new[] { 512, 4 * 512 }) new byte[] { 0xF9, 0xFF, 0xFF, 0xFF, 0x0F }.CopyTo(img, copy);
+        // In the root: HELLO.TXT in cluster 2 (sector 14), and a deleted OLD.TXT whose cluster 3 the FAT has freed.
+        foreach (var (entry, cluster, text) in new[] { ("HELLO   TXT", 2, "0123456789"), ("\u00E5LD     TXT", 3, "gone!") })
+        {
+            int at = 7 * 512 + 32 * (cluster - 2);
+            Encoding.Latin1.GetBytes(entry).CopyTo(img, at);
+            (img[at + 11], img[at + 26], img[at + 28]) = (0x20, (byte)cluster, (byte)text.Length);
+            Encoding.ASCII.GetBytes(text).CopyTo(img, (14 + 2 * (cluster - 2)) * 512);
+        }
+
+        var a = Analyse(File(name, img));
+
+        var fat = Assert.IsType<DiskAnalyzer.Fat.FatVolume>(a.Volume);
+        Assert.Equal("HELLO.TXT", Assert.Single(fat.AllEntries).Name);
+        Assert.Equal("0123456789"u8.ToArray(), fat.ReadFile(fat.AllEntries.First()));
+        var deleted = Assert.Single(fat.DeletedFiles);
+        Assert.Equal(("?LD.TXT", "gone!"), (deleted.Name, Encoding.ASCII.GetString(fat.ReadFile(deleted))));
+        Assert.Equal(new string('0', 80) + "---", Grid(a));
+        Assert.Equal(new string('0', 80) + "---", Grid(a, 1));
+    }
+
     static void Block(byte[] disk, int block, string id, Action<Span<byte>> fill)
     {
         var b = disk.AsSpan(block * 512, 512);
@@ -316,10 +357,10 @@ public class ReadersTests : IDisposable
         BinaryPrimitives.WriteInt32BigEndian(b[8..], -sum);
     }
 
-    [Fact]
-    public void HdfWithAnRdbOpensItsPartitionByName()
+    /// <summary>A disk of the given blocks with an RDB and one partition, DH0, from cylinder 2 (block 64) to the one given.</summary>
+    static byte[] Rdb(int blocks, int highCylinder)
     {
-        var disk = new byte[128 * 512];
+        var disk = new byte[blocks * 512];
         Block(disk, 0, "RDSK", b =>
         {
             BinaryPrimitives.WriteInt32BigEndian(b[16..], 512);
@@ -332,9 +373,16 @@ public class ReadersTests : IDisposable
             BinaryPrimitives.WriteInt32BigEndian(b[16..], -1);
             b[36] = 3;
             "DH0"u8.CopyTo(b[37..]);
-            int[] env = [16, 128, 0, 1, 1, 32, 2, 0, 0, 2, 3, 0, 0, 0, 0, 0, 0x444F5301];
+            int[] env = [16, 128, 0, 1, 1, 32, 2, 0, 0, 2, highCylinder, 0, 0, 0, 0, 0, 0x444F5301];
             for (int i = 0; i < env.Length; i++) BinaryPrimitives.WriteInt32BigEndian(b[(128 + 4 * i)..], env[i]);
         });
+        return disk;
+    }
+
+    [Fact]
+    public void HdfWithAnRdbOpensItsPartitionByName()
+    {
+        var disk = Rdb(128, 3);
         var start = Filled(512, 7);
         start.CopyTo(disk, 64 * 512);
         var path = File("disk.hdf", disk);
@@ -346,6 +394,58 @@ public class ReadersTests : IDisposable
         Assert.Equal(64, image.Sectors.Count);
         Assert.Equal(start, image.Sectors[0].Data);
         Assert.Contains(image.Facts, f => f.Value.Contains("DH0 · DOS\\1"));
+    }
+
+    /// <summary>An FFS volume written into the blocks given: its boot block, root, bitmap and one file, "Hello".</summary>
+    static void AmigaDos(byte[] disk, int first, int blocks, byte[] content)
+    {
+        Span<byte> B(int n) => disk.AsSpan((first + n) * 512, 512);
+        void L(int n, int at, uint v) => BinaryPrimitives.WriteUInt32BigEndian(B(n)[at..], v);
+        void Sum(int n, int at)
+        {
+            uint sum = 0;
+            for (int i = 0; i < 512; i += 4) sum += BinaryPrimitives.ReadUInt32BigEndian(B(n)[i..]);
+            L(n, at, 0u - sum);
+        }
+        "DOS\u0001"u8.CopyTo(B(0));
+        int root = (blocks + 1) / 2, file = root + 2, hash = 5;
+        foreach (var c in "HELLO") hash = (hash * 13 + c) & 0x7FF;
+        // The root: hash table, bitmap valid, its bitmap block, the name; then the file's header and its one block.
+        foreach (var (at, v) in new[] { (0, 2u), (12, 72u), (24 + hash % 72 * 4, (uint)file), (312, ~0u), (316, (uint)root + 1), (508, 1u) }) L(root, at, v);
+        "\u0004Work"u8.CopyTo(B(root)[432..]);
+        Sum(root, 20);
+        foreach (var (at, v) in new[] { (0, 2u), (4, (uint)file), (8, 1u), (16, (uint)file + 1), (308, (uint)file + 1), (324, (uint)content.Length), (500, (uint)root), (508, unchecked((uint)-3)) }) L(file, at, v);
+        "\u0005Hello"u8.CopyTo(B(file)[432..]);
+        Sum(file, 20);
+        content.CopyTo(B(file + 1));
+        for (int n = 2; n < blocks; n++)
+            if (n < root || n > file + 1) B(root + 1)[4 + (n - 2) / 32 * 4 + 3 - (n - 2) % 32 / 8] |= (byte)(1 << (n - 2) % 8);
+        Sum(root + 1, 0);
+    }
+
+    [Theory]
+    [InlineData("disk.hdf::DH0")]
+    [InlineData("plain.hdz")]
+    public void HardDiskPartitionListsItsAmigaDosFileOnABlankGrid(string name)
+    {
+        byte[] disk;
+        if (name.EndsWith("::DH0")) AmigaDos(disk = Rdb(300, 8), 64, 224, "hello world"u8.ToArray());
+        else
+        {
+            AmigaDos(disk = new byte[200 * 512], 0, 200, "hello world"u8.ToArray());
+            using var packed = new MemoryStream();
+            using (var gzip = new GZipStream(packed, CompressionLevel.Fastest)) gzip.Write(disk);
+            disk = packed.ToArray();
+        }
+        File(name.Split("::")[0], disk);
+
+        var a = Analyse(Path.Combine(folder, name));
+
+        var amiga = Assert.IsType<DiskAnalyzer.Amiga.FileSystem.AmigaVolume>(a.Volume);
+        Assert.Equal(("Work", "Hello"), (amiga.Name, Assert.Single(amiga.AllEntries).Name));
+        Assert.Equal("hello world"u8.ToArray(), amiga.ReadFile(amiga.AllEntries.First()));
+        Assert.Empty(amiga.Problems);
+        Assert.Equal(new string(' ', 83), Grid(a) + Grid(a, 1)[83..]);
     }
 
     // ---- Flux ----
