@@ -338,8 +338,9 @@ public sealed class DiskAnalysis
 		// sector marks its own track; a virus outranks every read error.
 		if (bootVirus && cyl == 0 && head == 0 || blocks.Any(SectorViruses.ContainsKey))
 			return new TrackMark('V', TrackState.Virus, "Virus");
-		// A track the image leaves out, as a DMS archive of some cylinders does, holds nothing to judge.
+		// A DMS archive keeps no reads, but does leave cylinders out and check what it unpacks.
 		if (blocks.All(b => Disk.Sectors[b].State == SectorState.NotInImage)) return new TrackMark('-', TrackState.NotInImage, "Not in the image");
+		if (!Disk.HasReadResults && blocks.Any(b => Disk.Sectors[b].State == SectorState.DataChecksum)) return new TrackMark('6', TrackState.Error, "Data checksum");
 
 		if (Disk.HasReadResults)
 		{

@@ -109,7 +109,7 @@ public class ReadersTests : IDisposable
     }
 
     [Fact]
-    public void DmsFromDmsWriterListsItsFileAndCylindersLeftOutAreNotInTheGrid()
+    public void DmsFromDmsWriterListsItsFileAndTheGridShowsCylindersLeftOutOrBad()
     {
         var adf = new byte[901120];
         AmigaDos(adf, 0, 1760, "hello world"u8.ToArray());
@@ -118,8 +118,9 @@ public class ReadersTests : IDisposable
         Assert.Equal("hello world"u8.ToArray(), written.Volume.ReadFile(written.Volume.AllEntries.First()));
         Assert.Equal(new string('0', 80) + "---", Grid(written));
 
-        var some = Analyse(File("some.dms", Dms((0, 0, Cylinder(0)), (2, 1, Cylinder(2)))));
-        Assert.Equal("0-0" + new string('-', 80), Grid(some, 1));
+        var some = Dms((0, 0, Cylinder(0)), (2, 0, Cylinder(2)));
+        some[^5] ^= 0xFF; // cylinder 2 unpacks to a wrong CRC
+        Assert.Equal("0-6" + new string('-', 80), Grid(Analyse(File("some.dms", some)), 1));
     }
 
     DiskImage DiskImageOf(string name, byte[] bytes) => DiskReaders.Open(File(name, bytes));
@@ -321,6 +322,7 @@ public class ReadersTests : IDisposable
 
     [Theory]
     [InlineData("disk.img")]
+    [InlineData("disk.ima")]
     [InlineData("disk.st")]
     public void FatFloppyListsItsFileAndRecoversADeletedOneFromFreeClusters(string name)
     {
@@ -636,5 +638,4 @@ public class ReadersTests : IDisposable
         Encoding.Latin1.GetBytes(start).CopyTo(file, 0);
         Assert.Throws<DiskFormatException>(() => DiskReaders.Open(File(name, file)));
     }
-
 }
