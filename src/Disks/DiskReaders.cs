@@ -54,7 +54,9 @@ public static class DiskReaders
             var buffer = new byte[(int)Math.Min(stream.Length, 256 * 1024)];
             stream.ReadExactly(buffer);
 
-            var disk = HardDisk.Read(path, buffer, null);
+            // A gzipped .hdz is read whole, as Open reads it, since its head is packed.
+            var disk = Path.GetExtension(path).Equals(".hdz", StringComparison.OrdinalIgnoreCase)
+                ? ReadHardDisk(path) : HardDisk.Read(path, buffer, null);
             if (!disk.HasRdb) return [path];
 
             var entries = new List<string>();
@@ -63,7 +65,7 @@ public static class DiskReaders
             entries.AddRange(disk.Partitions.Select(p => path + ArchiveSeparator + p.Name));
             return entries;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or DiskFormatException)
         {
             // An empty list makes FirstImage fall back to the path itself.
             return [];  // offered as one disk, and the reader says why it cannot be opened

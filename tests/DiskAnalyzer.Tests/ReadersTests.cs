@@ -426,28 +426,30 @@ public class ReadersTests : IDisposable
     }
 
     [Theory]
-    [InlineData("disk.hdf::DH0")]
-    [InlineData("plain.hdz")]
-    public void HardDiskPartitionListsItsAmigaDosFileOnABlankGrid(string name)
+    [InlineData("disk.hdf", "::DH0")]
+    [InlineData("disk.hdz", "::DH0")]
+    [InlineData("plain.hdz", "")]
+    public void HardDiskListsItsPartitionWhoseAmigaDosFileOpensOnABlankGrid(string name, string partition)
     {
         byte[] disk;
-        if (name.EndsWith("::DH0")) AmigaDos(disk = Rdb(300, 8), 64, 224, "hello world"u8.ToArray());
-        else
+        if (partition != "") AmigaDos(disk = Rdb(300, 8), 64, 224, "hello world"u8.ToArray());
+        else AmigaDos(disk = new byte[200 * 512], 0, 200, "hello world"u8.ToArray());
+        if (name.EndsWith(".hdz"))
         {
-            AmigaDos(disk = new byte[200 * 512], 0, 200, "hello world"u8.ToArray());
             using var packed = new MemoryStream();
             using (var gzip = new GZipStream(packed, CompressionLevel.Fastest)) gzip.Write(disk);
             disk = packed.ToArray();
         }
-        File(name.Split("::")[0], disk);
+        var path = File(name, disk);
 
-        var a = Analyse(Path.Combine(folder, name));
+        Assert.Equal([path + partition], DiskReaders.PartitionEntries(path));
+        var a = Analyse(path + partition);
 
         var amiga = Assert.IsType<DiskAnalyzer.Amiga.FileSystem.AmigaVolume>(a.Volume);
         Assert.Equal(("Work", "Hello"), (amiga.Name, Assert.Single(amiga.AllEntries).Name));
         Assert.Equal("hello world"u8.ToArray(), amiga.ReadFile(amiga.AllEntries.First()));
         Assert.Empty(amiga.Problems);
-        Assert.Equal(new string(' ', 83), Grid(a) + Grid(a, 1)[83..]);
+        Assert.Equal(new string(' ', 166), Grid(a) + Grid(a, 1));
     }
 
     // ---- Flux ----
