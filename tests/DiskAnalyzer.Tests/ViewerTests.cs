@@ -1,6 +1,10 @@
 using System.Buffers.Binary;
 using System.Text;
 using DiskAnalyzer.Amiga.Formats;
+using DiskAnalyzer.Analysis;
+using DiskAnalyzer.Disks;
+using DiskAnalyzer.Disks.Cbm;
+using DiskAnalyzer.KnownDumps;
 using DiskAnalyzer.Amiga.Hunks;
 using DiskAnalyzer.Emulation.M68k;
 using Xunit;
@@ -213,5 +217,60 @@ public class ViewerTests
 	public void LoadFileBrokenFileThrows( byte[] file )
 	{
 		Assert.Throws<HunkFormatException>( () => HunkFile.Parse( file ) );
+	}
+}
+
+public sealed class CbmFieldsTests : IDisposable
+{
+	readonly string folder = Directory.CreateTempSubdirectory( "viewers" ).FullName;
+
+	public void Dispose() => Directory.Delete( folder, true );
+
+	[Fact]
+	public void D64BamAndDirectorySectorFields()
+	{
+		// A D64: the BAM at track 18 sector 0 (block 357, offset 0x16500), the directory at 18/1
+		// with a file, a scratched entry and six unused.
+		var d64 = new byte[ 174848 ];
+		var bam = d64.AsSpan( 0x16500, 256 );
+		bam[ 0 ] = 18;
+		bam[ 1 ] = 1;
+		bam[ 2 ] = 0x41;
+
+		for( int t = 1; t <= 35; t++ )
+		{
+			int sectors = t <= 17 ? 21 : t <= 24 ? 19 : t <= 30 ? 18 : 17;
+			int free = t == 18 ? sectors - 2 : sectors;
+			bam[ 4 * t ] = ( byte )free;
+
+			for( int s = t == 18 ? 2 : 0; s < sectors; s++ )
+			{
+				bam[ 4 * t + 1 + s / 8 ] |= ( byte )( 1 << s % 8 );
+			}
+		}
+
+		bam.Slice( 0x90, 27 ).Fill( 0xA0 );
+		Encoding.ASCII.GetBytes( "TEST DISK" ).CopyTo( bam.Slice( 0x90 ) );
+		Encoding.ASCII.GetBytes( "AB" ).CopyTo( bam.Slice( 0xA2 ) );
+		Encoding.ASCII.GetBytes( "2A" ).CopyTo( bam.Slice( 0xA5 ) );
+		var directory = d64.AsSpan( 0x16600, 256 );
+		directory[ 1 ] = 0xFF;
+		directory[ 2 ] = 0x82;
+		directory[ 3 ] = 17;
+		Encoding.ASCII.GetBytes( "HELLO" ).CopyTo( directory.Slice( 5 ) );
+		directory[ 32 + 5 ] = ( byte )'X';
+		string path = Path.Combine( folder, "disk.d64" );
+		File.WriteAllBytes( path, d64 );
+
+		var analysis = DiskAnalysis.Run( DiskReaders.Open( path ), new VirusChecker( "", "" ), new DatLibrary( folder ), null!, CancellationToken.None );
+
+		List<(string, string)> Fields( int block )
+			=> BlockDescriptions.Fields( analysis, block ).Skip( 2 ).Select( f => (f.Label, f.Value) ).ToList();
+
+		string Screen( string s ) => Petscii.ToScreen( Encoding.ASCII.GetBytes( s ), true );
+
+		Assert.Equal( [("Disk name", Screen( "TEST DISK" )), ("ID", $"\"{Petscii.ToScreen( "AB"u8, false )}\" (41 42)"),
+			("DOS type", "2A, version 41"), ("Directory", "18/1"), ("Blocks free", "664")], Fields( 357 ) );
+		Assert.Equal( [("Files", "1"), ("Scratched", "1"), ("Unused", "6"), ("Link", "last sector: 254 bytes used")], Fields( 358 ) );
 	}
 }
