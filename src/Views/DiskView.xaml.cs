@@ -99,7 +99,7 @@ public partial class DiskView : UserControl
         // cylinders count from 0, hence the minus one.
         var first = a.Disk.IsCommodore
             ? Enumerable.Range(0, a.Disk.Geometry.Cylinders).Select(c => (c, 0))
-                .FirstOrDefault(t => a.Marks[t.c, 0].State is not (TrackState.NotInImage or TrackState.NotRecorded),
+                .FirstOrDefault(t => a.Marks[t.Item1, 0].State is not (TrackState.NotInImage or TrackState.NotRecorded),
                                 (CbmDrives.DirectoryTrack(a.Disk.Commodore) - 1, 0))
             : Enumerable.Range(0, Math.Min(a.Disk.Geometry.Cylinders, 83))
                 .SelectMany(c => new[] { (c, 0), (c, 1) })
