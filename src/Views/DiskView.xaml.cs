@@ -219,9 +219,9 @@ public partial class DiskView : UserControl
         ? symbol switch
         {
             '-' or '0' => true,
-            'E' => d.Sectors.Any(s => s.ErrorCode != null),
+            'E' => d.Sectors.Any(s => s.DosError != null),
             'S' or 'U' => d.Tracks.Count > 0,
-            _ => d.Tracks.Count > 0 || d.Sectors.Any(s => s.ErrorCode != null)
+            _ => d.Tracks.Count > 0 || d.Sectors.Any(s => s.DosError != null)
         }
         : true;
 
