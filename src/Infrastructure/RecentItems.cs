@@ -30,6 +30,11 @@ public static class RecentItems
 
     internal static void Add(string file, string path)
     {
+        // A disk inside an archive or a hard-disk file ("set.zip::d1.adf", "game.d64::side B") is
+        // recorded as its container, the file that can be opened again.
+        var cut = path.IndexOf("::", StringComparison.Ordinal);
+        if (cut > 0)
+            path = path[..cut];
         // Windows paths ignore case, so another spelling of the same path is not kept twice.
         var items = Load(file).Where(p => !string.Equals(p, path, StringComparison.OrdinalIgnoreCase))
                               .Prepend(path).Take(Limit);

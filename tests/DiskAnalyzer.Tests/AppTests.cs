@@ -50,6 +50,8 @@ public sealed class AppTests : IDisposable
         RecentItems.Add(file, @"C:\b");
         RecentItems.Add(file, @"c:\A.ADF");
         Assert.Equal([@"c:\A.ADF", @"C:\b"], RecentItems.Load(file));
+        RecentItems.Add(file, @"C:\set.zip::d1.adf");
+        Assert.Equal(@"C:\set.zip", RecentItems.Load(file)[0]);
 
         for (var i = 0; i < RecentItems.Limit; i++)
             RecentItems.Add(file, $@"C:\{i}.adf");
