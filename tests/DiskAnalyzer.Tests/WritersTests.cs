@@ -1,0 +1,265 @@
+using System.Buffers.Binary;
+using DiskAnalyzer.Amiga.FileSystem;
+using DiskAnalyzer.Disks;
+using DiskAnalyzer.Fat;
+using DiskAnalyzer.Volumes;
+
+namespace DiskAnalyzer.Tests;
+
+public class WritersTests : IDisposable
+{
+    readonly string folder = Directory.CreateTempSubdirectory("writers").FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    string Save(string name, byte[] bytes)
+    {
+        var path = Path.Combine(folder, name);
+        File.WriteAllBytes(path, bytes);
+        return path;
+    }
+
+    static byte[] Filled(int length, int seed)
+    {
+        var bytes = new byte[length];
+        new Random(seed).NextBytes(bytes);
+        return bytes;
+    }
+
+    static void Sum(Span<byte> block, int at)
+    {
+        uint sum = 0;
+        for (int i = 0; i < 512; i += 4) sum += BinaryPrimitives.ReadUInt32BigEndian(block[i..]);
+        BinaryPrimitives.WriteUInt32BigEndian(block[at..], 0u - sum);
+    }
+
+    /// <summary>An empty OFS disk: boot block, root at 880, bitmap at 881 with every other block free.</summary>
+    static byte[] BlankAdf()
+    {
+        var adf = new byte[1760 * 512];
+        "DOS\0"u8.CopyTo(adf);
+        var root = adf.AsSpan(880 * 512, 512);
+        BinaryPrimitives.WriteUInt32BigEndian(root, 2);
+        BinaryPrimitives.WriteUInt32BigEndian(root[12..], 72);
+        BinaryPrimitives.WriteUInt32BigEndian(root[312..], 0xFFFFFFFF);
+        BinaryPrimitives.WriteUInt32BigEndian(root[316..], 881);
+        BinaryPrimitives.WriteUInt32BigEndian(root[508..], 1);
+        root[432] = 5;
+        "Blank"u8.CopyTo(root[433..]);
+        Sum(root, 20);
+        var map = adf.AsSpan(881 * 512, 512);
+        for (int b = 2; b < 1760; b++)
+            if (b is not (880 or 881)) map[4 + (b - 2) / 32 * 4 + 3 - (b - 2) % 32 / 8] |= (byte)(1 << (b - 2) % 8);
+        Sum(map, 0);
+        return adf;
+    }
+
+    /// <summary>An empty 720K FAT12 disk: boot sector, two FATs of 3 sectors, 112 root entries.</summary>
+    static byte[] BlankIma()
+    {
+        var img = new byte[1440 * 512];
+        byte[] boot = [0xEB, 0x3C, 0x90, .. "MSDOS5.0"u8, 0x00, 0x02, 2, 1, 0, 2, 112, 0, 0xA0, 0x05, 0xF9, 3, 0, 9, 0, 2, 0];
+        boot.CopyTo(img, 0);
+        (img[510], img[511]) = (0x55, 0xAA);
+        foreach (int fat in new[] { 512, 4 * 512 }) (img[fat], img[fat + 1], img[fat + 2]) = (0xF9, 0xFF, 0xFF);
+        return img;
+    }
+
+    /// <summary>A D64 of 35 tracks, its BAM sector giving disk ID "AB".</summary>
+    static byte[] D64()
+    {
+        var d64 = Filled(683 * 256, 64);
+        (d64[357 * 256 + 0xA2], d64[357 * 256 + 0xA3]) = ((byte)'A', (byte)'B');
+        return d64;
+    }
+
+    /// <summary>The raw cells of the first tracks of an extended ADF as flux: an SCP of two
+    /// revolutions a track at 80 ticks of 40 MHz a cell.</summary>
+    byte[] Scp(int tracks)
+    {
+        var ext = DiskExport.Export(Save("scp-source.adf", Amiga()), ExportFormat.ExtendedAdf).File;
+        var file = new MemoryStream();
+        file.Write(new byte[0x10 + 168 * 4]);
+        int at = 12 + 160 * 12;
+        var table = new byte[168 * 4];
+        for (int t = 0; t < 160; t++)
+        {
+            int length = (int)BinaryPrimitives.ReadUInt32BigEndian(ext.AsSpan(12 + t * 12 + 4));
+            int cells = (int)BinaryPrimitives.ReadUInt32BigEndian(ext.AsSpan(12 + t * 12 + 8));
+            if (t < tracks)
+            {
+                var flux = new List<byte>();
+                int run = 0, first = 0;
+                for (int i = 0; i < 2 * cells; i++)
+                {
+                    if (i == cells) first = flux.Count / 2;
+                    run++;
+                    if ((ext[at + i % cells / 8] >> 7 - i % cells % 8 & 1) == 0) continue;
+                    flux.AddRange([(byte)(run * 80 >> 8), (byte)(run * 80)]);
+                    run = 0;
+                }
+                BinaryPrimitives.WriteUInt32LittleEndian(table.AsSpan(t * 4), (uint)file.Length);
+                var head = new byte[28];
+                "TRK"u8.CopyTo(head);
+                head[3] = (byte)t;
+                for (int r = 0; r < 2; r++)
+                {
+                    BinaryPrimitives.WriteUInt32LittleEndian(head.AsSpan(4 + r * 12), (uint)cells * 80);
+                    BinaryPrimitives.WriteUInt32LittleEndian(head.AsSpan(8 + r * 12), (uint)(r == 0 ? first : flux.Count / 2 - first));
+                    BinaryPrimitives.WriteUInt32LittleEndian(head.AsSpan(12 + r * 12), (uint)(28 + r * first * 2));
+                }
+                file.Write(head);
+                file.Write(flux.ToArray());
+            }
+            at += length;
+        }
+        var bytes = file.ToArray();
+        "SCP"u8.CopyTo(bytes);
+        (bytes[3], bytes[4], bytes[5], bytes[7]) = (0x22, 0x04, 2, (byte)(tracks - 1));
+        table.CopyTo(bytes, 0x10);
+        return bytes;
+    }
+
+    static byte[] Amiga()
+    {
+        var adf = Filled(1760 * 512, 1);
+        "DOS\0"u8.CopyTo(adf);
+        return adf;
+    }
+
+    string Source(string name) => name switch
+    {
+        "amiga.adf" => Save(name, Amiga()),
+        "pc.ima" => Save(name, BlankIma()),
+        "c64.d64" => Save(name, D64()),
+        "amiga.scp" => Save(name, Scp(4)),
+        _ => KryoFluxFolder(),
+    };
+
+    string KryoFluxFolder()
+    {
+        var dump = Path.Combine(folder, "dump");
+        Directory.CreateDirectory(dump);
+        foreach (var file in DiskExport.Export(Save("flux.scp", Scp(2)), ExportFormat.KryoFlux).Files)
+            File.WriteAllBytes(Path.Combine(dump, file.Name), file.Bytes);
+        return dump;
+    }
+
+    [Theory]
+    [InlineData("amiga.adf", ExportFormat.Adf)]
+    [InlineData("amiga.adf", ExportFormat.Adz)]
+    [InlineData("amiga.adf", ExportFormat.ExtendedAdf)]
+    [InlineData("amiga.adf", ExportFormat.Ipf)]
+    [InlineData("amiga.adf", ExportFormat.Dms)]
+    [InlineData("pc.ima", ExportFormat.Img)]
+    [InlineData("pc.ima", ExportFormat.Ima)]
+    [InlineData("pc.ima", ExportFormat.St)]
+    [InlineData("amiga.scp", ExportFormat.KryoFlux)]
+    [InlineData("amiga.scp", ExportFormat.Ipf)]
+    [InlineData("amiga.scp", ExportFormat.ExtendedAdf)]
+    [InlineData("kryoflux", ExportFormat.Scp)]
+    [InlineData("c64.d64", ExportFormat.D64)]
+    [InlineData("c64.d64", ExportFormat.G64)]
+    [InlineData("c64.d64", ExportFormat.Nib)]
+    [InlineData("c64.d64", ExportFormat.Nbz)]
+    public void EachFormatExportsAndReadsBackTheSameBlocks(string source, ExportFormat format)
+    {
+        var path = Source(source);
+        var disk = DiskReaders.Open(path);
+        Assert.Contains(format, DiskExport.Available(disk));
+
+        var result = DiskExport.Export(path, format);
+
+        Assert.True(result.Verified, string.Join("\n", result.Lines));
+        DiskImage back;
+        if (format == ExportFormat.KryoFlux)
+        {
+            var dump = Directory.CreateDirectory(Path.Combine(folder, "back")).FullName;
+            foreach (var file in result.Files) File.WriteAllBytes(Path.Combine(dump, file.Name), file.Bytes);
+            back = DiskReaders.Open(dump);
+        }
+        else back = DiskReaders.Open(Save("back" + DiskExport.Extension(format), result.File));
+        var read = disk.Sectors.Where(s => s.State is SectorState.Good or SectorState.Unchecked).ToList();
+        Assert.NotEmpty(read);
+        Assert.All(read, s => Assert.Equal(s.Data, back.Sectors[s.Block].Data));
+    }
+
+    [Fact]
+    public void CommodoreDisksExportOnlyFromA1541AndFlaggedSectorsKeepTheirError()
+    {
+        var d64 = D64();
+        var withErrors = new byte[d64.Length + 683];
+        d64.CopyTo(withErrors, 0);
+        withErrors.AsSpan(d64.Length).Fill(1);
+        withErrors[d64.Length + 5] = 5;    // 23: data checksum wrong
+        var path = Save("errors.d64", withErrors);
+
+        var g64 = DiskReaders.OpenBytes("back.g64", DiskExport.Export(path, ExportFormat.G64).File);
+
+        Assert.Equal(SectorState.DataChecksum, g64.Sectors[5].State);
+        Assert.Equal(23, g64.Sectors[5].DosError);
+        Assert.Empty(DiskExport.Available(DiskReaders.Open(Save("disk.d81", new byte[3200 * 256]))));
+    }
+
+    static (DiskImage Disk, DiskVolume Volume) Open(string name, byte[] bytes)
+    {
+        var disk = DiskReaders.OpenBytes(name, bytes);
+        return (disk, name.EndsWith(".adf") ? AmigaVolume.Analyse(disk) : FatVolume.Analyse(disk));
+    }
+
+    // As the File Manager picks the writer: FAT or AmigaDOS by the volume.
+    static byte[] Add((DiskImage Disk, DiskVolume Volume) d, DiskEntry into, params AddItem[] items) => d.Volume is FatVolume fat
+        ? FatWriter.AddFiles(d.Disk, fat, into, items) : AmigaDosWriter.AddFiles(d.Disk, (AmigaVolume)d.Volume, into, items);
+
+    static AddItem Item(string name, byte[]? data) =>
+        new() { Name = name, Date = new DateTime(2024, 5, 6, 7, 8, 10), Data = data, Children = data == null ? new List<AddItem>() : null };
+
+    [Theory]
+    [InlineData("blank.adf")]
+    [InlineData("blank.ima")]
+    public void AddRenameAndDeleteReadBackThroughTheVolume(string name)
+    {
+        var blank = Open(name, name.EndsWith(".adf") ? BlankAdf() : BlankIma());
+        int free = blank.Volume.FreeBlocks;
+        var data = Filled(70_000, 2);
+
+        var added = Open(name, Add(blank, blank.Volume.Root, Item("Letter.txt", data), Item("Docs", null)));
+        var docs = added.Volume.Root.Children.Single(c => c.Name == "Docs");
+        added = Open(name, Add(added, docs, Item("Inner.bin", [1, 2, 3])));
+
+        var letter = added.Volume.Root.Children.Single(c => c.Name == "Letter.txt");
+        Assert.Equal(data, added.Volume.ReadFile(letter));
+        Assert.Equal(new byte[] { 1, 2, 3 }, added.Volume.ReadFile(added.Volume.Root.Children.Single(c => c.Name == "Docs").Children.Single()));
+        Assert.Empty(added.Volume.Problems);
+
+        var renamed = Open(name, added.Volume is FatVolume fat
+            ? FatWriter.Rename(added.Disk, fat, letter, "Note.txt")
+            : AmigaDosWriter.Rename(added.Disk, (AmigaVolume)added.Volume, letter, "Note.txt"));
+        var note = renamed.Volume.Root.Children.Single(c => c.Name == "Note.txt");
+        Assert.DoesNotContain(renamed.Volume.Root.Children, c => c.Name == "Letter.txt");
+        Assert.Equal(data, renamed.Volume.ReadFile(note));
+
+        var gone = renamed.Volume.Root.Children.Where(c => c.Name is "Note.txt" or "Docs").ToList();
+        var deleted = Open(name, renamed.Volume is FatVolume fat2
+            ? FatWriter.Delete(renamed.Disk, fat2, gone)
+            : AmigaDosWriter.Delete(renamed.Disk, (AmigaVolume)renamed.Volume, gone));
+        Assert.Empty(deleted.Volume.Root.Children);
+        Assert.Equal(free, deleted.Volume.FreeBlocks);
+        Assert.Empty(deleted.Volume.Problems);
+    }
+
+    [Theory]
+    [InlineData("blank.adf", 1_000_000, "The disk is full.")]
+    [InlineData("blank.ima", 1_000_000, "The disk is full.")]
+    [InlineData("blank.adf", 10, "\"Same\" is already in that directory.")]
+    [InlineData("blank.ima", 10, "\"Same\" is already in")]
+    public void WritersRefuseAFullDiskAndATakenName(string name, int size, string message)
+    {
+        var blank = Open(name, name.EndsWith(".adf") ? BlankAdf() : BlankIma());
+        var once = Open(name, Add(blank, blank.Volume.Root, Item("Same", [1])));
+
+        var e = Assert.Throws<WriterException>(() => Add(once, once.Volume.Root, Item(size > 10 ? "Big" : "Same", new byte[size])));
+
+        Assert.StartsWith(message, e.Message);
+    }
+}
