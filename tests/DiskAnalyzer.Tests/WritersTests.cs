@@ -73,51 +73,75 @@ public class WritersTests : IDisposable
         return d64;
     }
 
-    /// <summary>The raw cells of the first tracks of an extended ADF as flux: an SCP of two
-    /// revolutions a track at 80 ticks of 40 MHz a cell.</summary>
-    byte[] Scp(int tracks)
+    /// <summary>How far round from the extended ADF's track start the flux's index falls, in cells.</summary>
+    const int Shift = 3000;
+
+    /// <summary>An SCP of two revolutions a track: each track's cells (packed, high bit first) as
+    /// flux at the given ticks of 40 MHz a cell, its index <see cref="Shift"/> cells in.</summary>
+    static byte[] ScpOf(IEnumerable<(int Track, byte[] Packed, int Cells)> tracks, int ticks)
     {
-        var ext = DiskExport.Export(Save("scp-source.adf", Amiga()), ExportFormat.ExtendedAdf).File;
         var file = new MemoryStream();
         file.Write(new byte[0x10 + 168 * 4]);
-        int at = 12 + 160 * 12;
         var table = new byte[168 * 4];
-        for (int t = 0; t < 160; t++)
+        int last = 0;
+        foreach (var (t, packed, cells) in tracks)
         {
-            int length = (int)BinaryPrimitives.ReadUInt32BigEndian(ext.AsSpan(12 + t * 12 + 4));
-            int cells = (int)BinaryPrimitives.ReadUInt32BigEndian(ext.AsSpan(12 + t * 12 + 8));
-            if (t < tracks)
+            var flux = new List<byte>();
+            int run = 0, first = 0;
+            for (int i = 0; i < 2 * cells; i++)
             {
-                var flux = new List<byte>();
-                int run = 0, first = 0;
-                for (int i = 0; i < 2 * cells; i++)
-                {
-                    if (i == cells) first = flux.Count / 2;
-                    run++;
-                    if ((ext[at + i % cells / 8] >> 7 - i % cells % 8 & 1) == 0) continue;
-                    flux.AddRange([(byte)(run * 80 >> 8), (byte)(run * 80)]);
-                    run = 0;
-                }
-                BinaryPrimitives.WriteUInt32LittleEndian(table.AsSpan(t * 4), (uint)file.Length);
-                var head = new byte[28];
-                "TRK"u8.CopyTo(head);
-                head[3] = (byte)t;
-                for (int r = 0; r < 2; r++)
-                {
-                    BinaryPrimitives.WriteUInt32LittleEndian(head.AsSpan(4 + r * 12), (uint)cells * 80);
-                    BinaryPrimitives.WriteUInt32LittleEndian(head.AsSpan(8 + r * 12), (uint)(r == 0 ? first : flux.Count / 2 - first));
-                    BinaryPrimitives.WriteUInt32LittleEndian(head.AsSpan(12 + r * 12), (uint)(28 + r * first * 2));
-                }
-                file.Write(head);
-                file.Write(flux.ToArray());
+                if (i == cells) first = flux.Count / 2;
+                run++;
+                if ((packed[(i + Shift) % cells / 8] >> 7 - (i + Shift) % cells % 8 & 1) == 0) continue;
+                flux.AddRange([(byte)(run * ticks >> 8), (byte)(run * ticks)]);
+                run = 0;
             }
-            at += length;
+            BinaryPrimitives.WriteUInt32LittleEndian(table.AsSpan(t * 4), (uint)file.Length);
+            var head = new byte[28];
+            "TRK"u8.CopyTo(head);
+            head[3] = (byte)t;
+            for (int r = 0; r < 2; r++)
+            {
+                BinaryPrimitives.WriteUInt32LittleEndian(head.AsSpan(4 + r * 12), (uint)(cells * ticks));
+                BinaryPrimitives.WriteUInt32LittleEndian(head.AsSpan(8 + r * 12), (uint)(r == 0 ? first : flux.Count / 2 - first));
+                BinaryPrimitives.WriteUInt32LittleEndian(head.AsSpan(12 + r * 12), (uint)(28 + r * first * 2));
+            }
+            file.Write(head);
+            file.Write(flux.ToArray());
+            last = t;
         }
         var bytes = file.ToArray();
         "SCP"u8.CopyTo(bytes);
-        (bytes[3], bytes[4], bytes[5], bytes[7]) = (0x22, 0x04, 2, (byte)(tracks - 1));
+        (bytes[3], bytes[5], bytes[7]) = (0x22, 2, (byte)last);
         table.CopyTo(bytes, 0x10);
         return bytes;
+    }
+
+    /// <summary>The first tracks of an extended ADF of <see cref="Amiga"/> as an SCP.</summary>
+    byte[] Scp(int tracks)
+    {
+        var ext = DiskExport.Export(Save("scp-source.adf", Amiga()), ExportFormat.ExtendedAdf).File;
+        int at = 12 + 160 * 12;
+        var list = new List<(int, byte[], int)>();
+        for (int t = 0; t < tracks; t++)
+        {
+            int length = (int)BinaryPrimitives.ReadUInt32BigEndian(ext.AsSpan(12 + t * 12 + 4));
+            list.Add((t, ext[at..(at + length)], (int)BinaryPrimitives.ReadUInt32BigEndian(ext.AsSpan(12 + t * 12 + 8))));
+            at += length;
+        }
+        return ScpOf(list, 80);
+    }
+
+    /// <summary>Tracks 1 and 2 of a G64 of <see cref="D64"/> as an SCP of both sides, at zone 3's 3.25 µs a cell.</summary>
+    byte[] CbmScp()
+    {
+        var g64 = DiskExport.Export(Save("scp-source.d64", D64()), ExportFormat.G64).File;
+        byte[] Track(int half)
+        {
+            int offset = (int)BinaryPrimitives.ReadUInt32LittleEndian(g64.AsSpan(12 + half * 4));
+            return g64.AsSpan(offset + 2, BinaryPrimitives.ReadUInt16LittleEndian(g64.AsSpan(offset))).ToArray();
+        }
+        return ScpOf([(0, Track(0), Track(0).Length * 8), (2, Track(2), Track(2).Length * 8)], 130);
     }
 
     static byte[] Amiga()
@@ -133,6 +157,7 @@ public class WritersTests : IDisposable
         "pc.ima" => Save(name, BlankIma()),
         "c64.d64" => Save(name, D64()),
         "amiga.scp" => Save(name, Scp(4)),
+        "c64.scp" => Save(name, CbmScp()),
         _ => KryoFluxFolder(),
     };
 
@@ -162,6 +187,8 @@ public class WritersTests : IDisposable
     [InlineData("c64.d64", ExportFormat.G64)]
     [InlineData("c64.d64", ExportFormat.Nib)]
     [InlineData("c64.d64", ExportFormat.Nbz)]
+    [InlineData("c64.scp", ExportFormat.G64)]
+    [InlineData("c64.scp", ExportFormat.Nib)]
     public void EachFormatExportsAndReadsBackTheSameBlocks(string source, ExportFormat format)
     {
         var path = Source(source);
@@ -199,6 +226,17 @@ public class WritersTests : IDisposable
         Assert.Equal(SectorState.DataChecksum, g64.Sectors[5].State);
         Assert.Equal(23, g64.Sectors[5].DosError);
         Assert.Empty(DiskExport.Available(DiskReaders.Open(Save("disk.d81", new byte[3200 * 256]))));
+    }
+
+    [Fact]
+    public void ExtendedAdfFromFluxKeepsTheIndexWhereTheFluxHasIt()
+    {
+        var original = DiskExport.Export(Save("plain.adf", Amiga()), ExportFormat.ExtendedAdf).File;
+        var fromFlux = DiskExport.Export(Save("flux.scp", Scp(1)), ExportFormat.ExtendedAdf).File;
+        int data = 12 + 160 * 12, cells = (int)BinaryPrimitives.ReadUInt32BigEndian(original.AsSpan(12 + 8));
+        int Cell(byte[] file, int i) => file[data + i / 8] >> 7 - i % 8 & 1;
+
+        Assert.All(Enumerable.Range(0, 2000), i => Assert.Equal(Cell(original, (i + Shift) % cells), Cell(fromFlux, i)));
     }
 
     static (DiskImage Disk, DiskVolume Volume) Open(string name, byte[] bytes)

@@ -107,8 +107,8 @@ public static class CbmExport
     }
 
     /// <summary>The best revolution of a track's flux as GCR, the one most of the track's own
-    /// sectors read good in, cut inside the sync before its first sector; for a NIB, the cells
-    /// run on past it to fill a read.</summary>
+    /// sectors read good in, cut inside the sync after its widest gap; for a NIB, the cells run
+    /// on past it to fill a read.</summary>
     private static byte[]? FromFlux(FluxCapture capture, int track, int zone, bool nib)
     {
         var times = capture.IndexTimes;
@@ -124,12 +124,19 @@ public static class CbmExport
         }
         int from = bits.BitAt(times[best]), n = bits.BitAt(times[best + 1]) - from;
         if (n <= 0) return null;
-        var first = hits.Where(h => h.Revolution == best).OrderBy(h => h.Bit).FirstOrDefault();
-        int start = first != null && first.Bit - 16 >= from && first.Bit - 16 + n <= bits.Count ? first.Bit - 16 : from;
+        // Cut inside the sync of the block after the widest gap, so the splice falls in the track's own gap.
+        var syncs = hits.Select(h => h.Bit).Distinct().Order().ToList();
+        var own = syncs.Where(b => b - 16 >= from && b - 16 < from + n).ToList();
+        int start = from, widest = -1;
+        foreach (int sync in own)
+        {
+            int before = syncs.LastOrDefault(b => b < sync, own[^1] - n);
+            if (sync - before > widest) (start, widest) = (sync - 16, sync - before);
+        }
         int length = nib ? NibRead * 8 : n;
         var cells = new byte[length];
         for (int i = 0; i < length; i++)
-            cells[i] = start + i < bits.Count && (nib || i < n) ? bits.Bits[start + i] : bits.Bits[start + i % n];
+            cells[i] = start + i < bits.Count && (nib || start + n <= bits.Count) ? bits.Bits[start + i] : bits.Bits[from + (start - from + i) % n];
         return Gcr.Pack(cells);
     }
 

@@ -139,8 +139,8 @@ public static class IpfWriter
         return new ExportResult([new ExportFile("", file)], same, notes);
     }
 
-    /// <summary>One revolution of a track, cut in the gap before its first sector so the splice
-    /// falls where nothing is written, with the cells that vary between revolutions marked weak.</summary>
+    /// <summary>One revolution of a track, cut before the sector that follows its widest gap so the
+    /// splice falls where nothing is written, with the cells that vary between revolutions marked weak.</summary>
     private static Track? Choose(TrackRead read, BitStream bits, IReadOnlyList<long> times, bool fromCells,
         int density, Tally tally)
     {
@@ -156,10 +156,20 @@ public static class IpfWriter
 
         int from = bits.BitAt(times[best]), n = bits.BitAt(times[best + 1]) - from;
         if (n <= 0) return null;
-        int start = from;
-        var first = read.Hits.Where(h => h.Revolution == best && TrackRead.IsSector(h)).OrderBy(h => h.Bit).FirstOrDefault();
-        if (first != null && first.Bit - Lead >= from && first.Bit - Lead + n <= bits.Count) start = first.Bit - Lead;
-        var cells = bits.Bits[start..(start + n)];
+        // The track starts at the sector after the widest gap, so the splice falls in the track's
+        // own gap; the one revolution taken straight from the stream where the stream runs on that far,
+        // else turned round at the index.
+        var syncs = read.Hits.Where(TrackRead.IsSector).Select(h => h.Bit).Distinct().Order().ToList();
+        var own = syncs.Where(b => b - Lead >= from && b - Lead < from + n).ToList();
+        int start = from, widest = -1;
+        foreach (int sync in own)
+        {
+            int before = syncs.LastOrDefault(b => b < sync, own[^1] - n);
+            if (sync - before > widest) (start, widest) = (sync - Lead, sync - before);
+        }
+        int At(int i) => start + i < bits.Count ? start + i : from + (start - from + i) % n;
+        var cells = new byte[n];
+        for (int i = 0; i < n; i++) cells[i] = bits.Bits[At(i)];
 
         var weak = new bool[n];
         bool any = false;
@@ -170,8 +180,8 @@ public static class IpfWriter
             {
                 int other = bits.BitAt(times[r]);
                 if (r == best || bits.BitAt(times[r + 1]) - other != n) continue;
-                for (int i = 0; i < n && start - from + other + i < bits.Count; i++)
-                    if (bits.Bits[start - from + other + i] != cells[i]) weak[i] = any = true;
+                for (int i = 0; i < n; i++)
+                    if (bits.Bits[other + (start - from + i) % n] != cells[i]) weak[i] = any = true;
             }
         }
         else
@@ -185,7 +195,7 @@ public static class IpfWriter
                         if (other.Data[d] != h.Data[d])
                             foreach (int at in new[] { data + d / 4 * 32 + d % 4 * 8, data + (128 + d / 4) * 32 + d % 4 * 8 })
                                 for (int i = at; i < at + 8; i++)
-                                    if (i >= 0 && i < n) weak[i] = any = true;
+                                    weak[(i % n + n) % n] = any = true;
             }
         }
         if (any) tally.FuzzyTracks++;
