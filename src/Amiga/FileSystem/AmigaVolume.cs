@@ -144,8 +144,8 @@ public sealed class AmigaVolume : DiskVolume
     public override int FreeBlocks => Blocks.Take(FileSystemBlocks).Count(b => b.BitmapFree == true);
 
     /// <summary>
-    /// Blocks from block 2 on that the bitmap marks free, leaving out those outside the
-    /// file system, the boot blocks, the root, and the free and deleted blocks nothing uses.
+    /// Blocks from block 2 on that the bitmap marks free though something holds them, leaving out
+    /// those outside the file system, the boot blocks, the root, free ones and deleted files' ones.
     /// </summary>
     public IEnumerable<int> UsedButMarkedFree => Enumerable
         .Range(2, Math.Max(0, FileSystemBlocks - 2))
