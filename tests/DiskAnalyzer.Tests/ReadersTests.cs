@@ -289,6 +289,9 @@ public class ReadersTests : IDisposable
         Assert.Equal("HELLO", Assert.Single(a.Volume.AllEntries).Name);
         Assert.Equal("0123456789"u8.ToArray(), a.Volume.ReadFile(a.Volume.AllEntries.First()));
         Assert.Equal(new string('-', 15) + "000" + new string('-', 65), Grid(a));
+        // The tracks side 1 does not hold are not in the image, not errors of the disk.
+        Assert.Equal(CheckResult.Pass, a.Evaluation!.WorkingChecks.First(c => c.Name == "Reads").Result);
+        Assert.Equal("none", Cbm1541.ErrorsText(a.Disk.Sectors));
     }
 
     // ---- PC floppies and hard disks ----

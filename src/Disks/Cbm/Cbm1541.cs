@@ -104,7 +104,7 @@ public static class Cbm1541 {
 
     /// <summary>The sectors that were not read clean, in words: how many, and what of.</summary>
     public static string ErrorsText(IEnumerable<SectorRead> sectors) {
-        var bad = sectors.Where(s => s.State is not (SectorState.Good or SectorState.Unchecked or SectorState.Unstable)).ToList();
+        var bad = sectors.Where(s => s.State is not (SectorState.Good or SectorState.Unchecked or SectorState.Unstable or SectorState.NotInImage)).ToList();
         if (bad.Count == 0) return "none";
         var kinds = bad.GroupBy(s => s.DosError is int e ? $"{e} {ErrorText(e)}" : s.ErrorByte is byte b ? $"error byte {b:X2}" : s.State.ToString()).OrderBy(x => x.Key, StringComparer.Ordinal)
             .Select(x => $"{x.Count()} × {x.Key}");

@@ -182,8 +182,9 @@ public static class CbmTracks {
 			}
 			for (int s = 0; s < Cbm1541.SectorsOn(track); s++) {
 				int block = geometry.Block(track - 1, 0, s);
+				// On side B a track not read is one the second head does not reach: not in the image.
 				sectors[block] = t == null
-					? new SectorRead(block, SectorState.Missing, new byte[256], [], [])
+					? new SectorRead(block, DiskReaders.IsSideB(path) ? SectorState.NotInImage : SectorState.Missing, new byte[256], [], [])
 					: Assemble(block, t, track, s, diskId);
 			}
 		}
