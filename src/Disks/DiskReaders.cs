@@ -49,14 +49,15 @@ public static class DiskReaders
         {
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
                 FileShare.Read | FileShare.Write | FileShare.Delete);
+            // A gzipped .hdz is unpacked as far as its head, as Open unpacks it whole.
+            using Stream head = Path.GetExtension(path).Equals(".hdz", StringComparison.OrdinalIgnoreCase)
+                ? new GZipStream(stream, CompressionMode.Decompress) : stream;
             // Only the head of the file is read, up to 256 KiB or the whole file if smaller, so no
             // checksums are passed.
-            var buffer = new byte[(int)Math.Min(stream.Length, 256 * 1024)];
-            stream.ReadExactly(buffer);
+            var buffer = new byte[256 * 1024];
+            Array.Resize(ref buffer, head.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false));
 
-            // A gzipped .hdz is read whole, as Open reads it, since its head is packed.
-            var disk = Path.GetExtension(path).Equals(".hdz", StringComparison.OrdinalIgnoreCase)
-                ? ReadHardDisk(path) : HardDisk.Read(path, buffer, null);
+            var disk = HardDisk.Read(path, buffer, null);
             if (!disk.HasRdb) return [path];
 
             var entries = new List<string>();
@@ -65,7 +66,7 @@ public static class DiskReaders
             entries.AddRange(disk.Partitions.Select(p => path + ArchiveSeparator + p.Name));
             return entries;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or DiskFormatException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidDataException)
         {
             // An empty list makes FirstImage fall back to the path itself.
             return [];  // offered as one disk, and the reader says why it cannot be opened
