@@ -1,3 +1,4 @@
+using DiskAnalyzer.Analysis;
 using DiskAnalyzer.Disks;
 using DiskAnalyzer.KnownDumps;
 
@@ -30,28 +31,29 @@ public sealed class DatsTests : IDisposable
         """;
 
     [Fact]
-    public void AddedDatNamesTheImageItsSizeAndSumsMatch()
+    public void AnAddedDatNamesTheDiskItsSizeAndSumsMatch()
     {
-        var disk = Checksums.Of(new byte[901120]);
+        byte[] adf = CompareTests.BlankAdf("Game");
+        string image = Path.Combine(root, "game.adf");
+        File.WriteAllBytes(image, adf);
         var data = Checksums.Of(new byte[1024]);
-        string dats = Path.Combine(root, "dats");
-        Write("dats/amiga.dat", Dat("Amiga - Games", disk, " status=\"verified\""));
+        Write("dats/amiga.dat", Dat("Amiga - Games", Checksums.Of(adf), " status=\"verified\""));
         Write("dats/data.xml", Dat("Amiga - Data", data));
         Write("dats/readme.txt", "not looked at");
 
-        var added = DatLibrary.Add(Library, dats, null, CancellationToken.None);
+        var added = DatLibrary.Add(Library, Path.Combine(root, "dats"), null, CancellationToken.None);
         Assert.Equal((2, 0, 0, 0), (added.Added, added.Replaced, added.NotDats, added.Refused.Count));
-
         var library = new DatLibrary(Library);
         Assert.Null(library.Problem);
         Assert.Equal(4, library.Entries);
-        var found = library.Match(disk, data, CancellationToken.None);
-        Assert.Equal(2, found.DatCount);
-        Assert.Equal([("File", "Game (1990)", "Game (1990).adf", "verified", "Amiga - Games", "2024-01-01"),
-                      ("Data", "Game (1990)", "Game (1990).adf", null, "Amiga - Data", "2024-01-01")],
-                     found.Matches.Select(m => (m.Of, m.Game, m.Rom, m.Status, m.Dat.Name, m.Dat.Version)));
-        // An image that is all data matches once, as the file.
-        Assert.Equal(["File"], library.Match(disk, disk, CancellationToken.None).Matches.Select(m => m.Of));
+
+        var analysis = DiskAnalysis.Run(DiskReaders.Open(image), null, library, null, CancellationToken.None);
+        Assert.Equal(2, analysis.KnownDumps!.DatCount);
+        // An ADF is all data, so its file and data sums name the same rom: said once, as the file.
+        Assert.Equal([("File", "Game (1990)", "Game (1990).adf", "verified", "Amiga - Games", "2024-01-01")],
+                     analysis.KnownDumps.Matches.Select(m => (m.Of, m.Game, m.Rom, m.Status, m.Dat.Name, m.Dat.Version)));
+        Assert.Equal([("Data", "Amiga - Data")],
+                     library.Match(analysis.Disk.FileSums, data, CancellationToken.None).Matches.Where(m => m.Of == "Data").Select(m => (m.Of, m.Dat.Name)));
     }
 
     [Fact]
