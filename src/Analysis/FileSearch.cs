@@ -1,4 +1,5 @@
 using DiskAnalyzer.Views;
+using DiskAnalyzer.Volumes;
 
 namespace DiskAnalyzer.Analysis;
 
@@ -7,7 +8,7 @@ namespace DiskAnalyzer.Analysis;
 /// bytes are given, whose files hold them. Runs on a worker: reports each folder as it is entered
 /// and each hit as it is found, and returns how many entries it looked at.
 /// </summary>
-public static partial class FileSearch
+public static class FileSearch
 {
     /// <summary>Hidden and system files are searched too; what cannot be opened is passed over, links are not followed.</summary>
     private static readonly EnumerationOptions Everything = new() { AttributesToSkip = 0, IgnoreInaccessible = true };
@@ -63,5 +64,25 @@ public static partial class FileSearch
         {
             return false;
         }
+    }
+
+    /// <summary>A disk's entries under a directory, deleted files left out.</summary>
+    public static int Disk(DiskVolume volume, DiskEntry start, NamePattern names, byte[]? needle, Action<SearchHit> found,
+                           Action<string> at, CancellationToken cancel)
+    {
+        // The same heading the File Manager gives a disk: the volume's name, then the path.
+        string prefix = (volume.Name.Length > 0 ? volume.Name : "Disk") + ":";
+        int looked = 0;
+        at(prefix + start.Path);
+        foreach (DiskEntry e in start.Descendants())
+        {
+            cancel.ThrowIfCancellationRequested();
+            looked++;
+            if (e.IsDirectory) at(prefix + e.Path);
+            bool isFile = e.Type == EntryType.File;
+            if (names.Matches(e.Name) && (needle is null || isFile && volume.ReadFile(e).AsSpan().IndexOf(needle) >= 0))
+                found(new SearchHit { Target = e, Name = e.Name, Where = prefix + (e.Parent?.Path ?? ""), Size = isFile ? e.Size : null });
+        }
+        return looked;
     }
 }
