@@ -133,7 +133,8 @@ public sealed class DatLibrary
             cancel.ThrowIfCancellationRequested();
             (string name, Func<Stream> open) = sources[i];
             string file = Path.GetFileName(name);
-            progress?.Report((file, (double)i / sources.Count));
+            // The progress dialog takes the fraction in percent, as the export writers give it.
+            progress?.Report((file, 100.0 * i / sources.Count));
 
             byte[] bytes;
             DatFile? dat;
@@ -169,7 +170,7 @@ public sealed class DatLibrary
             result.Added++;
             WriteIndex(datDirectory, index);
         }
-        progress?.Report(("", 1));
+        progress?.Report(("", 100));
         return result;
     }
 
