@@ -2,11 +2,14 @@ using System.Buffers.Binary;
 using System.Text;
 using DiskAnalyzer.Disks;
 using DiskAnalyzer.Disks.Flux;
+using DiskAnalyzer.Analysis;
+using DiskAnalyzer.Amiga.FileSystem;
 using DiskAnalyzer.Disks.Tracks;
+using DiskAnalyzer.Volumes;
 
 namespace DiskAnalyzer.Tests;
 
-public partial class TracksTests
+public class TracksTests
 {
     /// <summary>Cells of MFM: each data bit after its clock, the clock set between two zeros.</summary>
     sealed class Mfm
@@ -266,5 +269,186 @@ public partial class TracksTests
         Assert.Equal(valid, found[0].ValidSectors);
         Assert.Equal(kind == "amiga", found[0].OnAmigaDos);
         Assert.Empty(search.DecoderErrors);
+    }
+
+    static DiskImage ReadExtended(byte[] file) => DiskReaders.OpenBytes("test.adf", file);
+
+    /// <summary>Stream files written to a folder of their own and opened as a dump.</summary>
+    static DiskImage OpenDump(params (string Name, byte[] Bytes)[] files)
+    {
+        var folder = Directory.CreateTempSubdirectory("kryoflux").FullName;
+        try
+        {
+            foreach (var (name, bytes) in files) File.WriteAllBytes(Path.Combine(folder, name), bytes);
+            return DiskReaders.Open(folder);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Theory]
+    [InlineData("test.adf", 11, "ADF")]
+    [InlineData("test.adf", 22, "ADF")]
+    [InlineData("test.adz", 11, "ADZ")]
+    public void AdfReadsEveryBlockUncheckedOnItsGrid(string name, int spt, string format)
+    {
+        var adf = AdfBytes(spt);
+        var file = adf;
+        if (format == "ADZ")
+        {
+            var packed = new MemoryStream();
+            using (var gz = new System.IO.Compression.GZipStream(packed, System.IO.Compression.CompressionMode.Compress)) gz.Write(adf);
+            file = packed.ToArray();
+        }
+        var disk = DiskReaders.OpenBytes(name, file);
+
+        Assert.Equal(format, disk.Format);
+        Assert.Equal(new DiskGeometry(80, 2, spt), disk.Geometry);
+        Assert.All(disk.Sectors, s => Assert.Equal(SectorState.Unchecked, s.State));
+        Assert.Equal(SectorData(3, 4), disk.Sectors[3 * spt + 4].Data);
+        Assert.Equal(adf, disk.ToAdf());
+    }
+
+    [Fact]
+    public void ExtendedAdfRawTrackDecodesToTheAdfsSectors()
+    {
+        var adf = AdfBytes();
+        var disk = ReadExtended(ExtendedAdfBytes(adf, 11, new() { [0] = AmigaTrack(0), [1] = AmigaTrack(1) }));
+        var plain = DiskReaders.OpenBytes("test.adf", adf);
+
+        Assert.Equal(plain.Geometry, disk.Geometry);
+        for (int b = 0; b < plain.Sectors.Count; b++) Assert.Equal(plain.Sectors[b].Data, disk.Sectors[b].Data);
+        Assert.All(disk.Sectors.Take(22), s => Assert.Equal(SectorState.Good, s.State));
+        Assert.Equal(SectorState.Unchecked, disk.Sectors[22].State);
+        var layout = disk.Tracks[1].Formats[0];
+        Assert.True(layout.Complete && layout.OnAmigaDos);
+        Assert.Equal(11, layout.ValidSectors);
+        Assert.Equal(adf[(11 * 512)..(22 * 512)], layout.Data);
+    }
+
+    [Theory]
+    [InlineData(11)]
+    [InlineData(22)]
+    public void ExtendedAdfOfAmigaDosTracksTakesItsSectorCountFromTheTrackLength(int spt)
+    {
+        var adf = AdfBytes(spt);
+        var disk = ReadExtended(ExtendedAdfBytes(adf, spt, []));
+
+        Assert.Equal(new DiskGeometry(80, 2, spt), disk.Geometry);
+        Assert.Equal(SectorData(5, spt - 1), disk.Sectors[5 * spt + spt - 1].Data);
+    }
+
+    [Fact]
+    public void BadHeaderChecksumAndMissingSectorAreMarked()
+    {
+        var adf = AdfBytes();
+        var disk = ReadExtended(ExtendedAdfBytes(adf, 11, new() { [2] = AmigaTrack(2, skip: 5, badHeader: 3), [3] = AmigaTrack(3, badHeader: 3) }));
+        var states = disk.Sectors.Skip(22).Take(11).Select(s => s.State).ToList();
+
+        Assert.Equal(SectorState.HeaderChecksum, states[3]);
+        Assert.Equal(SectorState.Missing, states[5]);
+        Assert.Equal(9, states.Count(s => s == SectorState.Good));
+        Assert.Equal(SectorData(2, 3), disk.Sectors[22 + 3].Data);
+        var hit = disk.Tracks[2].Hits.Single(h => h.Sector == 3);
+        Assert.False(hit.HeaderOk);
+        Assert.NotEqual(hit.HeaderChecksumStored, hit.HeaderChecksumComputed);
+        var layout = disk.Tracks[2].Formats[0];
+        Assert.False(layout.Complete);
+        Assert.Equal([true, true, true, false, true, false, true, true, true, true, true], layout.SectorValid);
+
+        var marks = DiskAnalysis.Run(disk, null!, null!, null!, default).Marks;
+        Assert.Equal(('1', TrackState.Error), (marks[1, 0].Symbol, marks[1, 0].State));
+        Assert.Equal(('4', TrackState.Error), (marks[1, 1].Symbol, marks[1, 1].State));
+        Assert.Equal(TrackState.Good, marks[0, 0].State);
+    }
+
+    [Fact]
+    public void KryoFluxStreamDecodesToTheTracksSectors()
+    {
+        var stream = StreamOf(AmigaTrack(0), 3);
+        var disk = OpenDump(("track00.0.raw", stream));
+
+        Assert.Equal(KryoFluxDisk.FormatName, disk.Format);
+        Assert.Equal(new DiskGeometry(80, 2, 11), disk.Geometry);
+        for (int s = 0; s < 11; s++)
+        {
+            Assert.Equal(SectorState.Good, disk.Sectors[s].State);
+            Assert.Equal(SectorData(0, s), disk.Sectors[s].Data);
+            Assert.Equal(3, disk.Sectors[s].GoodReads);
+        }
+        Assert.Equal(SectorState.Missing, disk.Sectors[11].State);
+        var track = disk.Tracks[0];
+        Assert.Equal(2, track.Revolutions.Count);
+        Assert.All(track.Revolutions, r => Assert.Equal(0.2, r.Seconds, 3));
+        Assert.All(track.Revolutions, r => Assert.Equal(0.2, r.SecondsByIndexClock, 3));
+        Assert.Equal(2.0, track.CellMicroseconds, 2);
+        Assert.Empty(track.Problems);
+        Assert.Contains(new KeyValuePair<string, string>("Device", "KryoFlux DiskSystem 3.00s"), disk.Facts);
+    }
+
+    [Fact]
+    public void KryoFluxStreamOfIbmTracksBuildsAnIbmDisk()
+    {
+        byte[] Track(int head)
+        {
+            var m = new Mfm();
+            for (int r = 1; r <= 9; r++) IbmSector(m, 0, head, r, SectorData(head, r - 1), head == 1 && r == 4);
+            while (m.Cells.Count < 100_000) m.Byte(0x4E);
+            return [.. m.Cells.Take(100_000)];
+        }
+        var zero = StreamOf(Track(0), 2);
+        var one = StreamOf(Track(1), 2);
+        var disk = OpenDump(("track00.0.raw", zero), ("track00.1.raw", one));
+
+        Assert.Equal(new DiskGeometry(1, 2, 9), disk.Geometry);
+        Assert.Equal(SectorData(1, 8), disk.Sectors[17].Data);
+        Assert.Equal(SectorState.DataChecksum, disk.Sectors[9 + 3].State);
+        Assert.Equal(17, disk.Sectors.Count(s => s.State == SectorState.Good));
+        Assert.Contains(disk.Facts, f => f.Key == "Track layout" && f.Value.StartsWith("IBM MFM, 9 sectors"));
+        Assert.Equal(TrackFormats.Ibm, disk.Tracks[0].Formats[0].Id);
+        Assert.True(disk.Tracks[0].Formats[0].Complete);
+    }
+
+    /// <summary>A blank OFS disk: "DOS\0", the root block at 880 and its bitmap at 881, all else free.</summary>
+    static byte[] BlankOfs()
+    {
+        var adf = new byte[901_120];
+        "DOS\0"u8.CopyTo(adf);
+        var root = adf.AsSpan(880 * 512, 512);
+        BinaryPrimitives.WriteUInt32BigEndian(root, 2);
+        BinaryPrimitives.WriteUInt32BigEndian(root[12..], 72);
+        BinaryPrimitives.WriteUInt32BigEndian(root[312..], 0xFFFFFFFF);
+        BinaryPrimitives.WriteUInt32BigEndian(root[316..], 881);
+        root[432] = 4;
+        "Test"u8.CopyTo(root[433..]);
+        BinaryPrimitives.WriteUInt32BigEndian(root[508..], 1);
+        var bitmap = adf.AsSpan(881 * 512, 512);
+        for (int block = 2; block < 1760; block++)
+            if (block is not (880 or 881)) bitmap[4 + (block - 2) / 32 * 4 + 3 - (block - 2) % 32 / 8] |= (byte)(1 << (block - 2) % 8);
+        foreach (var (block, at) in new[] { (880, 20), (881, 0) })
+        {
+            var b = adf.AsSpan(block * 512, 512);
+            uint sum = 0;
+            for (int i = 0; i < 512; i += 4) sum += BinaryPrimitives.ReadUInt32BigEndian(b[i..]);
+            BinaryPrimitives.WriteUInt32BigEndian(b[at..], (uint)-(int)sum);
+        }
+        return adf;
+    }
+
+    [Fact]
+    public void AdfIsAnalysedToItsFilesAndACleanGrid()
+    {
+        var blank = DiskReaders.OpenBytes("test.adf", BlankOfs());
+        var volume = AmigaVolume.Analyse(blank);
+        var text = Encoding.ASCII.GetBytes("hello from a test disk");
+        var adf = AmigaDosWriter.AddFiles(blank, volume, volume.Root, [new AddItem { Name = "hello.txt", Date = new DateTime(1990, 1, 1), Data = text }]);
+
+        var a = DiskAnalysis.Run(DiskReaders.OpenBytes("test.adf", adf), null!, null!, null!, default);
+
+        var file = Assert.Single(a.Volume.AllEntries, e => e.Name == "hello.txt");
+        Assert.Equal(text.Length, file.Size);
+        for (int c = 0; c < 80; c++)
+            for (int h = 0; h < 2; h++)
+                Assert.Equal(TrackState.Good, a.Marks[c, h].State);
+        Assert.Equal(TrackState.NotInImage, a.Marks[80, 0].State);
     }
 }
