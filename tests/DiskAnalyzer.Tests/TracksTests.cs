@@ -451,4 +451,16 @@ public class TracksTests
                 Assert.Equal(TrackState.Good, a.Marks[c, h].State);
         Assert.Equal(TrackState.NotInImage, a.Marks[80, 0].State);
     }
+
+    [Fact]
+    public void ZonedGeometriesOfTheSameCountsAreEqual()
+    {
+        var one = DiskGeometry.Zoned(3, 1, new[] { 21, 21, 19 }, 256);
+        var two = DiskGeometry.Zoned(3, 1, new List<int> { 21, 21, 19 }, 256);
+
+        Assert.Equal(one, two);
+        Assert.Equal(one.GetHashCode(), two.GetHashCode());
+        Assert.NotEqual(one, DiskGeometry.Zoned(3, 1, new[] { 21, 19, 19 }, 256));
+        Assert.Equal(61, two.Blocks);
+    }
 }
