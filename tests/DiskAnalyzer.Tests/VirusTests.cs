@@ -1,7 +1,9 @@
 using System.IO.Compression;
+using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
 using System.Text;
 using DiskAnalyzer.Analysis;
+using DiskAnalyzer.Disks;
 using DiskAnalyzer.Infrastructure;
 using DiskAnalyzer.Viruses;
 using DiskAnalyzer.Viruses.Bootblocks;
@@ -50,6 +52,74 @@ public class VirusTests : IDisposable
         File.WriteAllBytes(Path.Combine(folder, "database_ABB", "Loader", "Loader.abb"), Bootblock(0, "loader"));
         File.WriteAllBytes(Path.Combine(folder, "database_EXE", "Viruses", "Link", "Lamer.exe"), virusFile);
         File.WriteAllText(Path.Combine(folder, "database_EXE", "readme.txt"), "");
+    }
+
+    /// <summary>
+    /// An OFS disk: the bootblock, the root (880) and its bitmap (881), and one file in the root
+    /// (header 882, data 883).
+    /// </summary>
+    static byte[] Adf(byte[] bootblock, string name, byte[] file)
+    {
+        var adf = new byte[901120];
+        bootblock.CopyTo(adf, 0);
+        Span<byte> Block(int n) => adf.AsSpan(n * 512, 512);
+        void Put(int block, int offset, uint value) => BinaryPrimitives.WriteUInt32BigEndian(Block(block)[offset..], value);
+        void Name(int block, string text) { Block(block)[432] = (byte)text.Length; Encoding.ASCII.GetBytes(text).CopyTo(Block(block)[433..]); }
+        void Sum(int block, int at, int from)
+        {
+            uint sum = 0;
+            for (int i = from; i < 512; i += 4) sum += BinaryPrimitives.ReadUInt32BigEndian(Block(block)[i..]);
+            Put(block, at, (uint)-(int)sum);
+        }
+        uint hash = (uint)name.Length;
+        foreach (char c in name.ToUpperInvariant()) hash = (hash * 13 + c) & 0x7FF;
+
+        Put(880, 0, 2); Put(880, 12, 72); Put(880, 24 + 4 * (int)(hash % 72), 882);
+        Put(880, 312, 0xFFFFFFFF); Put(880, 316, 881); Put(880, 508, 1); Name(880, "Test");
+        Sum(880, 20, 0);
+        for (int b = 2; b < 1760; b++)
+            if (b is < 880 or > 883) Block(881)[4 + (b - 2) / 32 * 4 + 3 - (b - 2) % 32 / 8] |= (byte)(1 << ((b - 2) % 8));
+        Sum(881, 0, 4);
+        Put(882, 0, 2); Put(882, 4, 882); Put(882, 8, 1); Put(882, 16, 883); Put(882, 308, 883);
+        Put(882, 324, (uint)file.Length); Put(882, 500, 880); Put(882, 508, 0xFFFFFFFD); Name(882, name);
+        Sum(882, 20, 0);
+        Put(883, 0, 8); Put(883, 4, 882); Put(883, 8, 1); Put(883, 12, (uint)file.Length);
+        file.CopyTo(Block(883)[24..]);
+        Sum(883, 20, 0);
+        return adf;
+    }
+
+    [Fact]
+    public void DiskAnalysisReportsTheBootblockAndFileAnAdfWorkshopFolderListsAndPassesACleanDisk()
+    {
+        byte[] virusBoot = Bootblock(0, "SCA virus"), virusFile = Encoding.ASCII.GetBytes("virus program");
+        string workshop = Path.Combine(dir, "ADF-Workshop");
+        WriteWorkshop(workshop, virusBoot, virusFile);
+        var checker = new VirusChecker("", workshop);
+        DiskAnalysis Analyse(byte[] adf)
+        {
+            string path = Path.Combine(dir, "disk.adf");
+            File.WriteAllBytes(path, adf);
+            return DiskAnalysis.Run(DiskReaders.Open(path), checker, null!, null!, CancellationToken.None);
+        }
+
+        var sick = Analyse(Adf(virusBoot, "c", virusFile));
+        Assert.True(sick.BootblockIsVirus);
+        Assert.Equal(("ADF-Workshop", "SCA"), (sick.Bootblock.Single().Source, sick.Bootblock.Single().Name));
+        Assert.Equal('V', sick.Marks[0, 0].Symbol);
+        var file = Assert.Single(sick.Files.Values);
+        Assert.True(file.IsVirus);
+        Assert.Equal("Lamer", file.Sources.Single().Name);
+        Assert.Contains(sick.Unchecked, u => u.StartsWith("xvs.library: Not added"));
+        Assert.Equal("Not run: no 68000 sandbox in this build", sick.Behaviour!.Summary);
+
+        var clean = Analyse(Adf(Bootblock(0, "clean"), "c", Encoding.ASCII.GetBytes("a clean program")));
+        Assert.False(clean.BootblockIsVirus);
+        Assert.Equal("Not in the database", clean.Bootblock.Single().Name);
+        Assert.NotEqual('V', clean.Marks[0, 0].Symbol);
+        Assert.Equal(0, clean.InfectedFiles);
+        Assert.Single(clean.Files);
+        Assert.Empty(clean.Volume.Problems);
     }
 
     [Fact]

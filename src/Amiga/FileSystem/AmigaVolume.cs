@@ -144,13 +144,13 @@ public sealed class AmigaVolume : DiskVolume
     public override int FreeBlocks => Blocks.Take(FileSystemBlocks).Count(b => b.BitmapFree == true);
 
     /// <summary>
-    /// Blocks from block 2 on that the bitmap marks free, leaving out those outside the
-    /// file system, the boot blocks and the root.
+    /// Blocks from block 2 on that the bitmap marks free but that hold something: not free, not
+    /// outside the file system, not the boot blocks or the root.
     /// </summary>
     public IEnumerable<int> UsedButMarkedFree => Enumerable
         .Range(2, Math.Max(0, FileSystemBlocks - 2))
         .Where(b => Blocks[b].BitmapFree == true && Blocks[b].Kind is not
-            (BlockKind.OutsideFileSystem or BlockKind.Boot or BlockKind.Root));
+            (BlockKind.Free or BlockKind.OutsideFileSystem or BlockKind.Boot or BlockKind.Root));
 
     /// <summary>
     /// Entries dated more than a second after the volume's last change.

@@ -1,3 +1,6 @@
+using System.Buffers.Binary;
+using DiskAnalyzer.Amiga.FileSystem;
+
 namespace DiskAnalyzer.Viruses.Bootblocks;
 
 /// <summary>One thing the boot code was seen to do, with where in the bootblock it did it.</summary>
@@ -38,7 +41,7 @@ public sealed class BootBehaviour
     {
         if (bootblock.Length < 1024 || bootblock[0] != 'D' || bootblock[1] != 'O' || bootblock[2] != 'S')
             return NotRunBecause("not a DOS bootblock: Kickstart would not run it");
-        if (!ChecksumOk(bootblock))
+        if (AmigaVolume.BootChecksum(bootblock) != BinaryPrimitives.ReadUInt32BigEndian(bootblock.AsSpan(4)))
             return NotRunBecause("bootblock checksum wrong: Kickstart would not run it");
         return NotRunBecause("no 68000 sandbox in this build");
     }
@@ -47,20 +50,6 @@ public sealed class BootBehaviour
     public static BootBehaviour Failed(string message) => NotRunBecause("the run failed: " + message);
 
     private static BootBehaviour NotRunBecause(string reason) => new("Not run: " + reason, reason);
-
-    /// <summary>The bootblock's 256 big-endian longwords, added with the carry brought round, give all ones.</summary>
-    private static bool ChecksumOk(byte[] bootblock)
-    {
-        uint sum = 0;
-        for (int i = 0; i < 1024; i += 4)
-        {
-            uint word = (uint)(bootblock[i] << 24 | bootblock[i + 1] << 16 | bootblock[i + 2] << 8 | bootblock[i + 3]);
-            uint before = sum;
-            sum += word;
-            if (sum < before) sum++;
-        }
-        return sum == 0xFFFFFFFF;
-    }
 
     /// <summary>The label of a kind of finding.</summary>
     public static string KindName(BootBehaviourKind kind) => kind switch
