@@ -154,6 +154,8 @@ public class WritersTests : IDisposable
     string Source(string name) => name switch
     {
         "amiga.adf" => Save(name, Amiga()),
+        "amiga-hd.adf" => Save(name, [.. Amiga(), .. Amiga()]),
+        "amiga.ipf" => Save(name, DiskExport.Export(Save("ipf-source.adf", Amiga()), ExportFormat.Ipf).File),
         "pc.ima" => Save(name, BlankIma()),
         "c64.d64" => Save(name, D64()),
         "amiga.scp" => Save(name, Scp(4)),
@@ -176,6 +178,8 @@ public class WritersTests : IDisposable
     [InlineData("amiga.adf", ExportFormat.ExtendedAdf)]
     [InlineData("amiga.adf", ExportFormat.Ipf)]
     [InlineData("amiga.adf", ExportFormat.Dms)]
+    [InlineData("amiga-hd.adf", ExportFormat.Ipf)]
+    [InlineData("amiga.ipf", ExportFormat.Ipf)]
     [InlineData("pc.ima", ExportFormat.Img)]
     [InlineData("pc.ima", ExportFormat.Ima)]
     [InlineData("pc.ima", ExportFormat.St)]
