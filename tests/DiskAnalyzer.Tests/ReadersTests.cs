@@ -1,8 +1,10 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
+using DiskAnalyzer.Analysis;
 using DiskAnalyzer.Disks;
 using DiskAnalyzer.Disks.Cbm;
+using DiskAnalyzer.KnownDumps;
 using DiskAnalyzer.Viruses;
 
 namespace DiskAnalyzer.Tests;
@@ -106,7 +108,28 @@ public class ReadersTests : IDisposable
         Assert.Contains(cut.Notes, n => n.StartsWith("the file ends inside cylinder 0's data"));
     }
 
+    [Fact]
+    public void DmsFromDmsWriterListsItsFileAndCylindersLeftOutAreNotInTheGrid()
+    {
+        var adf = new byte[901120];
+        AmigaDos(adf, 0, 1760, "hello world"u8.ToArray());
+        var written = Analyse(File("written.dms", DmsWriter.Export(File("source.adf", adf)).File));
+        Assert.Equal("Hello", Assert.Single(written.Volume.AllEntries).Name);
+        Assert.Equal("hello world"u8.ToArray(), written.Volume.ReadFile(written.Volume.AllEntries.First()));
+        Assert.Equal(new string('0', 80) + "---", Grid(written));
+
+        var some = Analyse(File("some.dms", Dms((0, 0, Cylinder(0)), (2, 1, Cylinder(2)))));
+        Assert.Equal("0-0" + new string('-', 80), Grid(some, 1));
+    }
+
     DiskImage DiskImageOf(string name, byte[] bytes) => DiskReaders.Open(File(name, bytes));
+
+    /// <summary>The disk opened and analysed as the program does, with no virus sources or DATs set up.</summary>
+    DiskAnalysis Analyse(string path) => DiskAnalysis.Run(DiskReaders.Open(path),
+        new VirusChecker(Path.Combine(folder, "none"), Path.Combine(folder, "none")), new DatLibrary(Path.Combine(folder, "none")), null!, default);
+
+    /// <summary>One side of the grid as its symbols.</summary>
+    static string Grid(DiskAnalysis a, int head = 0) => new([.. Enumerable.Range(0, DiskAnalysis.GridCylinders).Select(c => a.Marks[c, head].Symbol)]);
 
     // ---- Commodore sector images ----
 
@@ -137,23 +160,79 @@ public class ReadersTests : IDisposable
         Assert.All(image.Sectors.Where(s => s.Block != 5), s => Assert.Equal(SectorState.Unchecked, s.State));
     }
 
-    /// <summary>Track 1 of a 1541 disk as GCR: 21 sectors, each a header and a data block after its sync.</summary>
-    static byte[] GcrTrack(byte[] id)
+    /// <summary>A sector of a 1541 disk holding one PRG, "HELLO" on 17/0: its BAM, directory and data; every other sector zero.</summary>
+    static byte[] CbmSector(int track, int sector, byte[] id)
+    {
+        var b = new byte[256];
+        if ((track, sector) == (18, 0))
+        {
+            (b[0], b[1], b[2]) = (18, 1, 0x41);
+            for (int t = 1; t <= 35; t++)
+            {
+                var free = Enumerable.Range(0, Cbm1541.SectorsOn(t)).Where(s => t != 18 && (t, s) != (17, 0) || t == 18 && s > 1).ToList();
+                b[4 * t] = (byte)free.Count;
+                foreach (var s in free) b[4 * t + 1 + s / 8] |= (byte)(1 << s % 8);
+            }
+            b.AsSpan(0x90, 27).Fill(0xA0);
+            "TEST"u8.CopyTo(b.AsSpan(0x90));
+            (b[0xA2], b[0xA3], b[0xA5], b[0xA6]) = (id[0], id[1], (byte)'2', (byte)'A');
+        }
+        else if ((track, sector) == (18, 1))
+        {
+            (b[1], b[2], b[3], b[30]) = (0xFF, 0x82, 17, 1);
+            b.AsSpan(5, 16).Fill(0xA0);
+            "HELLO"u8.CopyTo(b.AsSpan(5));
+        }
+        else if ((track, sector) == (17, 0))
+        {
+            b[1] = 11;
+            "0123456789"u8.CopyTo(b.AsSpan(2));
+        }
+        return b;
+    }
+
+    [Theory]
+    [InlineData("disk.d64")]
+    [InlineData("disk.zip::in.d64")]
+    public void D64ListsItsFileAndMarksItsRecordedErrorOnTheGrid(string name)
+    {
+        byte[] d64 = [.. Enumerable.Range(1, 35).SelectMany(t => Enumerable.Range(0, Cbm1541.SectorsOn(t)).SelectMany(s => CbmSector(t, s, "AB"u8.ToArray()))), .. new byte[683]];
+        d64.AsSpan(683 * 256).Fill(1);
+        d64[683 * 256 + 22] = 5; // track 2, sector 1: error 23
+        var path = Path.Combine(folder, name.Split("::")[0]);
+        if (name.Contains("::"))
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            using (var s = zip.CreateEntry("in.d64").Open())
+                s.Write(d64);
+        else System.IO.File.WriteAllBytes(path, d64);
+
+        var a = Analyse(Path.Combine(folder, name));
+
+        var cbm = Assert.IsType<CbmVolume>(a.Volume);
+        Assert.Equal(("TEST", "HELLO"), (cbm.Name, Assert.Single(cbm.AllEntries).Name));
+        Assert.Equal("0123456789"u8.ToArray(), cbm.ReadFile(cbm.AllEntries.First()));
+        Assert.Empty(cbm.Problems);
+        Assert.Equal("06" + new string('0', 33) + new string('-', 48), Grid(a));
+        Assert.Equal(new string('-', 83), Grid(a, 1));
+    }
+
+    /// <summary>A track of a 1541 disk as GCR (track 1 unless told): each sector a header and a data block after its sync.</summary>
+    static byte[] GcrTrack(byte[] id, int number = 1, Func<int, byte[]>? sector = null)
     {
         var track = new List<byte>();
-        for (int s = 0; s < 21; s++)
+        for (int s = 0; s < Cbm1541.SectorsOn(number); s++)
         {
             track.AddRange(Enumerable.Repeat((byte)0xFF, 5));
-            track.AddRange(Gcr.Encode([0x08, (byte)(s ^ 1 ^ id[0] ^ id[1]), (byte)s, 1, id[1], id[0], 0x0F, 0x0F]));
+            track.AddRange(Gcr.Encode([0x08, (byte)(s ^ number ^ id[0] ^ id[1]), (byte)s, (byte)number, id[1], id[0], 0x0F, 0x0F]));
             track.AddRange(Enumerable.Repeat((byte)0x55, 9));
             track.AddRange(Enumerable.Repeat((byte)0xFF, 5));
-            var data = Filled(256, s);
+            var data = sector?.Invoke(s) ?? Filled(256, s);
             byte sum = 0;
             foreach (var b in data) sum ^= b;
             track.AddRange(Gcr.Encode([0x07, .. data, sum, 0, 0]));
             track.AddRange(Enumerable.Repeat((byte)0x55, 8));
         }
-        while (track.Count < Cbm1541.TrackBytes(3)) track.Add(0x55);
+        while (track.Count < Cbm1541.TrackBytes(Cbm1541.ZoneOf(number))) track.Add(0x55);
         return [.. track];
     }
 
@@ -194,6 +273,23 @@ public class ReadersTests : IDisposable
         Assert.Equal(SectorState.Missing, image.Sectors[21].State);
     }
 
+    [Fact]
+    public void FlipDiskSideBIsReadBackwardsFromSide1ToItsListingAndGrid()
+    {
+        // Side 0 holds track 1 of side A; side 1 holds side B's tracks 16 to 18 backwards, as its head meets them.
+        byte[] id = "ZZ"u8.ToArray();
+        int[] Cells(int track) => Flux(Gcr.Cells(GcrTrack(id, track, s => CbmSector(track, s, id))), (int)(Cbm1541.CellSeconds(Cbm1541.ZoneOf(track)) * 40e6));
+        var path = File("flip.scp", Scp(0, (0, Flux(Gcr.Cells(GcrTrack(id)), 130)),
+            (1, [.. Cells(16).Reverse()]), (3, [.. Cells(17).Reverse()]), (5, [.. Cells(18).Reverse()])));
+
+        Assert.Equal(16, DiskReaders.Open(path).FlipSideStart);
+        var a = Analyse(path + DiskReaders.SideB);
+
+        Assert.Equal("HELLO", Assert.Single(a.Volume.AllEntries).Name);
+        Assert.Equal("0123456789"u8.ToArray(), a.Volume.ReadFile(a.Volume.AllEntries.First()));
+        Assert.Equal(new string('-', 15) + "000" + new string('-', 65), Grid(a));
+    }
+
     // ---- PC floppies and hard disks ----
 
     static byte[] Fat720K()
@@ -223,6 +319,33 @@ public class ReadersTests : IDisposable
         Assert.False(SectorImage.IsFloppyImg(Path.Combine(folder, "missing.img")));
     }
 
+    [Theory]
+    [InlineData("disk.img")]
+    [InlineData("disk.st")]
+    public void FatFloppyListsItsFileAndRecoversADeletedOneFromFreeClusters(string name)
+    {
+        var img = Fat720K();
+        foreach (var copy in new[] { 512, 4 * 512 }) new byte[] { 0xF9, 0xFF, 0xFF, 0xFF, 0x0F }.CopyTo(img, copy);
+        // In the root: HELLO.TXT in cluster 2 (sector 14), and a deleted OLD.TXT whose cluster 3 the FAT has freed.
+        foreach (var (entry, cluster, text) in new[] { ("HELLO   TXT", 2, "0123456789"), ("\u00E5LD     TXT", 3, "gone!") })
+        {
+            int at = 7 * 512 + 32 * (cluster - 2);
+            Encoding.Latin1.GetBytes(entry).CopyTo(img, at);
+            (img[at + 11], img[at + 26], img[at + 28]) = (0x20, (byte)cluster, (byte)text.Length);
+            Encoding.ASCII.GetBytes(text).CopyTo(img, (14 + 2 * (cluster - 2)) * 512);
+        }
+
+        var a = Analyse(File(name, img));
+
+        var fat = Assert.IsType<DiskAnalyzer.Fat.FatVolume>(a.Volume);
+        Assert.Equal("HELLO.TXT", Assert.Single(fat.AllEntries).Name);
+        Assert.Equal("0123456789"u8.ToArray(), fat.ReadFile(fat.AllEntries.First()));
+        var deleted = Assert.Single(fat.DeletedFiles);
+        Assert.Equal(("?LD.TXT", "gone!"), (deleted.Name, Encoding.ASCII.GetString(fat.ReadFile(deleted))));
+        Assert.Equal(new string('0', 80) + "---", Grid(a));
+        Assert.Equal(new string('0', 80) + "---", Grid(a, 1));
+    }
+
     static void Block(byte[] disk, int block, string id, Action<Span<byte>> fill)
     {
         var b = disk.AsSpan(block * 512, 512);
@@ -234,10 +357,10 @@ public class ReadersTests : IDisposable
         BinaryPrimitives.WriteInt32BigEndian(b[8..], -sum);
     }
 
-    [Fact]
-    public void HdfWithAnRdbOpensItsPartitionByName()
+    /// <summary>A disk of the given blocks with an RDB and one partition, DH0, from cylinder 2 (block 64) to the one given.</summary>
+    static byte[] Rdb(int blocks, int highCylinder)
     {
-        var disk = new byte[128 * 512];
+        var disk = new byte[blocks * 512];
         Block(disk, 0, "RDSK", b =>
         {
             BinaryPrimitives.WriteInt32BigEndian(b[16..], 512);
@@ -250,9 +373,16 @@ public class ReadersTests : IDisposable
             BinaryPrimitives.WriteInt32BigEndian(b[16..], -1);
             b[36] = 3;
             "DH0"u8.CopyTo(b[37..]);
-            int[] env = [16, 128, 0, 1, 1, 32, 2, 0, 0, 2, 3, 0, 0, 0, 0, 0, 0x444F5301];
+            int[] env = [16, 128, 0, 1, 1, 32, 2, 0, 0, 2, highCylinder, 0, 0, 0, 0, 0, 0x444F5301];
             for (int i = 0; i < env.Length; i++) BinaryPrimitives.WriteInt32BigEndian(b[(128 + 4 * i)..], env[i]);
         });
+        return disk;
+    }
+
+    [Fact]
+    public void HdfWithAnRdbOpensItsPartitionByName()
+    {
+        var disk = Rdb(128, 3);
         var start = Filled(512, 7);
         start.CopyTo(disk, 64 * 512);
         var path = File("disk.hdf", disk);
@@ -264,6 +394,58 @@ public class ReadersTests : IDisposable
         Assert.Equal(64, image.Sectors.Count);
         Assert.Equal(start, image.Sectors[0].Data);
         Assert.Contains(image.Facts, f => f.Value.Contains("DH0 · DOS\\1"));
+    }
+
+    /// <summary>An FFS volume written into the blocks given: its boot block, root, bitmap and one file, "Hello".</summary>
+    static void AmigaDos(byte[] disk, int first, int blocks, byte[] content)
+    {
+        Span<byte> B(int n) => disk.AsSpan((first + n) * 512, 512);
+        void L(int n, int at, uint v) => BinaryPrimitives.WriteUInt32BigEndian(B(n)[at..], v);
+        void Sum(int n, int at)
+        {
+            uint sum = 0;
+            for (int i = 0; i < 512; i += 4) sum += BinaryPrimitives.ReadUInt32BigEndian(B(n)[i..]);
+            L(n, at, 0u - sum);
+        }
+        "DOS\u0001"u8.CopyTo(B(0));
+        int root = (blocks + 1) / 2, file = root + 2, hash = 5;
+        foreach (var c in "HELLO") hash = (hash * 13 + c) & 0x7FF;
+        // The root: hash table, bitmap valid, its bitmap block, the name; then the file's header and its one block.
+        foreach (var (at, v) in new[] { (0, 2u), (12, 72u), (24 + hash % 72 * 4, (uint)file), (312, ~0u), (316, (uint)root + 1), (508, 1u) }) L(root, at, v);
+        "\u0004Work"u8.CopyTo(B(root)[432..]);
+        Sum(root, 20);
+        foreach (var (at, v) in new[] { (0, 2u), (4, (uint)file), (8, 1u), (16, (uint)file + 1), (308, (uint)file + 1), (324, (uint)content.Length), (500, (uint)root), (508, unchecked((uint)-3)) }) L(file, at, v);
+        "\u0005Hello"u8.CopyTo(B(file)[432..]);
+        Sum(file, 20);
+        content.CopyTo(B(file + 1));
+        for (int n = 2; n < blocks; n++)
+            if (n < root || n > file + 1) B(root + 1)[4 + (n - 2) / 32 * 4 + 3 - (n - 2) % 32 / 8] |= (byte)(1 << (n - 2) % 8);
+        Sum(root + 1, 0);
+    }
+
+    [Theory]
+    [InlineData("disk.hdf::DH0")]
+    [InlineData("plain.hdz")]
+    public void HardDiskPartitionListsItsAmigaDosFileOnABlankGrid(string name)
+    {
+        byte[] disk;
+        if (name.EndsWith("::DH0")) AmigaDos(disk = Rdb(300, 8), 64, 224, "hello world"u8.ToArray());
+        else
+        {
+            AmigaDos(disk = new byte[200 * 512], 0, 200, "hello world"u8.ToArray());
+            using var packed = new MemoryStream();
+            using (var gzip = new GZipStream(packed, CompressionLevel.Fastest)) gzip.Write(disk);
+            disk = packed.ToArray();
+        }
+        File(name.Split("::")[0], disk);
+
+        var a = Analyse(Path.Combine(folder, name));
+
+        var amiga = Assert.IsType<DiskAnalyzer.Amiga.FileSystem.AmigaVolume>(a.Volume);
+        Assert.Equal(("Work", "Hello"), (amiga.Name, Assert.Single(amiga.AllEntries).Name));
+        Assert.Equal("hello world"u8.ToArray(), amiga.ReadFile(amiga.AllEntries.First()));
+        Assert.Empty(amiga.Problems);
+        Assert.Equal(new string(' ', 83), Grid(a) + Grid(a, 1)[83..]);
     }
 
     // ---- Flux ----
@@ -304,29 +486,42 @@ public class ReadersTests : IDisposable
         return [.. m.Cells.Take(100_000)];
     }
 
+    /// <summary>The flux of cells, each interval the ticks from one set cell to the next.</summary>
+    static int[] Flux(byte[] cells, int ticks)
+    {
+        var flux = new List<int>();
+        int run = 0;
+        foreach (var cell in cells)
+        {
+            run++;
+            if (cell == 0) continue;
+            flux.Add(run * ticks);
+            run = 0;
+        }
+        return [.. flux];
+    }
+
+    /// <summary>An SCP of one revolution a track at 40 MHz; heads 0 for both sides, 1 for side 0.</summary>
+    static byte[] Scp(int heads, params (int Track, int[] Flux)[] tracks)
+    {
+        var file = new List<byte>([.. "SCP"u8, .. new byte[0x2B0 - 3]]);
+        (file[3], file[4], file[5], file[0x0A]) = (0x19, 0x04, 1, (byte)heads);
+        foreach (var (track, flux) in tracks)
+        {
+            var at = BitConverter.GetBytes(file.Count);
+            for (int i = 0; i < 4; i++) file[0x10 + 4 * track + i] = at[i];
+            file.AddRange([.. "TRK"u8, (byte)track]);
+            foreach (var v in new[] { flux.Sum(), flux.Length, 16 }) file.AddRange(BitConverter.GetBytes(v));
+            foreach (var f in flux) file.AddRange([(byte)(f >> 8), (byte)f]);
+        }
+        return [.. file];
+    }
+
     [Fact]
     public void ScpOfAnAmigaDosTrackDecodesItsSectors()
     {
         // One revolution at 2 µs a cell, 80 ticks of the 40 MHz clock.
-        var flux = new List<byte>();
-        int run = 0;
-        foreach (var cell in AmigaTrack())
-        {
-            run++;
-            if (cell == 0) continue;
-            flux.AddRange([(byte)(run * 80 >> 8), (byte)(run * 80)]);
-            run = 0;
-        }
-        var file = new byte[0x2B0 + 16 + flux.Count];
-        "SCP"u8.CopyTo(file);
-        (file[3], file[4], file[5], file[9], file[0x0A]) = (0x19, 0x04, 1, 0, 1);
-        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(0x10), 0x2B0);
-        "TRK"u8.CopyTo(file.AsSpan(0x2B0));
-        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(0x2B4), 100_000 * 80);
-        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(0x2B8), (uint)flux.Count / 2);
-        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(0x2BC), 16);
-        flux.CopyTo(file, 0x2C0);
-
+        var file = Scp(1, (0, Flux(AmigaTrack(), 80)));
         var image = DiskReaders.Open(File("amiga.scp", file));
 
         Assert.Equal("SCP", image.Format);
@@ -441,4 +636,5 @@ public class ReadersTests : IDisposable
         Encoding.Latin1.GetBytes(start).CopyTo(file, 0);
         Assert.Throws<DiskFormatException>(() => DiskReaders.Open(File(name, file)));
     }
+
 }
