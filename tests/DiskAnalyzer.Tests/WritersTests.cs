@@ -250,8 +250,10 @@ public class WritersTests : IDisposable
     }
 
     // As the File Manager picks the writer: FAT or AmigaDOS by the volume.
-    static byte[] Add((DiskImage Disk, DiskVolume Volume) d, DiskEntry into, params AddItem[] items) => d.Volume is FatVolume fat
-        ? FatWriter.AddFiles(d.Disk, fat, into, items) : AmigaDosWriter.AddFiles(d.Disk, (AmigaVolume)d.Volume, into, items);
+    static byte[] Add((DiskImage Disk, DiskVolume Volume) d, DiskEntry into, params AddItem[] items) => Add(d, into, null, items);
+
+    static byte[] Add((DiskImage Disk, DiskVolume Volume) d, DiskEntry into, ReplaceCounts? counts, params AddItem[] items) => d.Volume is FatVolume fat
+        ? FatWriter.AddFiles(d.Disk, fat, into, items, counts) : AmigaDosWriter.AddFiles(d.Disk, (AmigaVolume)d.Volume, into, items, counts);
 
     static AddItem Item(string name, byte[]? data) =>
         new() { Name = name, Date = new DateTime(2024, 5, 6, 7, 8, 10), Data = data, Children = data == null ? new List<AddItem>() : null };
@@ -280,6 +282,15 @@ public class WritersTests : IDisposable
         var note = renamed.Volume.Root.Children.Single(c => c.Name == "Note.txt");
         Assert.DoesNotContain(renamed.Volume.Root.Children, c => c.Name == "Letter.txt");
         Assert.Equal(data, renamed.Volume.ReadFile(note));
+
+        // Replacing it with less: written over its own blocks, the rest given back.
+        var counts = new ReplaceCounts();
+        var shorter = Item("Note.txt", Filled(900, 3));
+        shorter.Replaces = note;
+        renamed = Open(name, Add(renamed, renamed.Volume.Root, counts, shorter));
+        Assert.Equal(shorter.Data, renamed.Volume.ReadFile(renamed.Volume.Root.Children.Single(c => c.Name == "Note.txt")));
+        Assert.Equal(0, counts.Taken);
+        Assert.True(counts.InPlace > 0 && counts.Freed > 0);
 
         var gone = renamed.Volume.Root.Children.Where(c => c.Name is "Note.txt" or "Docs").ToList();
         var deleted = Open(name, renamed.Volume is FatVolume fat2
