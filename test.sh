@@ -13,13 +13,14 @@ if [ ${#missing[@]} -gt 0 ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${missing[@]}" >/dev/null
 fi
 
-# The engine and its tests (net10.0).
-dotnet build src/Core/DiskAnalyzer.Core.csproj -v q -nologo
-dotnet test tests/DiskAnalyzer.Tests/DiskAnalyzer.Tests.csproj -v q -nologo
+# Every project: the engine, the WPF program, the WinForms program and both test projects.
+dotnet build DiskAnalyzer.sln -v q -nologo
+
+# The engine's tests (net10.0).
+dotnet test tests/DiskAnalyzer.Tests/DiskAnalyzer.Tests.csproj --no-build -v q -nologo
 
 # The WinForms program and its tests (net48), run under Mono in a virtual X display with the
 # console runner that restore brings (xunit.runner.console).
-dotnet build tests/DiskAnalyzerApp.Tests/DiskAnalyzerApp.Tests.csproj -v q -nologo
 nuget_packages="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
 xvfb-run -a mono "${nuget_packages%/}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
     tests/DiskAnalyzerApp.Tests/bin/Debug/net48/DiskAnalyzerApp.Tests.dll
