@@ -399,6 +399,8 @@ public class ReadersTests : IDisposable
         Assert.Equal(64, image.Sectors.Count);
         Assert.Equal(start, image.Sectors[0].Data);
         Assert.Contains(image.Facts, f => f.Value.Contains("DH0 · DOS\\1"));
+        // An HDZ that is no gzip lists nothing, and the path is offered as it is.
+        Assert.Empty(DiskReaders.PartitionEntries(File("bad.hdz", new byte[100])));
     }
 
     /// <summary>An FFS volume written into the blocks given: its boot block, root, bitmap and one file, "Hello".</summary>
