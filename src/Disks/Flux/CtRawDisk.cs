@@ -48,37 +48,9 @@ public static class CtRawDisk
         var notes = new List<string>();
         var reads = new List<(int Cylinder, int Head, uint Key)>();
         var areas = new Dictionary<uint, byte[]>();
-        int pos = 0;
-        while (pos + ChunkHeader <= file.Length)
-        {
-            string type = Encoding.ASCII.GetString(file, pos, 4);
-            int length = (int)Math.Min(U32(pos + 4), int.MaxValue);
-            if (length < ChunkHeader || pos + length > file.Length)
-            {
-                notes.Add($"the {type} chunk at byte {pos:N0} runs past the end of the file; the rest is not read");
-                break;
-            }
-            var chunk = file.AsSpan(pos, length).ToArray();
-            chunk.AsSpan(8, 4).Clear();
-            if (Crc32.Compute(chunk) != U32(pos + 8)) notes.Add($"the {type} chunk at byte {pos:N0} has a wrong CRC");
+        foreach (var (type, pos, length) in IpfDisk.Records(file, notes, areas))
             if (type == "TRCK" && length >= TrackLength)
                 reads.Add(((int)U32(pos + 16), (int)U32(pos + 20), U32(pos + 24)));
-            else if (type == "DATA" && length >= DataHeader)
-            {
-                int size = (int)Math.Min(U32(pos + 12), int.MaxValue);
-                if (pos + length + (long)size > file.Length)
-                {
-                    notes.Add($"the data of DATA chunk {U32(pos + 24)} runs past the end of the file; the rest is not read");
-                    break;
-                }
-                var area = file.AsSpan(pos + length, size).ToArray();
-                if (U32(pos + 20) is var crc and not 0 && Crc32.Compute(area) != crc)
-                    notes.Add($"the data of DATA chunk {U32(pos + 24)} has a wrong CRC");
-                areas[U32(pos + 24)] = area;
-                pos += size;
-            }
-            pos += length;
-        }
         if (reads.Count == 0) throw new DiskFormatException("the CT Raw image holds no tracks");
 
         var search = new FormatSearch();

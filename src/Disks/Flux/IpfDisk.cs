@@ -25,19 +25,17 @@ public static class IpfDisk
     private sealed record Image(int Track, int Side, int Density, int StartBit, int TrackBits, int Blocks,
         int Flags, uint DataKey);
 
-    public static DiskImage Read(string path, byte[] file, Checksums sha,
-        IProgress<(string stage, double fraction)>? progress = null, CancellationToken cancel = default)
+    /// <summary>
+    /// The records of a CAPS container, an IPF's or a CT Raw image's, in file order, each checked
+    /// against its CRC. The data area after each DATA record is kept in <paramref name="areas"/>
+    /// by the record's key; what is wrong goes to <paramref name="notes"/>, and reading stops at
+    /// a record that runs past the end.
+    /// </summary>
+    internal static List<(string Type, int Pos, int Length)> Records(byte[] file, List<string> notes, Dictionary<uint, byte[]> areas)
     {
-        if (file.Length < RecordHeader || !file.AsSpan(0, 4).SequenceEqual("CAPS"u8))
-            throw new DiskFormatException("not an IPF: it does not start with a CAPS record");
         uint U32(int at) => BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(at));
-
-        var notes = new List<string>();
-        var facts = new List<KeyValuePair<string, string>>();
-        var images = new List<Image>();
-        var areas = new Dictionary<uint, byte[]>();
-        var platforms = new List<int>();
-        int pos = 0, encoderType = 2;
+        var records = new List<(string, int, int)>();
+        int pos = 0;
         while (pos + RecordHeader <= file.Length)
         {
             string type = Encoding.ASCII.GetString(file, pos, 4);
@@ -51,6 +49,41 @@ public static class IpfDisk
             record.AsSpan(8, 4).Clear();
             if (Crc32.Compute(record) != U32(pos + 8))
                 notes.Add($"the {type} record at byte {pos:N0} has a wrong CRC");
+            records.Add((type, pos, length));
+            if (type == "DATA" && length >= DataHeader)
+            {
+                int size = (int)Math.Min(U32(pos + RecordHeader), int.MaxValue);
+                uint crc = U32(pos + RecordHeader + 8), key = U32(pos + RecordHeader + 12);
+                if (pos + length + (long)size > file.Length)
+                {
+                    notes.Add($"the data of DATA record {key} runs past the end of the file; the rest is not read");
+                    break;
+                }
+                var area = file.AsSpan(pos + length, size).ToArray();
+                if (crc != 0 && Crc32.Compute(area) != crc) notes.Add($"the data of DATA record {key} has a wrong CRC");
+                areas[key] = area;
+                pos += size;
+            }
+            pos += length;
+        }
+        return records;
+    }
+
+    public static DiskImage Read(string path, byte[] file, Checksums sha,
+        IProgress<(string stage, double fraction)>? progress = null, CancellationToken cancel = default)
+    {
+        if (file.Length < RecordHeader || !file.AsSpan(0, 4).SequenceEqual("CAPS"u8))
+            throw new DiskFormatException("not an IPF: it does not start with a CAPS record");
+        uint U32(int at) => BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(at));
+
+        var notes = new List<string>();
+        var facts = new List<KeyValuePair<string, string>>();
+        var images = new List<Image>();
+        var areas = new Dictionary<uint, byte[]>();
+        var platforms = new List<int>();
+        int encoderType = 2;
+        foreach (var (type, pos, length) in Records(file, notes, areas))
+        {
             int body = pos + RecordHeader;
             switch (type)
             {
@@ -68,22 +101,7 @@ public static class IpfDisk
                     images.Add(new((int)U32(body), (int)U32(body + 4), (int)U32(body + 8), (int)U32(body + 24),
                         (int)U32(body + 36), (int)U32(body + 40), (int)U32(body + 48), U32(body + 52)));
                     break;
-                case "DATA" when length >= DataHeader:
-                    int size = (int)Math.Min(U32(body), int.MaxValue);
-                    uint crc = U32(body + 8), key = U32(body + 12);
-                    if (pos + length + (long)size > file.Length)
-                    {
-                        notes.Add($"the data of DATA record {key} runs past the end of the file; the rest is not read");
-                        pos = file.Length;
-                        continue;
-                    }
-                    var area = file.AsSpan(pos + length, size).ToArray();
-                    if (crc != 0 && Crc32.Compute(area) != crc) notes.Add($"the data of DATA record {key} has a wrong CRC");
-                    areas[key] = area;
-                    pos += size;
-                    break;
             }
-            pos += length;
         }
         if (images.Count == 0) throw new DiskFormatException("the IPF describes no tracks");
 
