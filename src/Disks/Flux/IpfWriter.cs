@@ -59,9 +59,15 @@ public static class IpfWriter
     public static (DiskImage image, Dictionary<int, Track> allTracks, Tally tally) OpenWithCells(
         string sourcePath, IProgress<(string, double)>? progress, CancellationToken cancel)
     {
-        var taps = new Dictionary<int, (TrackRead Read, BitStream Bits, IReadOnlyList<long> Times, bool FromCells)>();
+        // Each track's revolution is chosen as the reader finishes it, so only the one kept stays in memory.
+        var chosen = new Dictionary<int, (Track? Track, Tally Tally)>();
         var before = FluxDisk.CellTap.Value;
-        FluxDisk.CellTap.Value = (read, bits, times, fromCells) => { lock (taps) taps[read.TrackNumber] = (read, bits, times, fromCells); };
+        FluxDisk.CellTap.Value = (read, bits, times, fromCells) =>
+        {
+            var own = new Tally();
+            var track = Choose(read, bits, times, fromCells, own);
+            lock (chosen) chosen[read.TrackNumber] = (track, own);
+        };
         DiskImage image;
         try
         {
@@ -73,11 +79,15 @@ public static class IpfWriter
         var densities = image.Format == "IPF" ? Densities(DiskReaders.ReadSource(sourcePath)) : [];
         var tally = new Tally();
         var all = new Dictionary<int, Track>();
-        foreach (var (number, tap) in taps)
+        foreach (var (number, (track, own)) in chosen)
         {
-            cancel.ThrowIfCancellationRequested();
-            if (Choose(tap.Read, tap.Bits, tap.Times, tap.FromCells, densities.GetValueOrDefault(number, 2), tally) is { } track)
-                all[number] = track;
+            tally.DroppedRevolutions += own.DroppedRevolutions;
+            tally.BadChosen += own.BadChosen;
+            tally.FuzzyTracks += own.FuzzyTracks;
+            if (track is null) continue;
+            all[number] = densities.TryGetValue(number, out int density)
+                ? new Track { Cells = track.Cells, StartBit = track.StartBit, Weak = track.Weak, Noise = track.Noise, Density = density }
+                : track;
         }
         return (image, all, tally);
     }
@@ -141,8 +151,7 @@ public static class IpfWriter
 
     /// <summary>One revolution of a track, cut before the sector that follows its widest gap so the
     /// splice falls where nothing is written, with the cells that vary between revolutions marked weak.</summary>
-    private static Track? Choose(TrackRead read, BitStream bits, IReadOnlyList<long> times, bool fromCells,
-        int density, Tally tally)
+    private static Track? Choose(TrackRead read, BitStream bits, IReadOnlyList<long> times, bool fromCells, Tally tally)
     {
         int revolutions = times.Count - 1;
         if (revolutions < 1) return null;
@@ -200,7 +209,7 @@ public static class IpfWriter
         }
         if (any) tally.FuzzyTracks++;
         bool noise = read.Formats.Count > 0 && read.Formats[0].Id == TrackFormats.Unformatted;
-        return new Track { Cells = cells, StartBit = start - from, Weak = any ? weak : null, Noise = noise, Density = density };
+        return new Track { Cells = cells, StartBit = start - from, Weak = any ? weak : null, Noise = noise };
     }
 
     /// <summary>The density type of each track an IPF's IMGE records give, by track number.</summary>
