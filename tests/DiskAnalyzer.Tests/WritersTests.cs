@@ -210,6 +210,9 @@ public class WritersTests : IDisposable
             back = DiskReaders.Open(dump);
         }
         else back = DiskReaders.Open(Save("back" + DiskExport.Extension(format), result.File));
+        // Its reader finds nothing amiss in the file itself: no wrong CRC or checksum, no count it contradicts.
+        Assert.DoesNotContain(back.Notes.Concat(back.Tracks.Where(t => t != null).SelectMany(t => t.Problems)),
+            n => n.Contains("wrong") || n.Contains("says") || n.Contains("position") || n.Contains("past") || n.Contains("end-of-file"));
         var read = disk.Sectors.Where(s => s.State is SectorState.Good or SectorState.Unchecked).ToList();
         Assert.NotEmpty(read);
         Assert.All(read, s => Assert.Equal(s.Data, back.Sectors[s.Block].Data));
