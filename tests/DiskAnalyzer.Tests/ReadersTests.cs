@@ -109,7 +109,7 @@ public class ReadersTests : IDisposable
     }
 
     [Fact]
-    public void DmsFromDmsWriterListsItsFileAndCylindersLeftOutAreNotInTheGrid()
+    public void DmsFromDmsWriterListsItsFileAndTheGridShowsCylindersLeftOutOrBad()
     {
         var adf = new byte[901120];
         AmigaDos(adf, 0, 1760, "hello world"u8.ToArray());
@@ -118,8 +118,9 @@ public class ReadersTests : IDisposable
         Assert.Equal("hello world"u8.ToArray(), written.Volume.ReadFile(written.Volume.AllEntries.First()));
         Assert.Equal(new string('0', 80) + "---", Grid(written));
 
-        var some = Analyse(File("some.dms", Dms((0, 0, Cylinder(0)), (2, 1, Cylinder(2)))));
-        Assert.Equal("0-0" + new string('-', 80), Grid(some, 1));
+        var some = Dms((0, 0, Cylinder(0)), (2, 0, Cylinder(2)));
+        some[^5] ^= 0xFF; // cylinder 2 unpacks to a wrong CRC
+        Assert.Equal("0-6" + new string('-', 80), Grid(Analyse(File("some.dms", some)), 1));
     }
 
     DiskImage DiskImageOf(string name, byte[] bytes) => DiskReaders.Open(File(name, bytes));
@@ -321,6 +322,7 @@ public class ReadersTests : IDisposable
 
     [Theory]
     [InlineData("disk.img")]
+    [InlineData("disk.ima")]
     [InlineData("disk.st")]
     public void FatFloppyListsItsFileAndRecoversADeletedOneFromFreeClusters(string name)
     {
@@ -424,28 +426,30 @@ public class ReadersTests : IDisposable
     }
 
     [Theory]
-    [InlineData("disk.hdf::DH0")]
-    [InlineData("plain.hdz")]
-    public void HardDiskPartitionListsItsAmigaDosFileOnABlankGrid(string name)
+    [InlineData("disk.hdf", "::DH0")]
+    [InlineData("disk.hdz", "::DH0")]
+    [InlineData("plain.hdz", "")]
+    public void HardDiskListsItsPartitionWhoseAmigaDosFileOpensOnABlankGrid(string name, string partition)
     {
         byte[] disk;
-        if (name.EndsWith("::DH0")) AmigaDos(disk = Rdb(300, 8), 64, 224, "hello world"u8.ToArray());
-        else
+        if (partition != "") AmigaDos(disk = Rdb(300, 8), 64, 224, "hello world"u8.ToArray());
+        else AmigaDos(disk = new byte[200 * 512], 0, 200, "hello world"u8.ToArray());
+        if (name.EndsWith(".hdz"))
         {
-            AmigaDos(disk = new byte[200 * 512], 0, 200, "hello world"u8.ToArray());
             using var packed = new MemoryStream();
             using (var gzip = new GZipStream(packed, CompressionLevel.Fastest)) gzip.Write(disk);
             disk = packed.ToArray();
         }
-        File(name.Split("::")[0], disk);
+        var path = File(name, disk);
 
-        var a = Analyse(Path.Combine(folder, name));
+        Assert.Equal([path + partition], DiskReaders.PartitionEntries(path));
+        var a = Analyse(path + partition);
 
         var amiga = Assert.IsType<DiskAnalyzer.Amiga.FileSystem.AmigaVolume>(a.Volume);
         Assert.Equal(("Work", "Hello"), (amiga.Name, Assert.Single(amiga.AllEntries).Name));
         Assert.Equal("hello world"u8.ToArray(), amiga.ReadFile(amiga.AllEntries.First()));
         Assert.Empty(amiga.Problems);
-        Assert.Equal(new string(' ', 83), Grid(a) + Grid(a, 1)[83..]);
+        Assert.Equal(new string(' ', 166), Grid(a) + Grid(a, 1));
     }
 
     // ---- Flux ----
@@ -636,5 +640,4 @@ public class ReadersTests : IDisposable
         Encoding.Latin1.GetBytes(start).CopyTo(file, 0);
         Assert.Throws<DiskFormatException>(() => DiskReaders.Open(File(name, file)));
     }
-
 }
