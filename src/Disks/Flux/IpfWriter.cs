@@ -40,9 +40,9 @@ public static class IpfWriter
     /// <summary>What choosing one revolution a track cost.</summary>
     public sealed class Tally
     {
-        /// <summary>Revolutions read but not written, over all tracks.</summary>
+        /// <summary>Revolutions of flux read but not written, over all tracks.</summary>
         public int DroppedRevolutions { get; set; }
-        /// <summary>Tracks with a sector that read good only in a revolution not written.</summary>
+        /// <summary>Flux tracks with a sector that read good only in a revolution not written.</summary>
         public int BadChosen { get; set; }
         /// <summary>Tracks whose good reads disagree: weak bits.</summary>
         public int FuzzyTracks { get; set; }
@@ -160,8 +160,12 @@ public static class IpfWriter
             .Select(r => read.Hits.Where(h => h.Revolution == r && Own(h)).Select(h => h.Sector).ToHashSet()).ToList();
         int best = 0;
         for (int r = 1; r < revolutions; r++) if (good[r].Count > good[best].Count) best = r;
-        tally.DroppedRevolutions += revolutions - 1;
-        if (read.Hits.Any(h => Own(h) && !good[best].Contains(h.Sector))) tally.BadChosen++;
+        // Revolutions of cells are the image's own turns of one track, differing only in its weak bits, which are kept.
+        if (!fromCells)
+        {
+            tally.DroppedRevolutions += revolutions - 1;
+            if (read.Hits.Any(h => Own(h) && !good[best].Contains(h.Sector))) tally.BadChosen++;
+        }
 
         int from = bits.BitAt(times[best]), n = bits.BitAt(times[best + 1]) - from;
         if (n <= 0) return null;
