@@ -76,15 +76,16 @@ public class WritersTests : IDisposable
     /// <summary>How far round from the extended ADF's track start the flux's index falls, in cells.</summary>
     const int Shift = 3000;
 
-    /// <summary>An SCP of two revolutions a track: each track's cells (packed, high bit first) as
-    /// flux at the given ticks of 40 MHz a cell, its index <see cref="Shift"/> cells in.</summary>
-    static byte[] ScpOf(IEnumerable<(int Track, byte[] Packed, int Cells)> tracks, int ticks)
+    /// <summary>An SCP of two revolutions a track: each track's cells (packed, high bit first; one
+    /// turn for both, or one each) as flux at the given ticks of 40 MHz a cell, its index
+    /// <see cref="Shift"/> cells in.</summary>
+    static byte[] ScpOf(IEnumerable<(int Track, byte[][] Turns, int Cells)> tracks, int ticks)
     {
         var file = new MemoryStream();
         file.Write(new byte[0x10 + 168 * 4]);
         var table = new byte[168 * 4];
         int last = 0;
-        foreach (var (t, packed, cells) in tracks)
+        foreach (var (t, turns, cells) in tracks)
         {
             var flux = new List<byte>();
             int run = 0, first = 0;
@@ -92,6 +93,7 @@ public class WritersTests : IDisposable
             {
                 if (i == cells) first = flux.Count / 2;
                 run++;
+                var packed = turns[Math.Min(i / cells, turns.Length - 1)];
                 if ((packed[(i + Shift) % cells / 8] >> 7 - (i + Shift) % cells % 8 & 1) == 0) continue;
                 flux.AddRange([(byte)(run * ticks >> 8), (byte)(run * ticks)]);
                 run = 0;
@@ -122,11 +124,11 @@ public class WritersTests : IDisposable
     {
         var ext = DiskExport.Export(Save("scp-source.adf", Amiga()), ExportFormat.ExtendedAdf).File;
         int at = 12 + 160 * 12;
-        var list = new List<(int, byte[], int)>();
+        var list = new List<(int, byte[][], int)>();
         for (int t = 0; t < tracks; t++)
         {
             int length = (int)BinaryPrimitives.ReadUInt32BigEndian(ext.AsSpan(12 + t * 12 + 4));
-            list.Add((t, ext[at..(at + length)], (int)BinaryPrimitives.ReadUInt32BigEndian(ext.AsSpan(12 + t * 12 + 8))));
+            list.Add((t, [ext[at..(at + length)]], (int)BinaryPrimitives.ReadUInt32BigEndian(ext.AsSpan(12 + t * 12 + 8))));
             at += length;
         }
         return ScpOf(list, 80);
@@ -141,7 +143,7 @@ public class WritersTests : IDisposable
             int offset = (int)BinaryPrimitives.ReadUInt32LittleEndian(g64.AsSpan(12 + half * 4));
             return g64.AsSpan(offset + 2, BinaryPrimitives.ReadUInt16LittleEndian(g64.AsSpan(offset))).ToArray();
         }
-        return ScpOf([(0, Track(0), Track(0).Length * 8), (2, Track(2), Track(2).Length * 8)], 130);
+        return ScpOf([(0, [Track(0)], Track(0).Length * 8), (2, [Track(2)], Track(2).Length * 8)], 130);
     }
 
     static byte[] Amiga()
@@ -244,6 +246,29 @@ public class WritersTests : IDisposable
         int Cell(byte[] file, int i) => file[data + i / 8] >> 7 - i % 8 & 1;
 
         Assert.All(Enumerable.Range(0, 2000), i => Assert.Equal(Cell(original, (i + Shift) % cells), Cell(fromFlux, i)));
+    }
+
+    [Fact]
+    public void SectorsWhoseGoodReadsDisagreeAreWrittenToTheIpfAsWeakBits()
+    {
+        var a = Amiga();
+        var b = (byte[])a.Clone();
+        // The same bit of two longs of sector 5: both reads keep a right checksum.
+        b[5 * 512] ^= 0x80;
+        b[5 * 512 + 4] ^= 0x80;
+        byte[] Track0(byte[] adf) => DiskExport.Export(Save("turn.adf", adf), ExportFormat.ExtendedAdf).File[(12 + 160 * 12)..(12 + 160 * 12 + 12_500)];
+        var scp = Save("weak.scp", ScpOf([(0, [Track0(a), Track0(b)], 100_000)], 80));
+        Assert.Equal(SectorState.Unstable, DiskReaders.Open(scp).Sectors[5].State);
+
+        var result = DiskExport.Export(scp, ExportFormat.Ipf);
+
+        Assert.Contains("1 tracks have weak data, written as weak bits", result.Lines);
+        var back = DiskReaders.OpenBytes("back.ipf", result.File);
+        Assert.Equal(3, back.Tracks[0].Revolutions.Count);
+        // Only the bytes that differed read differently, one turn to the next.
+        var steady = a.Skip(5 * 512).Take(512).Where((_, i) => i is not (0 or 4)).ToArray();
+        Assert.All(back.Sectors[5].Reads, r => Assert.Equal(steady, r.Where((_, i) => i is not (0 or 4))));
+        Assert.All(back.Sectors.Take(11).Where(s => s.Block != 5), s => Assert.Equal(SectorState.Good, s.State));
     }
 
     static (DiskImage Disk, DiskVolume Volume) Open(string name, byte[] bytes)
