@@ -289,6 +289,9 @@ public class ReadersTests : IDisposable
         Assert.Equal("HELLO", Assert.Single(a.Volume.AllEntries).Name);
         Assert.Equal("0123456789"u8.ToArray(), a.Volume.ReadFile(a.Volume.AllEntries.First()));
         Assert.Equal(new string('-', 15) + "000" + new string('-', 65), Grid(a));
+        // The tracks side 1 does not hold are not in the image, not errors of the disk.
+        Assert.Equal(CheckResult.Pass, a.Evaluation!.WorkingChecks.First(c => c.Name == "Reads").Result);
+        Assert.Equal("none", Cbm1541.ErrorsText(a.Disk.Sectors));
     }
 
     // ---- PC floppies and hard disks ----
@@ -396,6 +399,8 @@ public class ReadersTests : IDisposable
         Assert.Equal(64, image.Sectors.Count);
         Assert.Equal(start, image.Sectors[0].Data);
         Assert.Contains(image.Facts, f => f.Value.Contains("DH0 · DOS\\1"));
+        // An HDZ that is no gzip lists nothing, and the path is offered as it is.
+        Assert.Empty(DiskReaders.PartitionEntries(File("bad.hdz", new byte[100])));
     }
 
     /// <summary>An FFS volume written into the blocks given: its boot block, root, bitmap and one file, "Hello".</summary>
