@@ -19,7 +19,6 @@ public static class IpfWriter
     private const int Sync = 1, Data = 2, Raw = 4, Fuzzy = 5;
     /// <summary>The cells before a sector's sync: two MFM words of zeros.</summary>
     private const int Lead = 32;
-    private const uint Odd = 0x55555555;
 
     /// <summary>One track as written: its cells from where its first block starts, which is
     /// <see cref="StartBit"/> cells after the index.</summary>
@@ -245,30 +244,14 @@ public static class IpfWriter
         for (int s = 0; s < spt; s++)
         {
             RawLong(cells, 0xAAAAAAAA, ref previous);
-            RawLong(cells, 0x44894489, ref previous);
-            var longs = new uint[270];
-            Split(longs, 0, 1, 0xFF000000u | (uint)track << 16 | (uint)s << 8 | (uint)(spt - s));
-            var data = image.Sectors[track * spt + s].Data;
-            for (int k = 0; k < 128; k++) Split(longs, 14 + k, 142 + k, BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(k * 4)));
-            uint header = 0, sum = 0;
-            for (int k = 0; k < 10; k++) header ^= longs[k];
-            for (int k = 14; k < 270; k++) sum ^= longs[k];
-            // The checksums are taken over the split longs, so they are split as they are.
-            Split(longs, 10, 11, header);
-            Split(longs, 12, 13, sum);
+            RawLong(cells, AmigaMfm.Sync, ref previous);
+            var longs = AmigaMfm.Encode(0xFF000000u | (uint)track << 16 | (uint)s << 8 | (uint)(spt - s), image.Sectors[track * spt + s].Data);
             foreach (uint v in longs)
                 for (int bit = 30; bit >= 0; bit -= 2) MfmBit(cells, (int)(v >> bit & 1), ref previous);
         }
         int length = spt == 22 ? 200_000 : 100_000;
         while (cells.Count < length) MfmBit(cells, 0, ref previous);
         return new Track { Cells = [.. cells] };
-    }
-
-    /// <summary>A long as its odd bits in one slot and its even bits in another.</summary>
-    private static void Split(uint[] longs, int odd, int even, uint v)
-    {
-        longs[odd] = v >> 1 & Odd;
-        longs[even] = v & Odd;
     }
 
     private static void RawLong(List<byte> cells, uint v, ref int previous)
@@ -366,7 +349,7 @@ public static class IpfWriter
         {
             shift = shift << 1 | cells[i];
             int at = i - 31 - Lead;
-            if (i >= 31 && shift == 0x44894489 && at > starts[^1] + 2 * Lead) starts.Add(at);
+            if (i >= 31 && shift == AmigaMfm.Sync && at > starts[^1] + 2 * Lead) starts.Add(at);
         }
         bool Weak(int i) => track.Weak != null && track.Weak[i];
 

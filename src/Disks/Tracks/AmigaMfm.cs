@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using DiskAnalyzer.Disks.Flux;
 
 namespace DiskAnalyzer.Disks.Tracks;
@@ -40,11 +41,7 @@ public static class AmigaMfm
             var data = new byte[512];
             for (int k = 0; k < 128; k++) Put(data, k * 4, Join(raw[14 + k], raw[142 + k]));
 
-            uint headerComputed = 0, dataComputed = 0;
-            for (int k = 0; k < 10; k++) headerComputed ^= raw[k];
-            for (int k = 14; k < RawLongs; k++) dataComputed ^= raw[k];
-            headerComputed &= DataBits;
-            dataComputed &= DataBits;
+            uint headerComputed = Checksum(raw, 0, 10), dataComputed = Checksum(raw, 14, RawLongs);
             uint headerStored = Join(raw[10], raw[11]), dataStored = Join(raw[12], raw[13]);
 
             long time = bits.Times[start];
@@ -61,6 +58,35 @@ public static class AmigaMfm
         return hits;
     }
 
+    /// <summary>
+    /// A sector as <see cref="FindSectors"/> reads it, before its clock cells are added: the raw
+    /// longs of the info long, an empty label, the header and data checksums and the data.
+    /// </summary>
+    internal static uint[] Encode(uint info, ReadOnlySpan<byte> data)
+    {
+        var raw = new uint[RawLongs];
+        Split(raw, 0, 1, info);
+        for (int k = 0; k < 128; k++) Split(raw, 14 + k, 142 + k, BinaryPrimitives.ReadUInt32BigEndian(data[(k * 4)..]));
+        Split(raw, 10, 11, Checksum(raw, 0, 10));
+        Split(raw, 12, 13, Checksum(raw, 14, RawLongs));
+        return raw;
+    }
+
+    /// <summary>A checksum as AmigaDOS takes it: the raw longs XORed, their data bits kept.</summary>
+    static uint Checksum(uint[] raw, int from, int to)
+    {
+        uint sum = 0;
+        for (int k = from; k < to; k++) sum ^= raw[k];
+        return sum & DataBits;
+    }
+
+    /// <summary>A long as its odd bits in one raw long and its even bits in another: <see cref="Join"/> undone.</summary>
+    static void Split(uint[] raw, int odd, int even, uint v)
+    {
+        raw[odd] = v >> 1 & DataBits;
+        raw[even] = v & DataBits;
+    }
+
     /// <summary>32 cells from the given one, the first the highest bit.</summary>
     internal static uint Long(byte[] cells, int at)
     {
@@ -72,8 +98,7 @@ public static class AmigaMfm
     /// <summary>A long from the raw long holding its odd bits and the one holding its even bits.</summary>
     static uint Join(uint odd, uint even) => (odd & DataBits) << 1 | even & DataBits;
 
-    static void Put(byte[] to, int at, uint v)
-        => System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(to.AsSpan(at), v);
+    static void Put(byte[] to, int at, uint v) => BinaryPrimitives.WriteUInt32BigEndian(to.AsSpan(at), v);
 
     /// <summary>The revolution a time falls in: the last index at or before it; -1 before the first.</summary>
     internal static int Revolution(IReadOnlyList<long> indexTimes, long time)
