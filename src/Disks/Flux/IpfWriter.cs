@@ -218,20 +218,11 @@ public static class IpfWriter
     /// <summary>The density type of each track an IPF's IMGE records give, by track number.</summary>
     private static Dictionary<int, int> Densities(byte[] file)
     {
+        int U32(int at) => (int)BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(at));
         var densities = new Dictionary<int, int>();
-        for (int pos = 0; pos + 12 <= file.Length;)
-        {
-            int length = (int)Math.Min(BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(pos + 4)), int.MaxValue);
-            if (length < 12 || pos + length > file.Length) break;
-            var type = file.AsSpan(pos, 4);
-            if (type.SequenceEqual("IMGE"u8) && length >= 24)
-                densities[(int)BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(pos + 12)) * 2 +
-                          (int)BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(pos + 16))] =
-                    (int)BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(pos + 20));
-            if (type.SequenceEqual("DATA"u8) && length >= 16)
-                pos += (int)Math.Min(BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(pos + 12)), int.MaxValue);
-            pos += length;
-        }
+        foreach (var (type, pos, length) in IpfDisk.Records(file, [], []))
+            if (type == "IMGE" && length >= 24)
+                densities[U32(pos + 12) * 2 + U32(pos + 16)] = U32(pos + 20);
         return densities;
     }
 
