@@ -125,14 +125,7 @@ public static class CbmExport
         int from = bits.BitAt(times[best]), n = bits.BitAt(times[best + 1]) - from;
         if (n <= 0) return null;
         // Cut inside the sync of the block after the widest gap, so the splice falls in the track's own gap.
-        var syncs = hits.Select(h => h.Bit).Distinct().Order().ToList();
-        var own = syncs.Where(b => b - 16 >= from && b - 16 < from + n).ToList();
-        int start = from, widest = -1;
-        foreach (int sync in own)
-        {
-            int before = syncs.LastOrDefault(b => b < sync, own[^1] - n);
-            if (sync - before > widest) (start, widest) = (sync - 16, sync - before);
-        }
+        int start = BitStream.SpliceStart(hits.Select(h => h.Bit), from, n, 16);
         int length = nib ? NibRead * 8 : n;
         var cells = new byte[length];
         for (int i = 0; i < length; i++)

@@ -81,6 +81,25 @@ public sealed class BitStream
         return new BitStream(bits, count, times, 1);
     }
 
+    /// <summary>
+    /// Where to cut the revolution of <paramref name="n"/> cells from <paramref name="from"/> so the
+    /// splice falls in the track's own gap: <paramref name="lead"/> cells before the block that
+    /// follows the widest gap between block starts (the last one counted a revolution back);
+    /// <paramref name="from"/> when no block starts in it.
+    /// </summary>
+    internal static int SpliceStart(IEnumerable<int> blocks, int from, int n, int lead)
+    {
+        var syncs = blocks.Distinct().Order().ToList();
+        var own = syncs.Where(b => b - lead >= from && b - lead < from + n).ToList();
+        int start = from, widest = -1;
+        foreach (int sync in own)
+        {
+            int before = syncs.LastOrDefault(b => b < sync, own[^1] - n);
+            if (sync - before > widest) (start, widest) = (sync - lead, sync - before);
+        }
+        return start;
+    }
+
     /// <summary>The first cell starting at or after the time; Count past the last.</summary>
     public int BitAt(long time)
     {

@@ -171,14 +171,7 @@ public static class IpfWriter
         // The track starts at the sector after the widest gap, so the splice falls in the track's
         // own gap; the one revolution taken straight from the stream where the stream runs on that far,
         // else turned round at the index.
-        var syncs = read.Hits.Where(TrackRead.IsSector).Select(h => h.Bit).Distinct().Order().ToList();
-        var own = syncs.Where(b => b - Lead >= from && b - Lead < from + n).ToList();
-        int start = from, widest = -1;
-        foreach (int sync in own)
-        {
-            int before = syncs.LastOrDefault(b => b < sync, own[^1] - n);
-            if (sync - before > widest) (start, widest) = (sync - Lead, sync - before);
-        }
+        int start = BitStream.SpliceStart(read.Hits.Where(TrackRead.IsSector).Select(h => h.Bit), from, n, Lead);
         int At(int i) => start + i < bits.Count ? start + i : from + (start - from + i) % n;
         var cells = new byte[n];
         for (int i = 0; i < n; i++) cells[i] = bits.Bits[At(i)];
