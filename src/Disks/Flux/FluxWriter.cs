@@ -12,8 +12,6 @@ namespace DiskAnalyzer.Disks.Flux;
 /// </summary>
 public static class FluxWriter
 {
-    private const double ScpClock = 40e6;
-
     public static ExportResult Export(string sourcePath, ExportFormat format,
         IProgress<(string, double)>? progress = null, CancellationToken cancel = default)
     {
@@ -53,7 +51,7 @@ public static class FluxWriter
             foreach (var (track, offset) in offsets)
             {
                 cancel.ThrowIfCancellationRequested();
-                int place = twoSided ? track : track * 2;
+                int place = ScpDisk.Place(track, twoSided);
                 var stream = Stream(ScpDisk.Capture(bytes, track, offset));
                 files.Add(new ExportFile(KryoFluxDisk.TrackFileName(place), stream));
                 tracks.Add((place, KryoFluxDisk.TrackFileName(place), () => stream));
@@ -97,7 +95,7 @@ public static class FluxWriter
         foreach (var (track, capture) in kept)
         {
             BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(0x10 + track * 4), (uint)file.Length);
-            double scale = ScpClock / capture.SampleClock;
+            double scale = ScpDisk.BaseClock / capture.SampleClock;
             long Tick(long time) => (long)Math.Round(time * scale);
             var times = capture.IndexTimes;
             var block = new MemoryStream();
@@ -131,9 +129,7 @@ public static class FluxWriter
         }
         var bytes = file.ToArray();
         header.CopyTo(bytes, 0);
-        uint sum = 0;
-        foreach (var b in bytes.AsSpan(0x10)) sum += b;
-        BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(0x0C), sum);
+        BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(0x0C), ScpDisk.Checksum(bytes));
         return bytes;
     }
 

@@ -14,7 +14,7 @@ namespace DiskAnalyzer.Disks.Flux;
 public static class ScpDisk
 {
     private const int Entries = 168;
-    private const double BaseClock = 40e6;
+    internal const double BaseClock = 40e6;
 
     /// <summary>The tracks the file holds, in order, and where each one's TRK block starts.</summary>
     public static List<(int Track, int Offset)> Offsets(byte[] file)
@@ -153,8 +153,7 @@ public static class ScpDisk
         Check(file);
         var notes = new List<string>();
         uint stored = BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(0x0C));
-        uint sum = 0;
-        foreach (var b in file.AsSpan(0x10)) sum += b;
+        uint sum = Checksum(file);
         if (stored != 0 && stored != sum) notes.Add($"the SCP's checksum is wrong: it says {stored:X8}, the file sums to {sum:X8}");
         var facts = new List<KeyValuePair<string, string>>
         {
@@ -164,8 +163,16 @@ public static class ScpDisk
         return (notes, facts);
     }
 
+    /// <summary>The SCP's checksum: every byte after the 16-byte header summed.</summary>
+    internal static uint Checksum(byte[] file)
+    {
+        uint sum = 0;
+        foreach (var b in file.AsSpan(0x10)) sum += b;
+        return sum;
+    }
+
     // Where a track goes in the image's track list: cylinder × 2 + head.
-    private static int Place(int track, bool twoSided) => twoSided ? track : track * 2;
+    internal static int Place(int track, bool twoSided) => twoSided ? track : track * 2;
 
     private static List<CbmFlux.Entry> Commodore(byte[] file, List<(int Track, int Offset)> offsets, bool twoSided, int side) =>
         offsets.Where(o => side == 0 ? !twoSided || o.Track % 2 == 0 : twoSided && o.Track % 2 == 1)
