@@ -9,15 +9,15 @@ public sealed class BitStream
     /// <summary>The cells, one a byte, each exactly 0 or 1.</summary>
     public byte[] Bits { get; }
     /// <summary>How many cells there are.</summary>
-    public int Count { get; }
+    public int Count => Bits.Length;
     /// <summary>The stream time each cell starts at, in the stream's own unit (samples, or cells).</summary>
     public long[] Times { get; }
     /// <summary>The mean cell length, in the stream's time unit (samples per cell; 1 for cells).</summary>
     public double AverageCell { get; }
 
-    BitStream(byte[] bits, int count, long[] times, double averageCell)
+    BitStream(byte[] bits, long[] times, double averageCell)
     {
-        Bits = bits; Count = count; Times = times; AverageCell = averageCell;
+        Bits = bits; Times = times; AverageCell = averageCell;
     }
 
     /// <summary>
@@ -63,8 +63,7 @@ public sealed class BitStream
             clock = Math.Clamp(clock, low, high);
             ticks *= 1 - phaseAdjust;
         }
-        int count = bits.Count;
-        return new BitStream([.. bits], count, [.. times], count > 0 ? (double)start / count : samplesPerCell);
+        return new BitStream([.. bits], [.. times], bits.Count > 0 ? (double)start / bits.Count : samplesPerCell);
     }
 
     /// <summary>Takes the first <paramref name="count"/> cells as they are; the time unit is one cell.</summary>
@@ -78,7 +77,7 @@ public sealed class BitStream
             bits[i] = cells[i] != 0 ? (byte)1 : (byte)0;
             times[i] = i;
         }
-        return new BitStream(bits, count, times, 1);
+        return new BitStream(bits, times, 1);
     }
 
     /// <summary>

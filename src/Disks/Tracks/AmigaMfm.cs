@@ -88,7 +88,7 @@ public static class AmigaMfm
     }
 
     /// <summary>32 cells from the given one, the first the highest bit.</summary>
-    internal static uint Long(byte[] cells, int at)
+    static uint Long(byte[] cells, int at)
     {
         uint v = 0;
         for (int k = 0; k < 32; k++) v = v << 1 | cells[at + k];

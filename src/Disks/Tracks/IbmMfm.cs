@@ -88,7 +88,7 @@ public static class IbmMfm
     }
 
     /// <summary>CRC-CCITT: polynomial 0x1021, starting at 0xFFFF, highest bit first.</summary>
-    internal static ushort Crc(ReadOnlySpan<byte> bytes)
+    static ushort Crc(ReadOnlySpan<byte> bytes)
     {
         ushort crc = 0xFFFF;
         foreach (byte x in bytes)

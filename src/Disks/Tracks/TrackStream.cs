@@ -46,6 +46,6 @@ public sealed class TrackStream
     public static TrackStream FromFlux(BitStream bits, IReadOnlyList<long> times, double sampleClock, int lead)
     {
         double ns = bits.AverageCell / sampleClock * 1e9;
-        return new TrackStream(bits.Bits[..bits.Count], [.. times.Select(bits.BitAt)], lead, ns < 1500 ? 1000 : 2000);
+        return new TrackStream(bits.Bits, [.. times.Select(bits.BitAt)], lead, ns < 1500 ? 1000 : 2000);
     }
 }
