@@ -22,7 +22,7 @@ public static class IpfWriter
 
     /// <summary>One track as written: its cells from where its first block starts, which is
     /// <see cref="StartBit"/> cells after the index.</summary>
-    public sealed class Track
+    public sealed record Track
     {
         /// <summary>The cells, 0 or 1, from the start of the first block round to it again.</summary>
         public byte[] Cells { get; init; } = [];
@@ -85,7 +85,7 @@ public static class IpfWriter
             tally.FuzzyTracks += own.FuzzyTracks;
             if (track is null) continue;
             all[number] = densities.TryGetValue(number, out int density)
-                ? new Track { Cells = track.Cells, StartBit = track.StartBit, Weak = track.Weak, Noise = track.Noise, Density = density }
+                ? track with { Density = density }
                 : track;
         }
         return (image, all, tally);
