@@ -4,7 +4,6 @@ using DiskAnalyzer.Views;
 
 namespace DiskAnalyzer.Dialogs;
 
-/// <summary>Which button the person pressed, where that matters.</summary>
 /// <summary>The little yes/no boxes: a heading, a body and a row of buttons. Modal, as such boxes are.</summary>
 public partial class MessageDialog : Window
 {

@@ -1,5 +1,3 @@
-using System.ComponentModel;
-
 namespace DiskAnalyzer.Views;
 
 /// <summary>
@@ -9,7 +7,6 @@ namespace DiskAnalyzer.Views;
 public sealed class SearchHit
 {
     /// <summary>The entry: a DiskEntry on a disk, a full path in a Windows folder.</summary>
-    [Browsable(false)]
     public required object Target { get; init; }
 
     public required string Name { get; init; }
