@@ -40,7 +40,7 @@ public partial class SectorEditorWindow {
 
     private void ShowBlock(int b) {
         var a = analysis;
-        block = Math.Clamp(b, 0, Math.Max(0, a.Disk.Sectors.Count - 1));
+        block = b;
         Title = $"{a.Disk.Name} · block {block}";
         PositionText.Text = BlockDescriptions.Position(a, block);
         C64Text.Show(DecodeText, BlockDescriptions.Decode(a, block));
@@ -55,7 +55,7 @@ public partial class SectorEditorWindow {
 
         FieldsGrid.Children.Clear();
         FieldsGrid.RowDefinitions.Clear();
-        foreach (var (name, value, ok) in BlockDescriptions.Fields(a, block)) AddField(name, value, ok);
+        foreach (var (name, value, ok) in BlockDescriptions.Fields(a, block)) TrackPanel.AddField(FieldsGrid, name, value, ok);
 
         var sec = a.Disk.Sectors[block];
         ReadText.Text = a.Disk.HasReadResults ? "Read: " + BlockDescriptions.ReadText(sec) : "";
@@ -67,39 +67,14 @@ public partial class SectorEditorWindow {
         ReadChoice.Visibility = labels.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         if (labels.Count > 0) ReadChoice.SelectedIndex = 0;                                // ShowRead then, by SelectionChanged
         else if (sec.State is SectorState.Missing or SectorState.HeaderChecksum or SectorState.DataMissing) Hex.Show([], 0);
-        else ShowRead(sec.Data, sec.Reads);
-    }
-
-    /// <summary>A caption and its value, with a tick or a cross where the field has a right answer.</summary>
-    private void AddField(string label, string value, bool? ok) {
-        int r = FieldsGrid.RowDefinitions.Count;
-        FieldsGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        var name = new TextBlock { Text = label, FontSize = 12, Margin = new Thickness(0, 0, 10, 1) };
-        name.SetResourceReference(TextBlock.ForegroundProperty, "MutedTextBrush");
-        var val = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 1) };
-        C64Text.Show(val, ok is { } g ? (g ? "✓ " : "✗ ") + value : value);
-        val.SetResourceReference(TextBlock.ForegroundProperty, ok == null ? "TextPrimaryBrush" : ok.Value ? "TrackGoodBrush" : "TrackErrorBrush");
-        Grid.SetRow(name, r);
-        Grid.SetRow(val, r);
-        Grid.SetColumn(val, 1);
-        FieldsGrid.Children.Add(name);
-        FieldsGrid.Children.Add(val);
+        else TrackPanel.ShowRead(Hex, sec.Data, sec.Reads, a.Disk.IsCommodore);
     }
 
     private void OnReadChosen(object sender, SelectionChangedEventArgs e) {
         // Clearing the items raises this with index -1; nothing is shown for that.
         var reads = analysis.Disk.Sectors[block].Reads;
         if (ReadChoice.SelectedIndex >= 0 && ReadChoice.SelectedIndex < reads.Count)
-            ShowRead(reads[ReadChoice.SelectedIndex], reads);
-    }
-
-    /// <summary>The bytes of one read, those that differ in any other read marked.</summary>
-    private void ShowRead(byte[] bytes, List<byte[]> reads) {
-        HashSet<int> diff = [];
-        if (reads.Count > 1)
-            for (int i = 0; i < bytes.Length; i++) if (reads.Any(r => i < r.Length && r[i] != bytes[i])) diff.Add(i);
-        Hex.Petscii = analysis.Disk.IsCommodore;      // a CBM sector's data block is PETSCII
-        Hex.Show(bytes, 0, diff);
+            TrackPanel.ShowRead(Hex, reads[ReadChoice.SelectedIndex], reads, analysis.Disk.IsCommodore);
     }
 
     private void OnPrevious(object sender, RoutedEventArgs e) => ShowBlock(block - 1);

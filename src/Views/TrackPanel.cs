@@ -214,8 +214,8 @@ public partial class TrackPanel : UserControl
       // LayoutSectors is recomputed from the same format that built the chips, so s indexes the
       // same list.
       var (offset, length, ok) = LayoutSectors(shown)[s];
-      AddField("Sector", s.ToString()); AddField("Offset", $"{offset:N0}"); AddField("Length", $"{length:N0} bytes");
-      AddField("Checks", ok ? "passed" : "failed", ok);
+      AddField(FieldsGrid, "Sector", s.ToString()); AddField(FieldsGrid, "Offset", $"{offset:N0}"); AddField(FieldsGrid, "Length", $"{length:N0} bytes");
+      AddField(FieldsGrid, "Checks", ok ? "passed" : "failed", ok);
       ReadChoice.Visibility = Visibility.Collapsed;
       BlockText.Text = $"Sector {s} · {TrackTypes.Description(shown.Id)}";
       // The offset is passed along so the hex addresses count from the start of the track's data,
@@ -224,7 +224,7 @@ public partial class TrackPanel : UserControl
       return;
     }
     var g = a.Disk.Geometry; int block = g.Block(Track.Cylinder, Track.Head, s);
-    foreach (var (name, value, ok) in BlockDescriptions.Fields(a, block)) AddField(name, value, ok);
+    foreach (var (name, value, ok) in BlockDescriptions.Fields(a, block)) AddField(FieldsGrid, name, value, ok);
     var sec = a.Disk.Sectors[block]; var labels = sec.ReadLabels;
     ReadChoice.ItemsSource = labels.Select((l, i) => $"Read {i + 1} of {labels.Count} · {l}").ToList();
     ReadChoice.Visibility = labels.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -233,18 +233,18 @@ public partial class TrackPanel : UserControl
     // ShowRead.
     if (labels.Count > 0) ReadChoice.SelectedIndex = 0;                                // ShowRead then, by SelectionChanged
     else if (sec.State is SectorState.Missing or SectorState.HeaderChecksum or SectorState.DataMissing) Hex.Show([], 0);
-    else ShowRead(sec.Data, sec.Reads);
+    else ShowRead(Hex, sec.Data, sec.Reads, a.Disk.IsCommodore);
   }
 
   /// <summary>One row of the fields grid — a caption and its value, with a tick or a cross where
   /// the field has a checksum to tell one.</summary>
-  void AddField(string label, string value, bool? ok = null)
+  internal static void AddField(Grid fields, string label, string value, bool? ok = null)
   {
-    int r = FieldsGrid.RowDefinitions.Count;
-    FieldsGrid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
+    int r = fields.RowDefinitions.Count;
+    fields.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
     var name = new TextBlock { Text = label, FontSize = 12, Margin = new Thickness(0, 0, 10, 1) }; name.SetResourceReference(TextBlock.ForegroundProperty, "MutedTextBrush");
     var val = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 1) }; C64Text.Show(val, ok is { } g ? (g ? "✓ " : "✗ ") + value : value); val.SetResourceReference(TextBlock.ForegroundProperty, ok == null ? "TextPrimaryBrush" : ok.Value ? "TrackGoodBrush" : "TrackErrorBrush");
-    Grid.SetRow(name, r); Grid.SetRow(val, r); Grid.SetColumn(val, 1); FieldsGrid.Children.Add(name); FieldsGrid.Children.Add(val);
+    Grid.SetRow(name, r); Grid.SetRow(val, r); Grid.SetColumn(val, 1); fields.Children.Add(name); fields.Children.Add(val);
   }
 
   /// <summary>Another of the sector's reads, in the hex editor, with the bytes that differ
@@ -257,12 +257,12 @@ public partial class TrackPanel : UserControl
     var reads = a.Disk.Sectors[a.Disk.Geometry.Block(Track.Cylinder, Track.Head, sector)].Reads;
     // The labels and the reads are separate lists, so an index valid in the chooser is still
     // checked against the reads.
-    if (ReadChoice.SelectedIndex < reads.Count) ShowRead(reads[ReadChoice.SelectedIndex], reads);
+    if (ReadChoice.SelectedIndex < reads.Count) ShowRead(Hex, reads[ReadChoice.SelectedIndex], reads, a.Disk.IsCommodore);
   }
 
   /// <summary>A sector's bytes in the hex editor — bytes that differ in any of its other reads
   /// marked (the intra-sector variability the sector table remarks on).</summary>
-  void ShowRead(byte[] bytes, List<byte[]> reads)
+  internal static void ShowRead(HexView hex, byte[] bytes, List<byte[]> reads, bool petscii)
   {
     HashSet<int> diff = [];
     // A byte is marked when any read differs from it at that place. Reads too short to reach it
@@ -271,8 +271,8 @@ public partial class TrackPanel : UserControl
     if (reads.Count > 1)
       for (int i = 0; i < bytes.Length; i++) if (reads.Any(r => i < r.Length && r[i] != bytes[i])) diff.Add(i);
     // This is set before Show so the dump is drawn with it.
-    Hex.Petscii = analysis?.Disk.IsCommodore == true;      // a CBM sector's data block is PETSCII
-    Hex.Show(bytes, 0, diff);
+    hex.Petscii = petscii;      // a CBM sector's data block is PETSCII
+    hex.Show(bytes, 0, diff);
   }
 
   /// <summary>The split resized: the fields column keeps its wanted width as far as the hex editor leaves room.</summary>
