@@ -16,9 +16,6 @@ public partial class FileCompareWindow {
     public sealed record FileSides(string Shown, string? HereShownLocation, string? ThereShownLocation,
                                    bool HerePetscii, bool TherePetscii);
 
-    /// <summary>Where the bytes differ, in order; past the end of the shorter file every offset differs.</summary>
-    private readonly List<int> differing = [];
-
     /// <summary>Set while one view is made to follow the other, so the follower does not lead back.</summary>
     private bool following;
 
@@ -33,11 +30,12 @@ public partial class FileCompareWindow {
         HereText.ToolTip = hereLocation;
         ThereText.ToolTip = thereLocation;
 
+        // Where the bytes differ, in order; past the end of the shorter file every offset differs.
+        List<int> differing = [];
         for (int i = 0; i < Math.Max(hereData.Length, thereData.Length); i++)
             if (i >= hereData.Length || i >= thereData.Length || hereData[i] != thereData[i]) differing.Add(i);
         DifferenceText.Text = differing.Count == 0 ? "The bytes are the same"
             : $"{differing.Count:N0} byte{(differing.Count == 1 ? "" : "s")} differ, the first at offset {differing[0]:N0} (${differing[0]:X})";
-        NextDifferenceButton.IsEnabled = differing.Count > 0;
 
         HereHex.Petscii = sides.HerePetscii;
         ThereHex.Petscii = sides.TherePetscii;
@@ -72,14 +70,5 @@ public partial class FileCompareWindow {
         following = true;
         follower.MoveCursor(at);
         following = false;
-    }
-
-    /// <summary>Moves both cursors to the first differing byte after the cursor, round to the first again.</summary>
-    private void OnNextDifference(object sender, RoutedEventArgs e) {
-        if (differing.Count == 0) return;
-        int at = HereHex.Data.Length > 0 ? HereHex.CursorIndex : ThereHex.CursorIndex;
-        int next = differing.FirstOrDefault(i => i > at, differing[0]);
-        HereHex.MoveCursor(next);
-        ThereHex.MoveCursor(next);
     }
 }
