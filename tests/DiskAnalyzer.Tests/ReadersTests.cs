@@ -6,6 +6,7 @@ using DiskAnalyzer.Disks;
 using DiskAnalyzer.Disks.Cbm;
 using DiskAnalyzer.KnownDumps;
 using DiskAnalyzer.Viruses;
+using static DiskAnalyzer.Tests.Builders;
 
 namespace DiskAnalyzer.Tests;
 
@@ -20,13 +21,6 @@ public class ReadersTests : IDisposable
         var path = Path.Combine(folder, name);
         System.IO.File.WriteAllBytes(path, bytes);
         return path;
-    }
-
-    static byte[] Filled(int length, int seed)
-    {
-        var bytes = new byte[length];
-        new Random(seed).NextBytes(bytes);
-        return bytes;
     }
 
     // ---- DMS ----
@@ -459,42 +453,6 @@ public class ReadersTests : IDisposable
 
     // ---- Flux ----
 
-    /// <summary>Cells of MFM: each data bit after its clock, the clock set between two zeros.</summary>
-    sealed class Mfm
-    {
-        public readonly List<byte> Cells = [];
-        int prev;
-        public void Data(int bit) { Cells.Add((byte)(prev == 0 && bit == 0 ? 1 : 0)); Cells.Add((byte)bit); prev = bit; }
-        public void Sync() { for (int i = 15; i >= 0; i--) Cells.Add((byte)(0x4489 >> i & 1)); prev = 1; }
-        public void Odd(uint v) { for (int i = 15; i >= 0; i--) Data((int)(v >> 2 * i + 1 & 1)); }
-        public void Even(uint v) { for (int i = 15; i >= 0; i--) Data((int)(v >> 2 * i & 1)); }
-    }
-
-    static uint Sum(uint v) => (v >> 1 ^ v) & 0x55555555;
-
-    /// <summary>AmigaDOS track 0: 11 sectors of 512 bytes in MFM, then gap to 100,000 cells.</summary>
-    static byte[] AmigaTrack()
-    {
-        var m = new Mfm();
-        for (int i = 0; i < 800; i++) m.Data(0);
-        for (int s = 0; s < 11; s++)
-        {
-            for (int i = 0; i < 16; i++) m.Data(0);
-            m.Sync(); m.Sync();
-            uint info = 0xFF000000u | (uint)s << 8 | (uint)(11 - s);
-            m.Odd(info); m.Even(info);
-            for (int k = 0; k < 8; k++) m.Odd(0);
-            m.Odd(Sum(info)); m.Even(Sum(info));
-            var words = Enumerable.Range(0, 128).Select(k => BinaryPrimitives.ReadUInt32BigEndian(Filled(512, s).AsSpan(k * 4))).ToArray();
-            uint dataSum = words.Aggregate(0u, (a, w) => a ^ Sum(w));
-            m.Odd(dataSum); m.Even(dataSum);
-            foreach (var w in words) m.Odd(w);
-            foreach (var w in words) m.Even(w);
-        }
-        while (m.Cells.Count < 100_000) m.Data(0);
-        return [.. m.Cells.Take(100_000)];
-    }
-
     /// <summary>The flux of cells, each interval the ticks from one set cell to the next.</summary>
     static int[] Flux(byte[] cells, int ticks)
     {
@@ -530,7 +488,7 @@ public class ReadersTests : IDisposable
     public void ScpOfAnAmigaDosTrackDecodesItsSectors()
     {
         // One revolution at 2 µs a cell, 80 ticks of the 40 MHz clock.
-        var file = Scp(1, (0, Flux(AmigaTrack(), 80)));
+        var file = Scp(1, (0, Flux(AmigaTrack(0), 80)));
         var image = DiskReaders.Open(File("amiga.scp", file));
 
         Assert.Equal("SCP", image.Format);
@@ -566,7 +524,7 @@ public class ReadersTests : IDisposable
         // One block: a descriptor (100,000 cells, sizes in bits, its stream at 32), then one raw element.
         uint[] descriptor = [100_000, 0, 0, 1, 1, 4, 0, 32];
         var area = descriptor.SelectMany(d => new[] { (byte)(d >> 24), (byte)(d >> 16), (byte)(d >> 8), (byte)d })
-            .Concat(new byte[] { 3 << 5 | 4, 0x01, 0x86, 0xA0 }).Concat(Packed(AmigaTrack())).Append((byte)0).ToArray();
+            .Concat(new byte[] { 3 << 5 | 4, 0x01, 0x86, 0xA0 }).Concat(Packed(AmigaTrack(0))).Append((byte)0).ToArray();
         byte[] ipf = [.. Chunk("CAPS", []), .. Chunk("INFO", [], 1, 2, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 0),
             .. Chunk("IMGE", [], 0, 0, 2, 1, 12500, 0, 0, 100_000, 0, 100_000, 1, 0, 0, 1, 0, 0, 0), .. Data(area, 1)];
 
@@ -583,7 +541,7 @@ public class ReadersTests : IDisposable
     public void CtRawDumpOfTwoReadsDecodesBothAndAnotherRawIsRefused()
     {
         // Two reads of the track: the first stored, the second the same cells 3 later, as runs of the first shifted 5 bits.
-        var first = Packed(AmigaTrack());
+        var first = Packed(AmigaTrack(0));
         var stream = new List<byte> { 2, 0x30, 0xD4, 0x30, 0xD4 };
         stream.AddRange(first);
         for (int from = 0; from < 12499; from += 4000)

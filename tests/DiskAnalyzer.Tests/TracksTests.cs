@@ -6,31 +6,12 @@ using DiskAnalyzer.Analysis;
 using DiskAnalyzer.Amiga.FileSystem;
 using DiskAnalyzer.Disks.Tracks;
 using DiskAnalyzer.Volumes;
+using static DiskAnalyzer.Tests.Builders;
 
 namespace DiskAnalyzer.Tests;
 
 public class TracksTests
 {
-    /// <summary>Cells of MFM: each data bit after its clock, the clock set between two zeros.</summary>
-    sealed class Mfm
-    {
-        public readonly List<byte> Cells = [];
-        int prev;
-        public void Data(int bit) { Cells.Add((byte)(prev == 0 && bit == 0 ? 1 : 0)); Cells.Add((byte)bit); prev = bit; }
-        public void Byte(int b) { for (int i = 7; i >= 0; i--) Data(b >> i & 1); }
-        public void Sync(int word = 0x4489) { for (int i = 15; i >= 0; i--) Cells.Add((byte)(word >> i & 1)); prev = word & 1; }
-        public void Odd(uint v) { for (int i = 15; i >= 0; i--) Data((int)(v >> 2 * i + 1 & 1)); }
-        public void Even(uint v) { for (int i = 15; i >= 0; i--) Data((int)(v >> 2 * i & 1)); }
-        public void Long(uint v) { Odd(v); Even(v); }
-    }
-
-    static byte[] SectorData(int track, int sector)
-    {
-        var data = new byte[512];
-        new Random(track * 100 + sector).NextBytes(data);
-        return data;
-    }
-
     static byte[] AdfBytes(int spt = 11)
     {
         var adf = new byte[160 * spt * 512];
@@ -38,32 +19,6 @@ public class TracksTests
             for (int s = 0; s < spt; s++)
                 SectorData(t, s).CopyTo(adf, (t * spt + s) * 512);
         return adf;
-    }
-
-    static uint Sum(uint v) => (v >> 1 ^ v) & 0x55555555;
-
-    /// <summary>An AmigaDOS track of 100,000 cells (11 sectors), as trackdisk writes it.</summary>
-    static byte[] AmigaTrack(int track, int skip = -1, int badHeader = -1)
-    {
-        var m = new Mfm();
-        for (int i = 0; i < 100; i++) m.Byte(0);
-        for (int s = 0; s < 11; s++)
-        {
-            if (s == skip) continue;
-            m.Byte(0); m.Byte(0); m.Sync(); m.Sync();
-            uint info = 0xFF000000u | (uint)track << 16 | (uint)s << 8 | (uint)(11 - s);
-            m.Long(info);
-            for (int k = 0; k < 8; k++) m.Odd(0);
-            m.Long(Sum(info) ^ (s == badHeader ? 1u : 0u));
-            var data = SectorData(track, s);
-            uint dataSum = 0;
-            for (int k = 0; k < 128; k++) dataSum ^= Sum(BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(k * 4)));
-            m.Long(dataSum);
-            for (int k = 0; k < 128; k++) m.Odd(BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(k * 4)));
-            for (int k = 0; k < 128; k++) m.Even(BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(k * 4)));
-        }
-        while (m.Cells.Count < 100_000) m.Byte(0);
-        return [.. m.Cells.Take(100_000)];
     }
 
     /// <summary>A UAE-1ADF of 160 tracks: the raw ones given as cells, the rest AmigaDOS tracks of the ADF.</summary>
@@ -408,36 +363,10 @@ public class TracksTests
         Assert.True(disk.Tracks[0].Formats[0].Complete);
     }
 
-    /// <summary>A blank OFS disk: "DOS\0", the root block at 880 and its bitmap at 881, all else free.</summary>
-    static byte[] BlankOfs()
-    {
-        var adf = new byte[901_120];
-        "DOS\0"u8.CopyTo(adf);
-        var root = adf.AsSpan(880 * 512, 512);
-        BinaryPrimitives.WriteUInt32BigEndian(root, 2);
-        BinaryPrimitives.WriteUInt32BigEndian(root[12..], 72);
-        BinaryPrimitives.WriteUInt32BigEndian(root[312..], 0xFFFFFFFF);
-        BinaryPrimitives.WriteUInt32BigEndian(root[316..], 881);
-        root[432] = 4;
-        "Test"u8.CopyTo(root[433..]);
-        BinaryPrimitives.WriteUInt32BigEndian(root[508..], 1);
-        var bitmap = adf.AsSpan(881 * 512, 512);
-        for (int block = 2; block < 1760; block++)
-            if (block is not (880 or 881)) bitmap[4 + (block - 2) / 32 * 4 + 3 - (block - 2) % 32 / 8] |= (byte)(1 << (block - 2) % 8);
-        foreach (var (block, at) in new[] { (880, 20), (881, 0) })
-        {
-            var b = adf.AsSpan(block * 512, 512);
-            uint sum = 0;
-            for (int i = 0; i < 512; i += 4) sum += BinaryPrimitives.ReadUInt32BigEndian(b[i..]);
-            BinaryPrimitives.WriteUInt32BigEndian(b[at..], (uint)-(int)sum);
-        }
-        return adf;
-    }
-
     [Fact]
     public void AdfIsAnalysedToItsFilesAndACleanGrid()
     {
-        var blank = DiskReaders.OpenBytes("test.adf", BlankOfs());
+        var blank = DiskReaders.OpenBytes("test.adf", CompareTests.BlankAdf("Test"));
         var volume = AmigaVolume.Analyse(blank);
         var text = Encoding.ASCII.GetBytes("hello from a test disk");
         var adf = AmigaDosWriter.AddFiles(blank, volume, volume.Root, [new AddItem { Name = "hello.txt", Date = new DateTime(1990, 1, 1), Data = text }]);

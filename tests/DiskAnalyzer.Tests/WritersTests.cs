@@ -3,6 +3,7 @@ using DiskAnalyzer.Amiga.FileSystem;
 using DiskAnalyzer.Disks;
 using DiskAnalyzer.Fat;
 using DiskAnalyzer.Volumes;
+using static DiskAnalyzer.Tests.Builders;
 
 namespace DiskAnalyzer.Tests;
 
@@ -17,41 +18,6 @@ public class WritersTests : IDisposable
         var path = Path.Combine(folder, name);
         File.WriteAllBytes(path, bytes);
         return path;
-    }
-
-    static byte[] Filled(int length, int seed)
-    {
-        var bytes = new byte[length];
-        new Random(seed).NextBytes(bytes);
-        return bytes;
-    }
-
-    static void Sum(Span<byte> block, int at)
-    {
-        uint sum = 0;
-        for (int i = 0; i < 512; i += 4) sum += BinaryPrimitives.ReadUInt32BigEndian(block[i..]);
-        BinaryPrimitives.WriteUInt32BigEndian(block[at..], 0u - sum);
-    }
-
-    /// <summary>An empty OFS disk: boot block, root at 880, bitmap at 881 with every other block free.</summary>
-    static byte[] BlankAdf()
-    {
-        var adf = new byte[1760 * 512];
-        "DOS\0"u8.CopyTo(adf);
-        var root = adf.AsSpan(880 * 512, 512);
-        BinaryPrimitives.WriteUInt32BigEndian(root, 2);
-        BinaryPrimitives.WriteUInt32BigEndian(root[12..], 72);
-        BinaryPrimitives.WriteUInt32BigEndian(root[312..], 0xFFFFFFFF);
-        BinaryPrimitives.WriteUInt32BigEndian(root[316..], 881);
-        BinaryPrimitives.WriteUInt32BigEndian(root[508..], 1);
-        root[432] = 5;
-        "Blank"u8.CopyTo(root[433..]);
-        Sum(root, 20);
-        var map = adf.AsSpan(881 * 512, 512);
-        for (int b = 2; b < 1760; b++)
-            if (b is not (880 or 881)) map[4 + (b - 2) / 32 * 4 + 3 - (b - 2) % 32 / 8] |= (byte)(1 << (b - 2) % 8);
-        Sum(map, 0);
-        return adf;
     }
 
     /// <summary>An empty 720K FAT12 disk: boot sector, two FATs of 3 sectors, 112 root entries.</summary>
@@ -291,7 +257,7 @@ public class WritersTests : IDisposable
     [InlineData("blank.ima")]
     public void AddRenameAndDeleteReadBackThroughTheVolume(string name)
     {
-        var blank = Open(name, name.EndsWith(".adf") ? BlankAdf() : BlankIma());
+        var blank = Open(name, name.EndsWith(".adf") ? CompareTests.BlankAdf("Blank") : BlankIma());
         int free = blank.Volume.FreeBlocks;
         var data = Filled(70_000, 2);
 
@@ -336,7 +302,7 @@ public class WritersTests : IDisposable
     [InlineData("blank.ima", 10, "\"Same\" is already in")]
     public void WritersRefuseAFullDiskAndATakenName(string name, int size, string message)
     {
-        var blank = Open(name, name.EndsWith(".adf") ? BlankAdf() : BlankIma());
+        var blank = Open(name, name.EndsWith(".adf") ? CompareTests.BlankAdf("Blank") : BlankIma());
         var once = Open(name, Add(blank, blank.Volume.Root, Item("Same", [1])));
 
         var e = Assert.Throws<WriterException>(() => Add(once, once.Volume.Root, Item(size > 10 ? "Big" : "Same", new byte[size])));
