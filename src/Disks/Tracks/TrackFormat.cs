@@ -16,7 +16,7 @@ public sealed class TrackFormat
     public int ValidSectors { get; init; }
     /// <summary>Bits from the index to the start of the data.</summary>
     public long DataBitOff { get; init; }
-    /// <summary>Where each sector's data lies in the track, in bits from the data's start.</summary>
+    /// <summary>Where each sector's bytes lie in <see cref="Data"/>: their offset and length.</summary>
     public IEnumerable<(int Offset, int Length)> SectorSpans { get; init; } = [];
     public IReadOnlyList<bool> SectorValid { get; init; } = [];
     public IEnumerable<string> Warnings { get; init; } = [];
