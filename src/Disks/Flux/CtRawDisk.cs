@@ -16,29 +16,13 @@ namespace DiskAnalyzer.Disks.Flux;
 /// </summary>
 public static class CtRawDisk
 {
-    private const int ChunkHeader = 12, TrackLength = 28, DataHeader = 28, PackHeader = 24;
+    private const int ChunkHeader = 12, TrackLength = 28, PackHeader = 24;
 
     /// <summary>True for a CAPS container whose first track chunk is a TRCK, as CT Raw has it,
     /// rather than an IPF's IMGE.</summary>
-    public static bool LooksLikeCtRaw(byte[] file)
-    {
-        if (file.Length < ChunkHeader || !file.AsSpan(0, 4).SequenceEqual("CAPS"u8)) return false;
-        int pos = 0;
-        while (pos + ChunkHeader <= file.Length)
-        {
-            var id = file.AsSpan(pos, 4);
-            if (id.SequenceEqual("TRCK"u8)) return true;
-            if (id.SequenceEqual("IMGE"u8)) return false;
-            uint length = BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(pos + 4));
-            if (length < ChunkHeader) return false;
-            long next = pos + (long)length;
-            if (id.SequenceEqual("DATA"u8) && pos + DataHeader <= file.Length)
-                next += BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(pos + ChunkHeader));
-            if (next > file.Length) return false;
-            pos = (int)next;
-        }
-        return false;
-    }
+    public static bool LooksLikeCtRaw(byte[] file) =>
+        file.Length >= ChunkHeader && file.AsSpan(0, 4).SequenceEqual("CAPS"u8) &&
+        IpfDisk.Records(file, [], []).Select(r => r.Type).FirstOrDefault(t => t is "TRCK" or "IMGE") == "TRCK";
 
     public static DiskImage Read(string path, byte[] file, Checksums sha,
         IProgress<(string stage, double fraction)>? progress = null, CancellationToken cancel = default)

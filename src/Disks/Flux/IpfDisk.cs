@@ -26,15 +26,14 @@ public static class IpfDisk
         int Flags, uint DataKey);
 
     /// <summary>
-    /// The records of a CAPS container, an IPF's or a CT Raw image's, in file order, each checked
-    /// against its CRC. The data area after each DATA record is kept in <paramref name="areas"/>
-    /// by the record's key; what is wrong goes to <paramref name="notes"/>, and reading stops at
-    /// a record that runs past the end.
+    /// The records of a CAPS container, an IPF's or a CT Raw image's, in file order as they are
+    /// asked for, each checked against its CRC. The data area after each DATA record is kept in
+    /// <paramref name="areas"/> by the record's key; what is wrong goes to <paramref name="notes"/>,
+    /// and reading stops at a record that runs past the end.
     /// </summary>
-    internal static List<(string Type, int Pos, int Length)> Records(byte[] file, List<string> notes, Dictionary<uint, byte[]> areas)
+    internal static IEnumerable<(string Type, int Pos, int Length)> Records(byte[] file, List<string> notes, Dictionary<uint, byte[]> areas)
     {
         uint U32(int at) => BinaryPrimitives.ReadUInt32BigEndian(file.AsSpan(at));
-        var records = new List<(string, int, int)>();
         int pos = 0;
         while (pos + RecordHeader <= file.Length)
         {
@@ -49,7 +48,7 @@ public static class IpfDisk
             record.AsSpan(8, 4).Clear();
             if (Crc32.Compute(record) != U32(pos + 8))
                 notes.Add($"the {type} record at byte {pos:N0} has a wrong CRC");
-            records.Add((type, pos, length));
+            yield return (type, pos, length);
             if (type == "DATA" && length >= DataHeader)
             {
                 int size = (int)Math.Min(U32(pos + RecordHeader), int.MaxValue);
@@ -66,7 +65,6 @@ public static class IpfDisk
             }
             pos += length;
         }
-        return records;
     }
 
     public static DiskImage Read(string path, byte[] file, Checksums sha,
