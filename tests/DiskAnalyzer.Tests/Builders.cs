@@ -55,3 +55,19 @@ static class Builders
         return [.. m.Cells.Take(100_000)];
     }
 }
+
+/// <summary>A test class with a folder of its own for the files its tests write, deleted after each test.</summary>
+public abstract class FolderTests(string prefix) : IDisposable
+{
+    protected readonly string folder = Directory.CreateTempSubdirectory(prefix).FullName;
+
+    public void Dispose() => Directory.Delete(folder, true);
+
+    /// <summary>Writes the bytes to a file of that name in the folder and gives its path.</summary>
+    protected string Save(string name, byte[] bytes)
+    {
+        var path = Path.Combine(folder, name);
+        File.WriteAllBytes(path, bytes);
+        return path;
+    }
+}

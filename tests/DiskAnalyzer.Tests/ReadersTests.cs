@@ -10,19 +10,8 @@ using static DiskAnalyzer.Tests.Builders;
 
 namespace DiskAnalyzer.Tests;
 
-public class ReadersTests : IDisposable
+public class ReadersTests() : FolderTests("readers")
 {
-    readonly string folder = Directory.CreateTempSubdirectory("readers").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
-    string File(string name, byte[] bytes)
-    {
-        var path = Path.Combine(folder, name);
-        System.IO.File.WriteAllBytes(path, bytes);
-        return path;
-    }
-
     // ---- DMS ----
 
     /// <summary>SIMPLE packing: 0x90 escaped as 0x90 0, runs of four or more as 0x90 n b.</summary>
@@ -77,7 +66,7 @@ public class ReadersTests : IDisposable
     [Fact]
     public void DmsUnpacksStoredAndSimpleCylindersAndMarksTheRestNotInTheArchive()
     {
-        var image = DiskReaders.Open(File("a.dms", Dms((0, 0, Cylinder(0)), (1, 1, Cylinder(1)))));
+        var image = DiskReaders.Open(Save("a.dms", Dms((0, 0, Cylinder(0)), (1, 1, Cylinder(1)))));
 
         Assert.Equal("DMS", image.Format);
         Assert.Equal(new DiskGeometry(80, 2, 11), image.Geometry);
@@ -107,17 +96,17 @@ public class ReadersTests : IDisposable
     {
         var adf = new byte[901120];
         AmigaDos(adf, 0, 1760, "hello world"u8.ToArray());
-        var written = Analyse(File("written.dms", DmsWriter.Export(File("source.adf", adf)).File));
+        var written = Analyse(Save("written.dms", DmsWriter.Export(Save("source.adf", adf)).File));
         Assert.Equal("Hello", Assert.Single(written.Volume.AllEntries).Name);
         Assert.Equal("hello world"u8.ToArray(), written.Volume.ReadFile(written.Volume.AllEntries.First()));
         Assert.Equal(new string('0', 80) + "---", Grid(written));
 
         var some = Dms((0, 0, Cylinder(0)), (2, 0, Cylinder(2)));
         some[^5] ^= 0xFF; // cylinder 2 unpacks to a wrong CRC
-        Assert.Equal("0-6" + new string('-', 80), Grid(Analyse(File("some.dms", some)), 1));
+        Assert.Equal("0-6" + new string('-', 80), Grid(Analyse(Save("some.dms", some)), 1));
     }
 
-    DiskImage DiskImageOf(string name, byte[] bytes) => DiskReaders.Open(File(name, bytes));
+    DiskImage DiskImageOf(string name, byte[] bytes) => DiskReaders.Open(Save(name, bytes));
 
     /// <summary>The disk opened and analysed as the program does, with no virus sources or DATs set up.</summary>
     DiskAnalysis Analyse(string path) => DiskAnalysis.Run(DiskReaders.Open(path),
@@ -145,7 +134,7 @@ public class ReadersTests : IDisposable
         file.AsSpan(blocks * 256).Fill(1);
         file[blocks * 256 + 5] = 5; // sector 5 recorded with error 23
 
-        var image = DiskReaders.Open(File(name, file));
+        var image = DiskReaders.Open(Save(name, file));
 
         Assert.Equal(drive, image.Commodore);
         Assert.Equal(blocks, image.Geometry.Blocks);
@@ -259,7 +248,7 @@ public class ReadersTests : IDisposable
     [InlineData("NBZ")]
     public void GcrTrackImagesReadTheirSectorsAndTheDiskId(string format)
     {
-        var image = DiskReaders.Open(File("one." + format, GcrImage(format, GcrTrack("XY"u8.ToArray()))));
+        var image = DiskReaders.Open(Save("one." + format, GcrImage(format, GcrTrack("XY"u8.ToArray()))));
 
         Assert.Equal((format, CommodoreDrive.C1541), (image.Format, image.Commodore));
         Assert.Equal("XY"u8.ToArray(), image.DiskId);
@@ -274,7 +263,7 @@ public class ReadersTests : IDisposable
         // Side 0 holds track 1 of side A; side 1 holds side B's tracks 16 to 18 backwards, as its head meets them.
         byte[] id = "ZZ"u8.ToArray();
         int[] Cells(int track) => Flux(Gcr.Cells(GcrTrack(id, track, s => CbmSector(track, s, id))), (int)(Cbm1541.CellSeconds(Cbm1541.ZoneOf(track)) * 40e6));
-        var path = File("flip.scp", Scp(0, (0, Flux(Gcr.Cells(GcrTrack(id)), 130)),
+        var path = Save("flip.scp", Scp(0, (0, Flux(Gcr.Cells(GcrTrack(id)), 130)),
             (1, [.. Cells(16).Reverse()]), (3, [.. Cells(17).Reverse()]), (5, [.. Cells(18).Reverse()])));
 
         Assert.Equal(16, DiskReaders.Open(path).FlipSideStart);
@@ -304,8 +293,8 @@ public class ReadersTests : IDisposable
     [Fact]
     public void ImgWithAFatBootSectorIsAFloppyAndWithoutOneAHardDisk()
     {
-        var floppy = File("floppy.img", Fat720K());
-        var other = File("other.img", new byte[1440 * 512]);
+        var floppy = Save("floppy.img", Fat720K());
+        var other = Save("other.img", new byte[1440 * 512]);
 
         Assert.True(SectorImage.IsFloppyImg(floppy));
         Assert.False(DiskReaders.IsHardDiskFile(floppy));
@@ -334,7 +323,7 @@ public class ReadersTests : IDisposable
             Encoding.ASCII.GetBytes(text).CopyTo(img, (14 + 2 * (cluster - 2)) * 512);
         }
 
-        var a = Analyse(File(name, img));
+        var a = Analyse(Save(name, img));
 
         var fat = Assert.IsType<DiskAnalyzer.Fat.FatVolume>(a.Volume);
         Assert.Equal("HELLO.TXT", Assert.Single(fat.AllEntries).Name);
@@ -384,7 +373,7 @@ public class ReadersTests : IDisposable
         var disk = Rdb(128, 3);
         var start = Filled(512, 7);
         start.CopyTo(disk, 64 * 512);
-        var path = File("disk.hdf", disk);
+        var path = Save("disk.hdf", disk);
 
         Assert.Equal([path + "::DH0"], DiskReaders.PartitionEntries(path));
         var image = DiskReaders.Open(path + "::DH0");
@@ -394,7 +383,7 @@ public class ReadersTests : IDisposable
         Assert.Equal(start, image.Sectors[0].Data);
         Assert.Contains(image.Facts, f => f.Value.Contains("DH0 · DOS\\1"));
         // An HDZ that is no gzip lists nothing, and the path is offered as it is.
-        Assert.Empty(DiskReaders.PartitionEntries(File("bad.hdz", new byte[100])));
+        Assert.Empty(DiskReaders.PartitionEntries(Save("bad.hdz", new byte[100])));
     }
 
     /// <summary>An FFS volume written into the blocks given: its boot block, root, bitmap and one file, "Hello".</summary>
@@ -439,7 +428,7 @@ public class ReadersTests : IDisposable
             using (var gzip = new GZipStream(packed, CompressionLevel.Fastest)) gzip.Write(disk);
             disk = packed.ToArray();
         }
-        var path = File(name, disk);
+        var path = Save(name, disk);
 
         Assert.Equal([path + partition], DiskReaders.PartitionEntries(path));
         var a = Analyse(path + partition);
@@ -489,7 +478,7 @@ public class ReadersTests : IDisposable
     {
         // One revolution at 2 µs a cell, 80 ticks of the 40 MHz clock.
         var file = Scp(1, (0, Flux(AmigaTrack(0), 80)));
-        var image = DiskReaders.Open(File("amiga.scp", file));
+        var image = DiskReaders.Open(Save("amiga.scp", file));
 
         Assert.Equal("SCP", image.Format);
         Assert.Equal(1, image.Tracks[0].Revolutions.Count);
@@ -528,13 +517,13 @@ public class ReadersTests : IDisposable
         byte[] ipf = [.. Chunk("CAPS", []), .. Chunk("INFO", [], 1, 2, 1, 1, 1, 0, 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 0),
             .. Chunk("IMGE", [], 0, 0, 2, 1, 12500, 0, 0, 100_000, 0, 100_000, 1, 0, 0, 1, 0, 0, 0), .. Data(area, 1)];
 
-        var image = DiskReaders.Open(File("one.ipf", ipf));
+        var image = DiskReaders.Open(Save("one.ipf", ipf));
         Assert.Equal("IPF", image.Format);
         Assert.All(image.Sectors.Take(11), s => Assert.Equal(SectorState.Good, s.State));
         Assert.Equal(Enumerable.Range(0, 11).SelectMany(s => Filled(512, s)), image.ToAdf()[..(11 * 512)]);
 
         ipf[^100] ^= 0xFF;
-        Assert.Contains("the data of DATA record 1 has a wrong CRC", DiskReaders.Open(File("bad.ipf", ipf)).Notes);
+        Assert.Contains("the data of DATA record 1 has a wrong CRC", DiskReaders.Open(Save("bad.ipf", ipf)).Notes);
     }
 
     [Fact]
@@ -563,11 +552,11 @@ public class ReadersTests : IDisposable
         byte[] timing = Pack([], []), cells = Pack([.. first, .. second], [.. stream]);
         byte[] dump = [0, 0, 0, (byte)timing.Length, 0, 0, (byte)(cells.Length >> 8), (byte)cells.Length, .. timing, .. cells];
 
-        var image = DiskReaders.Open(File("dump.raw", [.. Chunk("CAPS", []), .. Chunk("TRCK", [], 1, 0, 0, 7), .. Data(dump, 7)]));
+        var image = DiskReaders.Open(Save("dump.raw", [.. Chunk("CAPS", []), .. Chunk("TRCK", [], 1, 0, 0, 7), .. Data(dump, 7)]));
 
         Assert.Equal(("CT Raw", 2), (image.Format, image.Tracks[0].Revolutions.Count));
         Assert.All(image.Sectors.Take(11), s => Assert.Equal((SectorState.Good, 2), (s.State, s.GoodReads)));
-        Assert.Throws<DiskFormatException>(() => DiskReaders.Open(File("other.raw", [0x0D, 4, 0, 0, .. new byte[100]])));
+        Assert.Throws<DiskFormatException>(() => DiskReaders.Open(Save("other.raw", [0x0D, 4, 0, 0, .. new byte[100]])));
     }
 
     // ---- Archives and refusals ----
@@ -601,6 +590,6 @@ public class ReadersTests : IDisposable
     {
         var file = new byte[length];
         Encoding.Latin1.GetBytes(start).CopyTo(file, 0);
-        Assert.Throws<DiskFormatException>(() => DiskReaders.Open(File(name, file)));
+        Assert.Throws<DiskFormatException>(() => DiskReaders.Open(Save(name, file)));
     }
 }

@@ -7,19 +7,8 @@ using static DiskAnalyzer.Tests.Builders;
 
 namespace DiskAnalyzer.Tests;
 
-public class WritersTests : IDisposable
+public class WritersTests() : FolderTests("writers")
 {
-    readonly string folder = Directory.CreateTempSubdirectory("writers").FullName;
-
-    public void Dispose() => Directory.Delete(folder, true);
-
-    string Save(string name, byte[] bytes)
-    {
-        var path = Path.Combine(folder, name);
-        File.WriteAllBytes(path, bytes);
-        return path;
-    }
-
     /// <summary>An empty 720K FAT12 disk: boot sector, two FATs of 3 sectors, 112 root entries.</summary>
     static byte[] BlankIma()
     {
