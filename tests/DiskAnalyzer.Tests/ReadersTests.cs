@@ -483,7 +483,7 @@ public class ReadersTests() : FolderTests("readers")
         Assert.Equal("SCP", image.Format);
         Assert.Equal(1, image.Tracks[0].Revolutions.Count);
         Assert.All(image.Sectors.Take(11), s => Assert.Equal(SectorState.Good, s.State));
-        Assert.Equal(Enumerable.Range(0, 11).SelectMany(s => Filled(512, s)), image.ToAdf()[..(11 * 512)]);
+        Assert.Equal(Enumerable.Range(0, 11).SelectMany(s => SectorData(0, s)), image.ToAdf()[..(11 * 512)]);
         Assert.Equal(SectorState.Missing, image.Sectors[11].State);
     }
 
@@ -520,7 +520,7 @@ public class ReadersTests() : FolderTests("readers")
         var image = DiskReaders.Open(Save("one.ipf", ipf));
         Assert.Equal("IPF", image.Format);
         Assert.All(image.Sectors.Take(11), s => Assert.Equal(SectorState.Good, s.State));
-        Assert.Equal(Enumerable.Range(0, 11).SelectMany(s => Filled(512, s)), image.ToAdf()[..(11 * 512)]);
+        Assert.Equal(Enumerable.Range(0, 11).SelectMany(s => SectorData(0, s)), image.ToAdf()[..(11 * 512)]);
 
         ipf[^100] ^= 0xFF;
         Assert.Contains("the data of DATA record 1 has a wrong CRC", DiskReaders.Open(Save("bad.ipf", ipf)).Notes);
