@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using DiskAnalyzer.Amiga.Hunks;
 using DiskAnalyzer.Viruses.Bootblocks;
 using DiskAnalyzer.Viruses.Xvs;
 using Hst.Compression.Lha;
@@ -130,7 +131,7 @@ public static class VirusSources
         byte[] head = new byte[4];
         using (FileStream stream = File.OpenRead(staged)) stream.ReadAtLeast(head, 4, false);
         // An Amiga library is a load file, which starts with HUNK_HEADER.
-        if (head is not [0, 0, 3, 0xF3])
+        if (!HunkFile.IsLoadFile(head))
             return new(VirusSourceKind.Xvs, staged, "not an Amiga library", "It is not an Amiga library (it has no hunk header).");
 
         SignatureStatus signature = XvsSignature.Verify(staged).Status;
