@@ -150,15 +150,7 @@ public sealed class VirusChecker
         {
             XvsLibrary library = XvsLibrary.Open(path);
 
-            // Any status not listed falls to the last arm.
-            string check = signature.Status switch
-            {
-                SignatureStatus.Valid => "signed by the author",
-                SignatureStatus.Invalid => "signature does NOT match",
-                SignatureStatus.NoSignature => "no signature file beside it",
-                SignatureStatus.UnknownKey => "signed with an unknown key",
-                _ => "signature unreadable"
-            };
+            string check = SignatureText(signature.Status);
 
             string selfTest = library.SelfTestPassed ? "self-test passed" : "self-test FAILED";
 
@@ -172,4 +164,15 @@ public sealed class VirusChecker
             return (null, exception.Message, signature);
         }
     }
+
+    /// <summary>How xvs.library's signature came out, in words, as its status and Settings give it.</summary>
+    internal static string SignatureText(SignatureStatus status) => status switch
+    {
+        // Any status not listed falls to the last arm.
+        SignatureStatus.Valid => "signed by the author",
+        SignatureStatus.Invalid => "signature does NOT match",
+        SignatureStatus.NoSignature => "no signature file beside it",
+        SignatureStatus.UnknownKey => "signed with an unknown key",
+        _ => "signature unreadable"
+    };
 }

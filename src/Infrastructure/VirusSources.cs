@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using DiskAnalyzer.Amiga.Hunks;
+using DiskAnalyzer.Analysis;
 using DiskAnalyzer.Viruses.Bootblocks;
 using DiskAnalyzer.Viruses.Xvs;
 using Hst.Compression.Lha;
@@ -135,15 +136,8 @@ public static class VirusSources
             return new(VirusSourceKind.Xvs, staged, "not an Amiga library", "It is not an Amiga library (it has no hunk header).");
 
         SignatureStatus signature = XvsSignature.Verify(staged).Status;
-        string check = signature switch
-        {
-            SignatureStatus.Valid => "signed by the author",
-            SignatureStatus.Invalid => "signature does NOT match",
-            SignatureStatus.NoSignature => "no signature file beside it",
-            SignatureStatus.UnknownKey => "signed with a key this program does not hold",
-            _ => "signature unreadable"
-        };
-        return new(VirusSourceKind.Xvs, staged, $"xvs.library, {new FileInfo(staged).Length:N0} bytes · {check}", null, signature);
+        return new(VirusSourceKind.Xvs, staged,
+            $"xvs.library, {new FileInfo(staged).Length:N0} bytes · {VirusChecker.SignatureText(signature)}", null, signature);
     }
 
     private static StagedSource StageWorkshop(string staged)
