@@ -119,10 +119,7 @@ public sealed class VirusChecker
                 database.Files.Count == 0)
                 return (null, "No database_ABB or database_EXE folder in it");
 
-            // Abr can be null while the other two hold entries, and it then counts as zero.
-            return (database, $"{database.Abr?.Entries.Count ?? 0:N0} ABR bootblocks · " +
-                              $"{database.Bootblocks.Count:N0} ADF-Workshop bootblocks · " +
-                              $"{database.Files.Count:N0} programs");
+            return (database, DatabaseText(database));
         }
         catch (Exception exception) when (exception is FormatException or IOException)
         {
@@ -131,6 +128,13 @@ public sealed class VirusChecker
             return (null, exception.Message);
         }
     }
+
+    /// <summary>What the ADF-Workshop databases hold, in a line, as its status and Settings give it.</summary>
+    internal static string DatabaseText(AdfWorkshopDatabase database) =>
+        // Abr can be null while the other two hold entries, and it then counts as zero.
+        $"{database.Abr?.Entries.Count ?? 0:N0} ABR bootblocks · " +
+        $"{database.Bootblocks.Count:N0} ADF-Workshop bootblocks · " +
+        $"{database.Files.Count:N0} programs";
 
     /// <summary>
     /// The signature is checked even when the library does not come out:

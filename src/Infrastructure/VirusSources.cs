@@ -147,9 +147,7 @@ public static class VirusSources
             AdfWorkshopDatabase database = AdfWorkshopDatabase.Load(staged);
             if (database.Abr == null && database.Bootblocks.Count == 0 && database.Files.Count == 0)
                 return new(VirusSourceKind.AdfWorkshop, staged, "empty", "Its databases hold nothing.");
-            return new(VirusSourceKind.AdfWorkshop, staged,
-                $"{database.Abr?.Entries.Count ?? 0:N0} ABR bootblocks · {database.Bootblocks.Count:N0} ADF-Workshop bootblocks · " +
-                $"{database.Files.Count:N0} programs");
+            return new(VirusSourceKind.AdfWorkshop, staged, VirusChecker.DatabaseText(database));
         }
         catch (Exception e) when (e is FormatException or IOException)
         {
