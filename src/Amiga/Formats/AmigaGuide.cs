@@ -49,7 +49,7 @@ public sealed class GuideParagraph
 	public int LeftIndent { get; internal set; }
 
 	/// <summary>AmigaGuide has no command for a right indent, so it stays 0.</summary>
-	public int RightIndent { get; internal set; }
+	public int RightIndent => 0;
 
 	/// <summary>The first line's indent from the left indent (@{pari}), which may be negative.</summary>
 	public int FirstLineIndent { get; internal set; }
