@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using DiskAnalyzer.Amiga.Hunks;
+using DiskAnalyzer.Analysis;
 using DiskAnalyzer.Viruses.Bootblocks;
 using DiskAnalyzer.Viruses.Xvs;
 using Hst.Compression.Lha;
@@ -130,19 +132,12 @@ public static class VirusSources
         byte[] head = new byte[4];
         using (FileStream stream = File.OpenRead(staged)) stream.ReadAtLeast(head, 4, false);
         // An Amiga library is a load file, which starts with HUNK_HEADER.
-        if (head is not [0, 0, 3, 0xF3])
+        if (!HunkFile.IsLoadFile(head))
             return new(VirusSourceKind.Xvs, staged, "not an Amiga library", "It is not an Amiga library (it has no hunk header).");
 
         SignatureStatus signature = XvsSignature.Verify(staged).Status;
-        string check = signature switch
-        {
-            SignatureStatus.Valid => "signed by the author",
-            SignatureStatus.Invalid => "signature does NOT match",
-            SignatureStatus.NoSignature => "no signature file beside it",
-            SignatureStatus.UnknownKey => "signed with a key this program does not hold",
-            _ => "signature unreadable"
-        };
-        return new(VirusSourceKind.Xvs, staged, $"xvs.library, {new FileInfo(staged).Length:N0} bytes · {check}", null, signature);
+        return new(VirusSourceKind.Xvs, staged,
+            $"xvs.library, {new FileInfo(staged).Length:N0} bytes · {VirusChecker.SignatureText(signature)}", null, signature);
     }
 
     private static StagedSource StageWorkshop(string staged)
@@ -152,9 +147,7 @@ public static class VirusSources
             AdfWorkshopDatabase database = AdfWorkshopDatabase.Load(staged);
             if (database.Abr == null && database.Bootblocks.Count == 0 && database.Files.Count == 0)
                 return new(VirusSourceKind.AdfWorkshop, staged, "empty", "Its databases hold nothing.");
-            return new(VirusSourceKind.AdfWorkshop, staged,
-                $"{database.Abr?.Entries.Count ?? 0:N0} ABR bootblocks · {database.Bootblocks.Count:N0} ADF-Workshop bootblocks · " +
-                $"{database.Files.Count:N0} programs");
+            return new(VirusSourceKind.AdfWorkshop, staged, VirusChecker.DatabaseText(database));
         }
         catch (Exception e) when (e is FormatException or IOException)
         {
