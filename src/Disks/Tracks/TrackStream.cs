@@ -33,13 +33,13 @@ public sealed class TrackStream
         return (Cells[from..Math.Max(from, to)], Indexes[r] - from);
     }
 
-    /// <summary>From cells whose index times are cell positions.</summary>
+    /// <summary>From cells, 0 or 1 as a BitStream holds them, whose index times are cell positions.</summary>
     public static TrackStream FromCells(byte[] cells, IReadOnlyList<long> times, int lead)
     {
         var indexes = times.Select(t => (int)Math.Clamp(t, 0, cells.Length)).ToList();
         // A revolution of a 300 rpm drive is 100,000 cells at DD and 200,000 at HD.
         int span = indexes.Count > 1 ? indexes[1] - indexes[0] : cells.Length;
-        return new TrackStream([.. cells.Select(c => c != 0 ? (byte)1 : (byte)0)], indexes, lead, span > 150_000 ? 1000 : 2000);
+        return new TrackStream(cells, indexes, lead, span > 150_000 ? 1000 : 2000);
     }
 
     /// <summary>From a decoded flux stream whose index times are sample times.</summary>
