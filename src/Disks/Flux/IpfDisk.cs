@@ -22,8 +22,7 @@ public static class IpfDisk
     private static readonly string[] Platforms =
         ["", "Amiga", "Atari ST", "PC", "Amstrad CPC", "Spectrum", "Sam Coupé", "Archimedes", "C64", "Atari 8-bit"];
 
-    private sealed record Image(int Track, int Side, int Density, int StartBit, int TrackBits, int Blocks,
-        int Flags, uint DataKey);
+    private sealed record Image(int Track, int Side, int Density, int StartBit, int TrackBits, int Blocks, uint DataKey);
 
     /// <summary>
     /// The records of a CAPS container, an IPF's or a CT Raw image's, in file order as they are
@@ -97,7 +96,7 @@ public static class IpfDisk
                     break;
                 case "IMGE" when length >= ImageLength:
                     images.Add(new((int)U32(body), (int)U32(body + 4), (int)U32(body + 8), (int)U32(body + 24),
-                        (int)U32(body + 36), (int)U32(body + 40), (int)U32(body + 48), U32(body + 52)));
+                        (int)U32(body + 36), (int)U32(body + 40), U32(body + 52)));
                     break;
             }
         }
