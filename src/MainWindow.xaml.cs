@@ -183,7 +183,8 @@ public partial class MainWindow : Window
             menu.Items.Add(new MenuItem { Header = "Nothing opened yet", IsEnabled = false });
         foreach (var path in recent)
         {
-            var item = new MenuItem { Header = path };
+            // A header's first "_" marks its access key; doubled, each shows as itself.
+            var item = new MenuItem { Header = path.Replace("_", "__") };
             item.Click += (_, _) => OpenPath(path);
             menu.Items.Add(item);
         }

@@ -75,6 +75,8 @@ public static class VirusSources
         if (unpacked)
         {
             root = Path.Combine(stagingFolder, "unpacked");
+            // Made before unpacking, so an archive that holds no file is found empty, not missing.
+            Directory.CreateDirectory(root);
             if (extension == ".zip") UnZip(path, root, cancel);
             else UnLha(path, root, cancel);
         }

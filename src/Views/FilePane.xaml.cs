@@ -489,10 +489,10 @@ public partial class FilePane : UserControl
         BeginRename(r);
     }
 
-    /// <summary>Only an edit that BeginRename starts, on the first column, is allowed.</summary>
+    /// <summary>Only an edit that BeginRename starts, on the Name column it edits, is allowed.</summary>
     void OnBeginningEdit(object sender, DataGridBeginningEditEventArgs e)
     {
-        if (!allowEdit || e.Column.DisplayIndex != 0 || e.Row.Item is not PaneRow row) { e.Cancel = true; return; }
+        if (!allowEdit || e.Column != List.Columns[0] || e.Row.Item is not PaneRow row) { e.Cancel = true; return; }
         editing = row;
     }
 

@@ -128,7 +128,7 @@ public partial class SummaryView : UserControl
         {
             var reads = d.Tracks.Where(t => t is not null).Select(t => t!).ToList();
             int errors = reads.Count(t => t.PositionErrors > 0);
-            int noData = reads.Count(t => t.HardwareStatus is not 0u);
+            int noData = reads.Count(t => t.HardwareStatus is not (null or 0u));
 
             Row("Dump", reads.Count + " track files · "
                 + (errors == 0 ? "no bytes lost" : "bytes lost on " + errors + " track" + (errors == 1 ? "" : "s"))

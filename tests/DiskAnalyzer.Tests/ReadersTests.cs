@@ -220,8 +220,8 @@ public class ReadersTests() : FolderTests("readers")
         return [.. track];
     }
 
-    /// <summary>Track 1 in a G64, or in a NIB read that starts 3,000 bytes in and runs past a revolution.</summary>
-    static byte[] GcrImage(string format, byte[] track)
+    /// <summary>Track 1 in a G64, or in a NIB read that starts 3,000 bytes in (unless told) and runs past a revolution.</summary>
+    static byte[] GcrImage(string format, byte[] track, int start = 3000)
     {
         if (format == "G64")
         {
@@ -238,7 +238,7 @@ public class ReadersTests() : FolderTests("readers")
         var nib = new byte[0x100 + 0x2000];
         "MNIB-1541-RAW"u8.CopyTo(nib);
         (nib[13], nib[0x10], nib[0x11]) = (3, 2, 3);
-        for (int i = 0; i < 0x2000; i++) nib[0x100 + i] = track[(i + 3000) % track.Length];
+        for (int i = 0; i < 0x2000; i++) nib[0x100 + i] = track[(i + start) % track.Length];
         return format == "NBZ" ? Lz77.Pack(nib) : nib;
     }
 
@@ -255,6 +255,15 @@ public class ReadersTests() : FolderTests("readers")
         Assert.All(image.Sectors.Take(21), s => Assert.Equal(SectorState.Good, s.State));
         Assert.Equal(Enumerable.Range(0, 21).SelectMany(s => Filled(256, s)), image.Sectors.Take(21).SelectMany(s => s.Data));
         Assert.Equal(SectorState.Missing, image.Sectors[21].State);
+    }
+
+    [Fact]
+    public void NibReadStartingInsideAnEmptySectorReadsClean()
+    {
+        // The read starts inside sector 8's data, where GCR of zero bytes repeats every 5 bytes.
+        var image = DiskReaders.Open(Save("empty.nib", GcrImage("NIB", GcrTrack("XY"u8.ToArray(), sector: _ => new byte[256]), 2933)));
+
+        Assert.All(image.Sectors.Take(21), s => Assert.Equal(SectorState.Good, s.State));
     }
 
     [Fact]

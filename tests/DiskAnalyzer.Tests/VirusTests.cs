@@ -226,6 +226,15 @@ public class VirusTests : IDisposable
     }
 
     [Fact]
+    public void AnEmptyZipHoldsNothingToAdd()
+    {
+        string zip = Path.Combine(dir, "empty.zip");
+        ZipFile.Open(zip, ZipArchiveMode.Create).Dispose();
+
+        Assert.Empty(VirusSources.Prepare(zip, Path.Combine(dir, "stage"), CancellationToken.None));
+    }
+
+    [Fact]
     public void AnLhaHoldingXvsLibraryIsStagedWithItsSignatureStatus()
     {
         string lha = Path.Combine(dir, "xvs.lha");

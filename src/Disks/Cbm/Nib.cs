@@ -63,16 +63,18 @@ public static class Nib
     }
 
     /// <summary>
-    /// The bytes one revolution took: where a stretch from the start of the read comes round
+    /// The bytes one revolution took: where a stretch from the first sector header comes round
     /// again, searched near the zone's nominal track length; the nominal length if it does not.
     /// </summary>
     private static int Turn(ReadOnlySpan<byte> read, int zone)
     {
         const int Stretch = 32;
         int nominal = Cbm1541.TrackBytes(zone);
-        // A stretch of sync or gap bytes comes round everywhere, so the stretch starts past them.
-        int start = 0;
-        while (start + Stretch < read.Length && read.Slice(start, Stretch).IndexOfAnyExcept(read[start]) < 0) start++;
+        // Sync, gaps and an empty sector's data repeat every few bytes, so the stretch starts at
+        // the first header block after a sync (0x52 is the GCR of its mark): it holds its track
+        // and sector, once a revolution. A read without one starts past its first run of one byte.
+        int start = read.IndexOf((ReadOnlySpan<byte>)[0xFF, 0x52]) + 1;
+        if (start == 0) while (start + Stretch < read.Length && read.Slice(start, Stretch).IndexOfAnyExcept(read[start]) < 0) start++;
         for (int turn = nominal * 9 / 10; start + turn + Stretch <= read.Length && turn <= nominal * 11 / 10; turn++)
             if (read.Slice(start + turn, Stretch).SequenceEqual(read.Slice(start, Stretch)))
                 return turn;
