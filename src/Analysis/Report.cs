@@ -282,9 +282,9 @@ public static class Report
     /// <summary>Everything in the analysis, as CSV.</summary>
     public static string Csv(DiskAnalysis a)
     {
-        // A field is quoted only when it holds a comma, a quote or a line feed, and inner quotes
-        // are doubled. A bare carriage return is left unquoted.
-        static string Q(string s) => !s.Contains(',') && !s.Contains('"') && !s.Contains('\n') ? s : "\"" + s.Replace("\"", "\"\"") + "\"";
+        // A field is quoted only when it holds a comma, a quote, a line feed or a carriage return,
+        // and inner quotes are doubled.
+        static string Q(string s) => !s.Contains(',') && !s.Contains('"') && !s.Contains('\n') && !s.Contains('\r') ? s : "\"" + s.Replace("\"", "\"\"") + "\"";
 
         bool cbm = a.Volume is CbmVolume;
         // The Commodore header names the Blocks field "Sectors", since it holds track and sector

@@ -74,8 +74,8 @@ public static class ExtendedAdfWriter
         return stream.ToArray();
     }
 
-    /// <summary>A track's cells from its start bit, packed eight to a byte, one bit cell to a bit, most significant
-    /// first.</summary>
+    /// <summary>A track's cells from the index, its first block StartBit cells on, packed eight to a byte, one bit
+    /// cell to a bit, most significant first.</summary>
     private static byte[] Pack(DiskAnalyzer.Disks.Flux.IpfWriter.Track track)
     {
         int count = track.Cells.Length;

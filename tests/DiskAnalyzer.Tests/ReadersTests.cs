@@ -200,6 +200,25 @@ public class ReadersTests() : FolderTests("readers")
         Assert.Equal(new string('-', 83), Grid(a, 1));
     }
 
+    [Fact]
+    public void D81SubdirectoryListingItsOwnPartitionAgainIsNotReadTwice()
+    {
+        var d81 = new byte[3200 * 256];
+        // The disk's directory (40/3) and the sub-directory's own (41/3) both list "SUB", 41/0 for 120 sectors.
+        foreach (var directory in new[] { 1563, 1603 })
+        {
+            (d81[directory * 256 + 2], d81[directory * 256 + 3], d81[directory * 256 + 30]) = (0x85, 41, 120);
+            "SUB"u8.CopyTo(d81.AsSpan(directory * 256 + 5));
+        }
+        (d81[1600 * 256 + 2], d81[1601 * 256 + 2], d81[1601 * 256 + 3]) = (0x44, 0x44, 0xBB);
+
+        var cbm = Assert.IsType<CbmVolume>(Analyse(Save("sub.d81", d81)).Volume);
+
+        var inner = Assert.Single(Assert.Single(cbm.Root.Children).Children);
+        Assert.Empty(inner.Children);
+        Assert.Contains("it is the partition of a sub-directory it is listed in", inner.Problems);
+    }
+
     /// <summary>A track of a 1541 disk as GCR (track 1 unless told): each sector a header and a data block after its sync.</summary>
     static byte[] GcrTrack(byte[] id, int number = 1, Func<int, byte[]>? sector = null)
     {
@@ -420,6 +439,22 @@ public class ReadersTests() : FolderTests("readers")
         for (int n = 2; n < blocks; n++)
             if (n < root || n > file + 1) B(root + 1)[4 + (n - 2) / 32 * 4 + 3 - (n - 2) % 32 / 8] |= (byte)(1 << (n - 2) % 8);
         Sum(root + 1, 0);
+    }
+
+    [Fact]
+    public void AmigaDosExtensionBlockNamingItselfEndsTheFile()
+    {
+        var adf = new byte[1760 * 512];
+        AmigaDos(adf, 0, 1760, "hello world"u8.ToArray());
+        // The header (882) goes on to extension block 884, which lists data block 883 and goes on to itself.
+        foreach (var (block, at, value) in new[] { (882, 504, 884u), (884, 0, 16u), (884, 4, 884u), (884, 8, 1u), (884, 308, 883u), (884, 500, 882u), (884, 504, 884u) })
+            BinaryPrimitives.WriteUInt32BigEndian(adf.AsSpan(block * 512 + at), value);
+
+        var file = Assert.Single(Analyse(Save("loop.adf", adf)).Volume.AllEntries);
+
+        Assert.Equal([883, 883], file.DataBlocks);
+        Assert.Equal([884], file.ExtensionBlocks);
+        Assert.Contains("extension pointer 884 loops back to an extension block already read", file.Problems);
     }
 
     [Theory]

@@ -602,6 +602,12 @@ public sealed class AmigaVolume : DiskVolume
             // Offset 504 holds the next extension block.
             int ext = S32(block, 504);
             if (ext == 0) break;
+            // An extension block already read would list the same data blocks again.
+            if (e.ExtensionBlocks.Contains(ext))
+            {
+                e.Problems.Add($"extension pointer {ext} loops back to an extension block already read");
+                break;
+            }
             if (!InFileSystem(ext) || ++guard > FileSystemBlocks)
             {
                 e.Problems.Add($"extension pointer {ext} is outside the disk");

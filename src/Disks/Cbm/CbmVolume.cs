@@ -806,6 +806,14 @@ public sealed class CbmVolume : DiskVolume
         f.ChainBlocks = count;
         if (entry.IsDirectory)
         {
+            // A sub-directory listed inside its own partition would read the same directory
+            // again, without end.
+            for (var up = entry.Parent; up != null; up = up.Parent)
+                if (subdirectories.TryGetValue(up, out var around) && around.FirstBlock == first)
+                {
+                    broken("it is the partition of a sub-directory it is listed in");
+                    return;
+                }
             ReadSubdirectory(entry, f, area, broken);
             return;
         }
