@@ -318,8 +318,11 @@ public partial class MainWindow : Window
         var selected = (ImageList.SelectedItem as ImageItem)?.Path;
         if (selected is not null)
             analyses.Remove(selected);
-        if (folder is not null)
+        // A folder removed or renamed outside the program is not listed again.
+        if (folder is not null && Directory.Exists(folder))
             OpenFolder(folder, selected);
+        else if (folder is not null)
+            StatusText.Text = folder + " is not there";
     }
 
     #endregion
@@ -614,6 +617,7 @@ public partial class MainWindow : Window
     {
         // The key is normalised the same way as when it was stored.
         analyses.Remove(Path.GetFullPath(path));
+        analyses.Remove(Path.GetFullPath(path) + DiskReaders.SideB);
         if (folder is null || ImageList.SelectedItem is not ImageItem selected)
             return;
         // A write inside the listed folder lists it again.

@@ -130,7 +130,7 @@ public partial class FileViewerWindow : Window
             }
             if (!itemParagraph.Wrap)
             {
-                width = Math.Max(width, itemParagraph.Runs.Sum(r => r.Text.Length));
+                width = Math.Max(width, itemParagraph.Runs.Sum(r => r.Text.Replace("\t", "        ").Length));
             }
         }
         // A nowrap line is as wide as it is, however long: the grid the author typed holds at any width

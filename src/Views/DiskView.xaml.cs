@@ -353,6 +353,8 @@ public partial class DiskView : UserControl
             // is a directory entry shared with other files. Other entries jump to the header
             // block.
             var first = (entry.Fat || entry.Cbm) && entry.DataBlocks.Count > 0 ? entry.DataBlocks[0] : entry.HeaderBlock;
+            // One outside the image gives way to the first block that is in it.
+            if (!blocks.Contains(first)) first = blocks[0];
             var (fc, fh, fs) = g.Position(first);
             ChooseTrack(fc, fh, fs);
             linking = false;

@@ -457,7 +457,8 @@ public partial class FilesView : UserControl
         }
         string path = files[0].FullPath;
         if (path == null) return;
-        long size = new FileInfo(path).Length;
+        // A file gone since the list was made has no length; reading it below then says so.
+        long size = new FileInfo(path) is { Exists: true } info ? info.Length : 0;
         // View reads the whole file into memory, so anything over 64 MiB is refused before
         // reading.
         if (size > 64 * 1024 * 1024)
@@ -1029,9 +1030,10 @@ public partial class FilesView : UserControl
 
     static long FolderBytes(string folder)
     {
-        // Hidden and system files are counted as well. Folders that cannot be read add nothing.
+        // Hidden and system files are counted as well. Folders that cannot be read, or are gone, add nothing.
         EnumerationOptions options = new() { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.None };
-        return new DirectoryInfo(folder).EnumerateFiles("*", options).Sum(f => f.Length);
+        try { return new DirectoryInfo(folder).EnumerateFiles("*", options).Sum(f => f.Length); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return 0; }
     }
 
     // Whether the chosen would fit into the other pane: a Windows folder's free space, or a disk's free

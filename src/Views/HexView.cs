@@ -202,8 +202,8 @@ public sealed class HexView : Grid
         /// <summary>The rows that can be seen, at least one.</summary>
         internal int VisibleRows => Math.Max(1, (int)(ActualHeight / RowHeight));
 
-        // Three hexadecimal digits for offsets up to FFFF, six beyond.
-        private int OffsetDigits => owner.BaseOffset + owner.Data.Length <= 0xFFFF ? 3 : 6;
+        // Three hexadecimal digits for offsets up to FFF, six beyond.
+        private int OffsetDigits => owner.BaseOffset + owner.Data.Length <= 0x1000 ? 3 : 6;
         /// <summary>
         /// With three offset digits this is 5 × 7.3 = 36.5.
         /// </summary>

@@ -43,7 +43,12 @@ public partial class ReportView : UserControl
         if (dialog.ShowDialog(Window.GetWindow(this)) != true) return;
 
         // The file is written as UTF-8 without a byte-order mark.
-        File.WriteAllText(dialog.FileName, make(analysis), new UTF8Encoding(false));
+        try { File.WriteAllText(dialog.FileName, make(analysis), new UTF8Encoding(false)); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Status?.Invoke("The report could not be saved: " + ex.Message);
+            return;
+        }
         Status?.Invoke("Saved the report to " + dialog.FileName);
     }
 

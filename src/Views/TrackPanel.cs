@@ -218,6 +218,7 @@ public partial class TrackPanel : UserControl
       AddField(FieldsGrid, "Checks", ok ? "passed" : "failed", ok);
       ReadChoice.Visibility = Visibility.Collapsed;
       BlockText.Text = $"Sector {s} · {TrackTypes.Description(shown.Id)}";
+      Hex.Petscii = a.Disk.IsCommodore;
       // The offset is passed along so the hex addresses count from the start of the track's data,
       // not the slice.
       Hex.Show(shown.Data[offset..(offset + length)], offset);
