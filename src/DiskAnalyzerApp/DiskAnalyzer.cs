@@ -646,7 +646,7 @@ namespace DiskAnalyzerApp
         private readonly int maxBuffers;
         private readonly int minBuffers;
         /// <summary>
-        /// Counts buffers handed out beyond the pool, as a demand signal for resizing.
+        /// Counts buffers handed out and not yet returned, as a demand signal for resizing.
         /// </summary>
         private volatile int currentDemand;
 
@@ -672,10 +672,10 @@ namespace DiskAnalyzerApp
 
         public byte[] TakeBuffer()
         {
+            Interlocked.Increment(ref currentDemand);
             if (buffers.TryTake(out byte[] buffer))
                 return buffer;
 
-            Interlocked.Increment(ref currentDemand);
             ConsiderPoolResize();
             return new byte[bufferSize];
         }
@@ -720,7 +720,7 @@ namespace DiskAnalyzerApp
                     int targetSize = Math.Max(minBuffers, Math.Min(currentBuffers - currentBuffers / 4, demand * 2));
                     var tempList = new List<byte[]>();
                     
-                    while (buffers.Count > targetSize && buffers.TryTake(out var buffer))
+                    while (buffers.TryTake(out var buffer))
                     {
                         // Only up to targetSize of the taken buffers are kept to put back; the
                         // rest are released.

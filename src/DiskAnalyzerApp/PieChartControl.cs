@@ -119,9 +119,10 @@ namespace DiskAnalyzerApp
                 {
                     var colorRect = new Rectangle(legendRect.Left, legendY + 2, 16, 16);
                     using (var brush = new SolidBrush(segment.color))
+                    using (var pen = new Pen(Color.FromArgb(64, 64, 64)))
                     {
                         e.Graphics.FillRectangle(brush, colorRect);
-                        e.Graphics.DrawRectangle(new Pen(Color.FromArgb(64, 64, 64)), colorRect);
+                        e.Graphics.DrawRectangle(pen, colorRect);
                     }
 
                     double percentage = (segment.size / totalSize * 100);
@@ -137,7 +138,7 @@ namespace DiskAnalyzerApp
                             e.Graphics.DrawString(segment.name, nameFont, textBrush, textRect);
                         }
                         var sizeRect = new Rectangle(textRect.Left, textRect.Bottom, textRect.Width, 20);
-                        e.Graphics.DrawString($"{sizeStr} ({percentage:F1}%)", regularFont, new SolidBrush(Color.DimGray), sizeRect);
+                        e.Graphics.DrawString($"{sizeStr} ({percentage:F1}%)", regularFont, Brushes.DimGray, sizeRect);
                     }
 
                     // Each entry uses two 20 px text rows plus spacing.
